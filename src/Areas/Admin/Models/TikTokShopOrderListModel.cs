@@ -1,0 +1,8 @@
+using Nop.Web.Framework.Models;
+
+namespace MelveVo.Plugin.Marketplace.TikTokShop.Areas.Admin.Models
+{
+    public record TikTokShopOrderListModel : BasePagedListModel<TikTokShopOrderModel>
+    {
+    }
+}

@@ -1,0 +1,130 @@
+using MelveVo.Plugin.Marketplace.TikTokShop.Domain;
+using FluentMigrator;
+using Nop.Data.Extensions;
+using Nop.Data.Migrations;
+
+namespace MelveVo.Plugin.Marketplace.TikTokShop.Data;
+
+/// <summary>
+/// Base-schema migration. Creates the seven tables the plugin uses during its lifetime.
+/// Guarded by <c>Schema.Table(name).Exists()</c> checks so the migration is safe to re-run
+/// after a partial failure or a manual rebuild.
+/// </summary>
+[NopMigration("2026/10/12 21:30:00:0000000", "MelveVo.TikTokShopMarketplace base schema", MigrationProcessType.Installation)]
+public class SchemaMigration : Migration
+{
+    public const string AccountTableName = "ZENDATRA_TikTokShopMarketplace_Account";
+    public const string CategoryMapTableName = "ZENDATRA_TikTokShopMarketplace_CategoryMap";
+    public const string ListingTableName = "ZENDATRA_TikTokShopMarketplace_Listing";
+    public const string ImageTableName = "ZENDATRA_TikTokShopMarketplace_Image";
+    public const string OrderTableName = "ZENDATRA_TikTokShopMarketplace_Order";
+    public const string OrderItemTableName = "ZENDATRA_TikTokShopMarketplace_OrderItem";
+    public const string LogTableName = "ZENDATRA_TikTokShopMarketplace_Log";
+
+    private const string CategoryMapAccountCategoryIndexName = "IX_ZENDATRA_TikTokShopMarketplace_CategoryMap_AccountId_CategoryId";
+    private const string ListingAccountSkuIndexName = "IX_ZENDATRA_TikTokShopMarketplace_Listing_AccountId_Sku";
+    private const string ListingAccountStatusIndexName = "IX_ZENDATRA_TikTokShopMarketplace_Listing_AccountId_StatusId";
+    private const string ListingProductIndexName = "IX_ZENDATRA_TikTokShopMarketplace_Listing_ProductId";
+    private const string ListingTikTokProductIndexName = "IX_ZENDATRA_TikTokShopMarketplace_Listing_TikTokProductId";
+    private const string ImageAccountPictureIndexName = "IX_ZENDATRA_TikTokShopMarketplace_Image_AccountId_PictureId";
+    private const string OrderTikTokOrderIndexName = "IX_ZENDATRA_TikTokShopMarketplace_Order_TikTokOrderId";
+    private const string OrderOrderIndexName = "IX_ZENDATRA_TikTokShopMarketplace_Order_OrderId";
+    private const string OrderAccountTrackingStatusIndexName = "IX_ZENDATRA_TikTokShopMarketplace_Order_AccountId_TrackingStatusId";
+    private const string OrderItemTikTokOrderIndexName = "IX_ZENDATRA_TikTokShopMarketplace_OrderItem_TikTokOrderId";
+    private const string OrderItemOrderItemIndexName = "IX_ZENDATRA_TikTokShopMarketplace_OrderItem_OrderItemId";
+    private const string OrderItemLineItemIndexName = "IX_ZENDATRA_TikTokShopMarketplace_OrderItem_LineItemId";
+    private const string LogCreatedOnUtcIndexName = "IX_ZENDATRA_TikTokShopMarketplace_Log_CreatedOnUtc";
+    private const string LogOrderIndexName = "IX_ZENDATRA_TikTokShopMarketplace_Log_OrderId";
+    private const string LogProductIndexName = "IX_ZENDATRA_TikTokShopMarketplace_Log_ProductId";
+
+    /// <summary>Creates <paramref name="name" /> with one column per <paramref name="columns" /> entry, ascending.</summary>
+    private void CreateIndexIfNotExists(string table, string name, bool unique, params string[] columns)
+    {
+        if (Schema.Table(table).Index(name).Exists())
+            return;
+
+        var builder = Create.Index(name).OnTable(table);
+        foreach (var column in columns)
+            builder.OnColumn(column).Ascending();
+
+        if (unique)
+            builder.WithOptions().Unique().WithOptions().NonClustered();
+        else
+            builder.WithOptions().NonClustered();
+    }
+
+    public override void Up()
+    {
+        if (!Schema.Table(nameof(TikTokShopAccount)).Column(nameof(TikTokShopAccount.Id)).Exists())
+            TableFor<TikTokShopAccount>();
+
+        if (!Schema.Table(nameof(TikTokShopCategoryMap)).Column(nameof(TikTokShopCategoryMap.Id)).Exists())
+            TableFor<TikTokShopCategoryMap>();
+
+        if (!Schema.Table(nameof(TikTokShopListing)).Column(nameof(TikTokShopListing.Id)).Exists())
+            TableFor<TikTokShopListing>();
+
+        if (!Schema.Table(nameof(TikTokShopImage)).Column(nameof(TikTokShopImage.Id)).Exists())
+            TableFor<TikTokShopImage>();
+
+        if (!Schema.Table(nameof(TikTokShopOrder)).Column(nameof(TikTokShopOrder.Id)).Exists())
+            TableFor<TikTokShopOrder>();
+
+        if (!Schema.Table(nameof(TikTokShopOrderItem)).Column(nameof(TikTokShopOrderItem.Id)).Exists())
+            TableFor<TikTokShopOrderItem>();
+
+        if (!Schema.Table(nameof(TikTokShopLog)).Column(nameof(TikTokShopLog.Id)).Exists())
+            TableFor<TikTokShopLog>();
+
+        CreateIndexIfNotExists(nameof(TikTokShopCategoryMap), "IX_ZENDATRA_TikTokShopMarketplace_CategoryMap_AccountId_CategoryId",
+            unique: true, nameof(TikTokShopCategoryMap.AccountId), nameof(TikTokShopCategoryMap.CategoryId));
+
+        CreateIndexIfNotExists(nameof(TikTokShopListing), "IX_ZENDATRA_TikTokShopMarketplace_Listing_AccountId_Sku",
+            unique: true, nameof(TikTokShopListing.AccountId), nameof(TikTokShopListing.Sku));
+        CreateIndexIfNotExists(nameof(TikTokShopListing), "IX_ZENDATRA_TikTokShopMarketplace_Listing_AccountId_StatusId",
+            unique: false, nameof(TikTokShopListing.AccountId), nameof(TikTokShopListing.StatusId));
+        CreateIndexIfNotExists(nameof(TikTokShopListing), "IX_ZENDATRA_TikTokShopMarketplace_Listing_ProductId",
+            unique: false, nameof(TikTokShopListing.ProductId));
+        CreateIndexIfNotExists(nameof(TikTokShopListing), "IX_ZENDATRA_TikTokShopMarketplace_Listing_TikTokProductId",
+            unique: false, nameof(TikTokShopListing.TikTokProductId));
+
+        CreateIndexIfNotExists(nameof(TikTokShopImage), "IX_ZENDATRA_TikTokShopMarketplace_Image_AccountId_PictureId",
+            unique: true, nameof(TikTokShopImage.AccountId), nameof(TikTokShopImage.PictureId));
+
+        CreateIndexIfNotExists(nameof(TikTokShopOrder), "IX_ZENDATRA_TikTokShopMarketplace_Order_TikTokOrderId",
+            unique: true, nameof(TikTokShopOrder.TikTokOrderId));
+        CreateIndexIfNotExists(nameof(TikTokShopOrder), "IX_ZENDATRA_TikTokShopMarketplace_Order_OrderId",
+            unique: false, nameof(TikTokShopOrder.OrderId));
+        CreateIndexIfNotExists(nameof(TikTokShopOrder), "IX_ZENDATRA_TikTokShopMarketplace_Order_AccountId_TrackingStatusId",
+            unique: false, nameof(TikTokShopOrder.AccountId), nameof(TikTokShopOrder.TrackingStatusId));
+
+        CreateIndexIfNotExists(nameof(TikTokShopOrderItem), "IX_ZENDATRA_TikTokShopMarketplace_OrderItem_TikTokOrderId",
+            unique: false, nameof(TikTokShopOrderItem.TikTokOrderId));
+        CreateIndexIfNotExists(nameof(TikTokShopOrderItem), "IX_ZENDATRA_TikTokShopMarketplace_OrderItem_OrderItemId",
+            unique: false, nameof(TikTokShopOrderItem.OrderItemId));
+        CreateIndexIfNotExists(nameof(TikTokShopOrderItem), "IX_ZENDATRA_TikTokShopMarketplace_OrderItem_LineItemId",
+            unique: true, nameof(TikTokShopOrderItem.LineItemId));
+
+        if (!Schema.Table(nameof(TikTokShopLog)).Index("IX_ZENDATRA_TikTokShopMarketplace_Log_CreatedOnUtc").Exists())
+        {
+            Create.Index("IX_ZENDATRA_TikTokShopMarketplace_Log_CreatedOnUtc")
+                .OnTable(nameof(TikTokShopLog))
+                .OnColumn(nameof(TikTokShopLog.CreatedOnUtc)).Descending()
+                .WithOptions().NonClustered();
+        }
+
+        CreateIndexIfNotExists(nameof(TikTokShopLog), "IX_ZENDATRA_TikTokShopMarketplace_Log_OrderId",
+            unique: false, nameof(TikTokShopLog.OrderId));
+        CreateIndexIfNotExists(nameof(TikTokShopLog), "IX_ZENDATRA_TikTokShopMarketplace_Log_ProductId",
+            unique: false, nameof(TikTokShopLog.ProductId));
+    }
+
+    public override void Down()
+    {
+        foreach (var table in new[] { OrderItemTableName, OrderTableName, ImageTableName, ListingTableName, CategoryMapTableName, LogTableName, AccountTableName })
+        {
+            if (Schema.Table(table).Column("Id").Exists())
+                Delete.Table(table);
+        }
+    }
+}
