@@ -115,6 +115,141 @@ public class TikTokShopDefaults
     public static string AccessTokenHeader => "x-tts-access-token";
 
     /// <summary>
+    /// Query parameter carrying the app key
+    /// </summary>
+    public static string AppKeyParameter => "app_key";
+
+    /// <summary>
+    /// Token query parameter carrying the app secret
+    /// </summary>
+    public static string TokenAppSecret => "app_secret";
+
+    /// <summary>
+    /// Token query parameter carrying the authorization code
+    /// </summary>
+    public static string AuthorizationCode => "auth_code";
+
+    /// <summary>
+    /// Token query parameter carrying the grant type
+    /// </summary>
+    public static string GrantType => "grant_type";
+
+    /// <summary>
+    /// Grant type of the code exchange
+    /// </summary>
+    public static string GrantTypeAuthorizedCode => "authorized_code";
+
+    /// <summary>
+    /// Grant type of the token refresh
+    /// </summary>
+    public static string GrantTypeRefreshToken => "refresh_token";
+
+    /// <summary>
+    /// Token query parameter carrying the refresh token
+    /// </summary>
+    public static string RefreshTokenParameter => "refresh_token";
+
+    /// <summary>
+    /// Query parameter carrying the Unix time of the request
+    /// </summary>
+    public static string TimestampParameter => "timestamp";
+
+    /// <summary>
+    /// Query parameter carrying the shop cipher
+    /// </summary>
+    public static string ShopCipherParameter => "shop_cipher";
+
+    /// <summary>
+    /// Query parameter carrying the signature
+    /// </summary>
+    public static string SignParameter => "sign";
+
+    /// <summary>
+    /// Query parameter carrying the category tree version
+    /// </summary>
+    public static string CategoryVersionParameter => "category_version";
+
+    /// <summary>
+    /// Query parameter carrying the locale
+    /// </summary>
+    public static string LocaleParameter => "locale";
+
+    /// <summary>
+    /// Query parameter carrying the search keyword
+    /// </summary>
+    public static string KeywordParameter => "keyword";
+
+    /// <summary>
+    /// Query parameter carrying the brand name
+    /// </summary>
+    public static string BrandNameParameter => "brand_name";
+
+    /// <summary>
+    /// Query parameter carrying the category ID
+    /// </summary>
+    public static string CategoryIdParameter => "category_id";
+
+    /// <summary>
+    /// Query parameter carrying the page size
+    /// </summary>
+    public static string PageSizeParameter => "page_size";
+
+    /// <summary>
+    /// Query parameter carrying the brand page size
+    /// </summary>
+    public static string BrandsPageSizeParameter => "page_size";
+
+    /// <summary>
+    /// Query parameter carrying the order page size
+    /// </summary>
+    public static string OrdersPageSizeParameter => "page_size";
+
+    /// <summary>
+    /// Query parameter carrying the next page token
+    /// </summary>
+    public static string NextPageTokenParameter => "page_token";
+
+    /// <summary>
+    /// Query parameter carrying the sort field
+    /// </summary>
+    public static string SortFieldParameter => "sort_field";
+
+    /// <summary>
+    /// Query parameter carrying the sort order
+    /// </summary>
+    public static string SortOrderParameter => "sort_order";
+
+    /// <summary>
+    /// Query parameter carrying the order IDs
+    /// </summary>
+    public static string OrderIdsParameter => "ids";
+
+    /// <summary>
+    /// Query parameter carrying the role that asked for the cancellation
+    /// </summary>
+    public static string CancellationRoleParameter => "role";
+
+    /// <summary>
+    /// Query parameter carrying the after-sale request type
+    /// </summary>
+    public static string AftersaleTypeParameter => "aftersale_type";
+
+    /// <summary>
+    /// Sort field: creation time
+    /// </summary>
+    public static string CreateTime => "create_time";
+
+    /// <summary>
+    /// Sort order: descending
+    /// </summary>
+    public static string Descending => "DESC";
+
+    /// <summary>
+    /// Role: seller
+    /// </summary>
+    public static string Seller => "SELLER";
+
+    /// <summary>
     /// Per-attempt request timeout
     /// </summary>
     public static int RequestTimeoutSeconds => 60;

@@ -145,15 +145,6 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Api
         public ProductAudit Audit { get; set; }
     }
 
-    public class ProductAudit
-    {
-        [JsonProperty("status")]
-        public string Status { get; set; }
-
-        [JsonProperty("failed_reasons")]
-        public System.Collections.Generic.List<AuditFailedReason> FailedReasons { get; set; }
-    }
-
     /// <summary>
     /// A product can fail audit in several places, and each entry carries its own reasons and
     /// suggestions lists, either of which may be null.

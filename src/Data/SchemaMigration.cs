@@ -56,25 +56,25 @@ public class SchemaMigration : Migration
     public override void Up()
     {
         if (!Schema.Table(nameof(TikTokShopAccount)).Column(nameof(TikTokShopAccount.Id)).Exists())
-            TableFor<TikTokShopAccount>();
+            Create.TableFor<TikTokShopAccount>();
 
         if (!Schema.Table(nameof(TikTokShopCategoryMap)).Column(nameof(TikTokShopCategoryMap.Id)).Exists())
-            TableFor<TikTokShopCategoryMap>();
+            Create.TableFor<TikTokShopCategoryMap>();
 
         if (!Schema.Table(nameof(TikTokShopListing)).Column(nameof(TikTokShopListing.Id)).Exists())
-            TableFor<TikTokShopListing>();
+            Create.TableFor<TikTokShopListing>();
 
         if (!Schema.Table(nameof(TikTokShopImage)).Column(nameof(TikTokShopImage.Id)).Exists())
-            TableFor<TikTokShopImage>();
+            Create.TableFor<TikTokShopImage>();
 
         if (!Schema.Table(nameof(TikTokShopOrder)).Column(nameof(TikTokShopOrder.Id)).Exists())
-            TableFor<TikTokShopOrder>();
+            Create.TableFor<TikTokShopOrder>();
 
         if (!Schema.Table(nameof(TikTokShopOrderItem)).Column(nameof(TikTokShopOrderItem.Id)).Exists())
-            TableFor<TikTokShopOrderItem>();
+            Create.TableFor<TikTokShopOrderItem>();
 
         if (!Schema.Table(nameof(TikTokShopLog)).Column(nameof(TikTokShopLog.Id)).Exists())
-            TableFor<TikTokShopLog>();
+            Create.TableFor<TikTokShopLog>();
 
         CreateIndexIfNotExists(nameof(TikTokShopCategoryMap), "IX_ZENDATRA_TikTokShopMarketplace_CategoryMap_AccountId_CategoryId",
             unique: true, nameof(TikTokShopCategoryMap.AccountId), nameof(TikTokShopCategoryMap.CategoryId));
@@ -121,7 +121,7 @@ public class SchemaMigration : Migration
 
     public override void Down()
     {
-        foreach (var table in new[] { OrderItemTableName, OrderTableName, ImageTableName, ListingTableName, CategoryMapTableName, LogTableName, AccountTableName })
+        foreach (var table in new[] { nameof(TikTokShopOrderItem), nameof(TikTokShopOrder), nameof(TikTokShopImage), nameof(TikTokShopListing), nameof(TikTokShopCategoryMap), nameof(TikTokShopLog), nameof(TikTokShopAccount) })
         {
             if (Schema.Table(table).Column("Id").Exists())
                 Delete.Table(table);

@@ -61,6 +61,7 @@ public class TikTokShopHttpClient
     {
         //No client-wide timeout: each call sets its own
         httpClient.Timeout = Timeout.InfiniteTimeSpan;
+        httpClient.BaseAddress ??= new Uri(TikTokShopDefaults.ApiHost);
         httpClient.DefaultRequestHeaders.UserAgent.TryParseAdd(TikTokShopDefaults.UserAgent);
         httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
