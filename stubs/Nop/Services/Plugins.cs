@@ -2,6 +2,7 @@
 using System.Text.Json;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Infrastructure;
+using Nop.Data.Migrations;
 
 namespace Nop.Services.Plugins
 {
@@ -52,7 +53,8 @@ namespace Nop.Services.Plugins
             LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly, Customer customer = null, int storeId = 0, string group = null)
             where TPlugin : class, IPlugin;
         IList<PluginDescriptor> GetPluginDescriptors();
-        void SetInstalled(string systemName, bool installed);
+        Task InstallPluginAsync(PluginDescriptor descriptor, IServiceProvider services);
+        Task UninstallPluginAsync(PluginDescriptor descriptor, IServiceProvider services);
     }
 
     /// <summary>Knows the host's plug-ins; the installed ones are listed in a file of the app's data folder.</summary>
@@ -61,9 +63,12 @@ namespace Nop.Services.Plugins
         private readonly IList<PluginDescriptor> _descriptors;
         private readonly string _installedFile;
 
-        public PluginService(IList<PluginDescriptor> descriptors, INopFileProvider fileProvider)
+        private readonly MigrationManager _migrationManager;
+
+        public PluginService(IList<PluginDescriptor> descriptors, INopFileProvider fileProvider, MigrationManager migrationManager)
         {
             _descriptors = descriptors;
+            _migrationManager = migrationManager;
             _installedFile = fileProvider.MapPath("~/App_Data/plugins.json");
             var installed = File.Exists(_installedFile) ? JsonSerializer.Deserialize<List<string>>(File.ReadAllText(_installedFile)) : new List<string>();
             foreach (var descriptor in _descriptors)
@@ -82,10 +87,26 @@ namespace Nop.Services.Plugins
 
         public IList<PluginDescriptor> GetPluginDescriptors() => _descriptors;
 
-        public void SetInstalled(string systemName, bool installed)
+        /// <summary>Runs the plug-in's migrations, then its own install.</summary>
+        public async Task InstallPluginAsync(PluginDescriptor descriptor, IServiceProvider services)
         {
-            foreach (var descriptor in _descriptors.Where(d => d.SystemName == systemName))
-                descriptor.Installed = installed;
+            _migrationManager.ApplyUpMigrations(descriptor.PluginType.Assembly);
+            await descriptor.Instance(services).InstallAsync();
+            descriptor.Installed = true;
+            SaveInstalled();
+        }
+
+        /// <summary>Runs the plug-in's own uninstall, then its migrations down.</summary>
+        public async Task UninstallPluginAsync(PluginDescriptor descriptor, IServiceProvider services)
+        {
+            await descriptor.Instance(services).UninstallAsync();
+            _migrationManager.ApplyDownMigrations(descriptor.PluginType.Assembly);
+            descriptor.Installed = false;
+            SaveInstalled();
+        }
+
+        private void SaveInstalled()
+        {
             File.WriteAllText(_installedFile, JsonSerializer.Serialize(_descriptors.Where(d => d.Installed).Select(d => d.SystemName)));
         }
     }
