@@ -1,0 +1,13 @@
+// Stand-in for nopCommerce's payment enums (Nop.Core.Domain.Payments).
+namespace Nop.Core.Domain.Payments
+{
+    public enum PaymentStatus
+    {
+        Pending = 10,
+        Authorized = 20,
+        Paid = 30,
+        PartiallyRefunded = 35,
+        Refunded = 40,
+        Voided = 50
+    }
+}

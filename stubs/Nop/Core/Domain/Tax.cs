@@ -1,0 +1,31 @@
+// Stand-in for nopCommerce's tax entities and settings (Nop.Core.Domain.Tax), with a plain rate table.
+using Nop.Core.Configuration;
+
+namespace Nop.Core.Domain.Tax
+{
+    public enum TaxDisplayType
+    {
+        IncludingTax = 0,
+        ExcludingTax = 10
+    }
+
+    public class TaxCategory : BaseEntity
+    {
+        public string Name { get; set; }
+        public int DisplayOrder { get; set; }
+    }
+
+    /// <summary>The tax rate (percent) of a tax category.</summary>
+    public class TaxRate : BaseEntity
+    {
+        public int TaxCategoryId { get; set; }
+        public decimal Percentage { get; set; }
+    }
+
+    public class TaxSettings : ISettings
+    {
+        public TaxDisplayType TaxDisplayType { get; set; } = TaxDisplayType.IncludingTax;
+        public bool PricesIncludeTax { get; set; }
+        public int DefaultTaxCategoryId { get; set; }
+    }
+}
