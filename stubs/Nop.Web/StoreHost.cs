@@ -6,12 +6,16 @@ using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Http;
 using Microsoft.Extensions.Primitives;
 using Nop.Core;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.ScheduleTasks;
 using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Data.Extensions;
 using Nop.Data.Migrations;
+using Nop.Services.Configuration;
 using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
 using Nop.Web.Framework.Mvc.Routing;
@@ -52,13 +56,42 @@ namespace Nop.Web
             new MigrationManager(connectionString).ApplyUpMigrations(typeof(StoreHost).Assembly);
 
             using var scope = services.CreateScope();
-            var languages = scope.ServiceProvider.GetRequiredService<IRepository<Language>>();
-            if (!languages.Table.Any())
-                await languages.InsertAsync(new Language { Name = "English", LanguageCulture = "en-US", UniqueSeoCode = "en", Published = true, DisplayOrder = 1 });
+            if (!scope.ServiceProvider.GetRequiredService<IRepository<Store>>().Table.Any())
+                await SeedAsync(scope.ServiceProvider);
 
             var pluginService = scope.ServiceProvider.GetRequiredService<IPluginService>();
             foreach (var descriptor in pluginService.GetPluginDescriptors().Where(d => !d.Installed))
                 await pluginService.InstallPluginAsync(descriptor, scope.ServiceProvider);
+        }
+
+        /// <summary>One store, language, currency, measures and the administrator.</summary>
+        private static async Task SeedAsync(IServiceProvider services)
+        {
+            T Repository<T>() => services.GetRequiredService<T>();
+            var language = new Language { Name = "English", LanguageCulture = "en-US", UniqueSeoCode = "en", Published = true, DisplayOrder = 1 };
+            await Repository<IRepository<Language>>().InsertAsync(language);
+            await Repository<IRepository<Store>>().InsertAsync(new Store { Name = "Your store", Url = "http://127.0.0.1:5000/", DefaultLanguageId = language.Id, CompanyName = "Your company" });
+
+            var currency = new Currency { Name = "US Dollar", CurrencyCode = "USD", Rate = 1, DisplayLocale = "en-US", Published = true, DisplayOrder = 1 };
+            await Repository<IRepository<Currency>>().InsertAsync(currency);
+            var inch = new MeasureDimension { Name = "inch(es)", SystemKeyword = "inch", Ratio = 1, DisplayOrder = 1 };
+            await Repository<IRepository<MeasureDimension>>().InsertAsync(inch);
+            await Repository<IRepository<MeasureDimension>>().InsertAsync(new MeasureDimension { Name = "millimetre(s)", SystemKeyword = "millimetre", Ratio = 25.4M, DisplayOrder = 2 });
+            var pound = new MeasureWeight { Name = "lb(s)", SystemKeyword = "lb", Ratio = 1, DisplayOrder = 1 };
+            await Repository<IRepository<MeasureWeight>>().InsertAsync(pound);
+            await Repository<IRepository<MeasureWeight>>().InsertAsync(new MeasureWeight { Name = "kg(s)", SystemKeyword = "kg", Ratio = 0.45359237M, DisplayOrder = 2 });
+
+            var settings = Repository<ISettingService>();
+            await settings.SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = currency.Id, PrimaryExchangeRateCurrencyId = currency.Id });
+            await settings.SaveSettingAsync(new MeasureSettings { BaseDimensionId = inch.Id, BaseWeightId = pound.Id });
+
+            var roles = Repository<IRepository<CustomerRole>>();
+            var administrators = new CustomerRole { Name = "Administrators", SystemName = NopCustomerDefaults.AdministratorsRoleName, Active = true, IsSystemRole = true };
+            await roles.InsertAsync(administrators);
+            await roles.InsertAsync(new CustomerRole { Name = "Registered", SystemName = NopCustomerDefaults.RegisteredRoleName, Active = true, IsSystemRole = true });
+            var admin = new Customer { CustomerGuid = Guid.NewGuid(), Username = "admin@yourstore.com", Email = "admin@yourstore.com", Active = true, CreatedOnUtc = DateTime.UtcNow, LastActivityDateUtc = DateTime.UtcNow };
+            await Repository<IRepository<Customer>>().InsertAsync(admin);
+            await Repository<IRepository<CustomerCustomerRoleMapping>>().InsertAsync(new CustomerCustomerRoleMapping { CustomerId = admin.Id, CustomerRoleId = administrators.Id });
         }
 
         public static void Configure(WebApplication app, Assembly[] pluginAssemblies)

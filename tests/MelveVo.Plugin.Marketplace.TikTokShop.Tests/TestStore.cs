@@ -1,6 +1,7 @@
 using MelveVo.Plugin.Marketplace.TikTokShop;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Infrastructure;
 using Nop.Services;
 using Nop.Web;
 
@@ -35,6 +36,7 @@ public sealed class TestStore : IAsyncDisposable
         services.AddStoreHost(configuration, plugins);
 
         store.Services = services.BuildServiceProvider();
+        ((NopEngine)EngineContext.Current).ServiceProvider = store.Services;
         await StoreHost.PrepareStoreAsync(store.Services, store.ConnectionString);
         store.Scope = store.Services.CreateScope();
         return store;

@@ -1,5 +1,6 @@
 // Stand-in for nopCommerce's engine (Nop.Core.Infrastructure): service locator, file provider, start-up hook.
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -15,8 +16,9 @@ namespace Nop.Core.Infrastructure
     {
         public IServiceProvider ServiceProvider { get; set; }
 
+        /// <summary>Resolves from the scope given, else the current request's, else the root.</summary>
         public T Resolve<T>(IServiceScope scope = null) where T : class
-            => (scope?.ServiceProvider ?? ServiceProvider).GetService<T>();
+            => (scope?.ServiceProvider ?? ServiceProvider.GetService<IHttpContextAccessor>()?.HttpContext?.RequestServices ?? ServiceProvider).GetService<T>();
     }
 
     public static class EngineContext

@@ -42,6 +42,7 @@ namespace Nop.Services
             services.AddScoped<ILanguageService, LanguageService>();
             services.AddScoped<ILocalizationService, LocalizationService>();
             services.AddScoped<IScheduleTaskService, ScheduleTaskService>();
+            services.AddNopDomainServices();
             services.AddSingleton<IPluginService>(sp => new PluginService(
                 pluginAssemblies.Select(LoadPluginDescriptor).ToList(), fileProvider, sp.GetRequiredService<MigrationManager>()));
 
