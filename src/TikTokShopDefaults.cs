@@ -465,37 +465,37 @@ public class TikTokShopDefaults
     /// <summary>
     /// Key of the category tree cache
     /// </summary>
-    public static CacheKey CategoriesCacheKey => new($"{CacheKeyPrefix}.categories");
+    public static CacheKey CategoriesCacheKey => new($"{CacheKeyPrefix}.categories.{{0}}:{{1}}");
 
     /// <summary>
     /// Key of a category's attributes cache
     /// </summary>
-    public static CacheKey AttributesCacheKey => new($"{CacheKeyPrefix}.attributes");
+    public static CacheKey AttributesCacheKey => new($"{CacheKeyPrefix}.attributes.{{0}}:{{1}}");
 
     /// <summary>
     /// Key of a category's listing rules cache
     /// </summary>
-    public static CacheKey RulesCacheKey => new($"{CacheKeyPrefix}.rules");
+    public static CacheKey RulesCacheKey => new($"{CacheKeyPrefix}.rules.{{0}}:{{1}}");
 
     /// <summary>
     /// Key of a category's brand cache
     /// </summary>
-    public static CacheKey BrandsCacheKey => new($"{CacheKeyPrefix}.brands");
+    public static CacheKey BrandsCacheKey => new($"{CacheKeyPrefix}.brands.{{0}}:{{1}}");
 
     /// <summary>
     /// Key of the delivery service providers cache
     /// </summary>
-    public static CacheKey ProvidersCacheKey => new($"{CacheKeyPrefix}.providers");
+    public static CacheKey ProvidersCacheKey => new($"{CacheKeyPrefix}.providers.{{0}}:{{1}}");
 
     /// <summary>
     /// Key of the warehouses cache
     /// </summary>
-    public static CacheKey WarehousesCacheKey => new($"{CacheKeyPrefix}.warehouses");
+    public static CacheKey WarehousesCacheKey => new($"{CacheKeyPrefix}.warehouses.{{0}}");
 
     /// <summary>
     /// Key of the authorized shops cache
     /// </summary>
-    public static CacheKey ShopsCacheKey => new($"{CacheKeyPrefix}.shops");
+    public static CacheKey ShopsCacheKey => new($"{CacheKeyPrefix}.shops.{{0}}");
 
     /// <summary>
     /// Catalog cache time in minutes
@@ -589,7 +589,7 @@ public class TikTokShopDefaults
         var currency = OtherRegionCurrencies.TryGetValue(code, out var knownCurrency)
             ? knownCurrency
             : "USD";
-        return new TikTokShopRegionInfo(code, code, currency, null, "en",
+        return new TikTokShopRegionInfo(code, code, currency, "en", null,
             TikTokShopShipFlow.MarkPackageAsShipped, null, 0.01M, 0)
         {
             IsFullySupported = false
@@ -609,6 +609,76 @@ public class TikTokShopDefaults
     /// Image usage case of main product images
     /// </summary>
     public static string MainImageUseCase => "MAIN_IMAGE";
+
+    /// <summary>
+    /// TikTok product status of live products
+    /// </summary>
+    public static string ProductStatusActive => "ACTIVATE";
+
+    /// <summary>
+    /// TikTok product status of draft products
+    /// </summary>
+    public static string ProductStatusDraft => "DRAFT";
+
+    /// <summary>
+    /// Brand authorization status: authorized
+    /// </summary>
+    public static string BrandStatusApproved => "AUTHORIZED";
+
+    /// <summary>
+    /// Brand status: available
+    /// </summary>
+    public static string BrandStatusActive => "AVAILABLE";
+
+    /// <summary>
+    /// Brand authorization status of brands usable without authorization unless they are T1 brands
+    /// </summary>
+    public static string BrandStatusPreApproved => "UNAUTHORIZED";
+
+    /// <summary>
+    /// Prefix of the SKU given to a linked TikTok product that has no seller SKU
+    /// </summary>
+    public static string SkuPrefix => "TTS-";
+
+    /// <summary>
+    /// Reason a product without pictures is not listed
+    /// </summary>
+    public static string MissingPictureReason => "Product has no picture";
+
+    /// <summary>
+    /// Reason a product without a TikTok category is not listed
+    /// </summary>
+    public static string MissingCategoryReason => "No TikTok category is mapped for the product";
+
+    /// <summary>
+    /// Category tree version used when the region names none
+    /// </summary>
+    public static string CategoryVersion202309 => "v1";
+
+    /// <summary>
+    /// Category tree version: the global tree
+    /// </summary>
+    public static string CategoryVersion_202309 => "v1";
+
+    /// <summary>
+    /// Category tree version: the three-level tree
+    /// </summary>
+    public static string CategoryVersion_300 => "v2";
+
+    /// <summary>
+    /// Category tree version offered on the account screen: the three-level tree
+    /// </summary>
+    public static string CatalogVersion202309 => "v2";
+
+    /// <summary>
+    /// Category tree version offered on the account screen: the global tree
+    /// </summary>
+    public static string CatalogVersion202211 => "v1";
+
+    /// <summary>
+    /// Warehouse type of warehouses products are sold from
+    /// </summary>
+    public static string WarehouseTypeSalesWarehouse => "SALES_WAREHOUSE";
 
     /// <summary>
     /// The only weight unit of the plugin (kg)
@@ -784,6 +854,11 @@ public class TikTokShopDefaults
     public static string StatusAwaitingShipment => "AWAITING_SHIPMENT";
     public static string StatusPartiallyShipping => "PARTIALLY_SHIPPING";
     public static string StatusCancelled => "CANCELLED";
+
+    /// <summary>
+    /// Prefix of the order notes the plugin writes
+    /// </summary>
+    public static string LogPrefix => "[TikTok Shop]";
 
     /// <summary>
     /// All order status values
@@ -1065,6 +1140,50 @@ public class TikTokShopDefaults
     public static string HideProductBlock => "";
     public static string HideCategoryBlock => "";
     public static string HideOrderBlock => "";
+
+    /// <summary>
+    /// Gets the prefix of the plugin's admin locale resources
+    /// </summary>
+    public static string LocalizationPrefix => "Plugins.MelveVo.Marketplace.TikTokShop.";
+
+    /// <summary>
+    /// Represents the CSS classes of the connection state badges
+    /// </summary>
+    public static class BadgeStyles
+    {
+        public static string Success => "badge bg-success";
+        public static string Warning => "badge bg-warning";
+    }
+
+    /// <summary>
+    /// Represents the fragments of the listing messages
+    /// </summary>
+    public static class Messages
+    {
+        public const string ErrorProductCategoryMappingMissing = "No TikTok category is mapped for the product.";
+        public const string ErrorTikTokWarehouseIdMissing = "Select the TikTok Shop warehouse of the account.";
+        public const string ErrorCombinationDeleted = "The attribute combination was deleted.";
+        public const string ProductNoListableCombinations = "The product has no attribute combination that can be listed.";
+        public const string ErrorCategoryAttributesCacheFailed = "The attributes of TikTok category ";
+        public const string ErrorCategoryAttributesCacheFailedClosing = " could not be read: ";
+        public const string ProductMainPictureMissing = "The product has no main picture.";
+        public const string ErrorListingActivatePrefix = "The draft of listing ";
+        public const string ErrorListingActivateMiddle = " could not be activated: ";
+        public const string InfoListingVersionFallbackPrefix = "Category version ";
+        public const string InfoListingVersionFallbackMiddle = " was rejected; the listing is sent again with version ";
+        public const string InfoListingVersionFallbackClosing = ". Error: ";
+        public const string ErrorListingMissingProductId = "TikTok Shop did not return a product ID.";
+        public const string InfoListingSubmitPrefix = "Listing ";
+        public const string InfoListingSubmitEdit = " was updated on TikTok Shop";
+        public const string InfoListingSubmitCreate = " was created on TikTok Shop";
+        public const string InfoListingSubmitIdPrefix = " (product ";
+        public const string InfoListingSubmitSkusPrefix = ", SKUs: ";
+        public const string InfoListingSubmitCategoryPrefix = ", category ";
+        public const string InfoListingSubmitClosing = ").";
+        public const string ErrorListingPrefix = "Listing ";
+        public const string ErrorListingMiddle = " has warnings: ";
+        public const string ErrorWarningsSeparator = "; ";
+    }
 
     #endregion
 }

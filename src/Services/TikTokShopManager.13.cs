@@ -194,6 +194,46 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
             return result;
         }
 
+        /// <summary>
+        /// Sends the changed prices and quantities of an account's listed SKUs, product by product,
+        /// until the number of products sent reaches the limit.
+        /// </summary>
+        protected virtual async Task SyncAccountPriceQuantityAsync(TikTokShopAccount account, IList<TikTokShopListing> listings, int limit, bool force, TikTokShopRunResult result)
+        {
+            var region = TikTokShopAccountService.GetRegion(account);
+            if (region == null)
+            {
+                result.Errors.Add($"{account.Name}: Unsupported TikTok Shop region.");
+                return;
+            }
+
+            listings ??= await _listingService.GetListedSkusAsync(account.Id);
+
+            var warnings = new List<string>();
+            var counters = new int[2];
+            var sent = result.Processed;
+            foreach (var group in listings.GroupBy(row => row.TikTokProductId))
+            {
+                if (result.Processed - sent >= limit)
+                    break;
+
+                var rows = group.ToList();
+                var products = (await _productService.GetProductsByIdsAsync(rows.Select(row => row.ProductId).Distinct().ToArray())).ToDictionary(product => product.Id);
+                var combinations = new Dictionary<int, ProductAttributeCombination>();
+                foreach (var row in rows.Where(row => row.CombinationId > 0))
+                {
+                    if (await _productAttributeService.GetProductAttributeCombinationByIdAsync(row.CombinationId) is { } combination)
+                        combinations[combination.Id] = combination;
+                }
+
+                await SyncProductPriceQuantityAsync(account, region, group.Key, rows, products, combinations, account.UploadPrices, force, warnings, counters, result);
+            }
+
+            if (counters[0] > 0 || counters[1] > 0 || warnings.Any())
+                await _logService.LogAsync(account, TikTokShopLogType.PriceQuantity, warnings.Any() ? TikTokShopLogLevel.Warning : TikTokShopLogLevel.Information,
+                    $"TikTok Shop prices sent: {counters[0]}, quantities sent: {counters[1]}.", warnings.Any() ? string.Join(Environment.NewLine, warnings) : null);
+        }
+
         #endregion
 
         #region Provider mapping

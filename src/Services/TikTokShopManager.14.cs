@@ -62,7 +62,7 @@ public partial class TikTokShopManager
             {
                 await _genericAttributeService.SaveAttributeAsync(shipment, TikTokShopDefaults.ShipmentSentAttribute, "n/a");
                 await _logService.LogAsync(account, TikTokShopLogType.Shipment, TikTokShopLogLevel.Warning,
-                    $"Shipment #{shipment.Id} of the order {order.CustomOrderNumber} has no items of this TikTok Shop order.", null, order.Id, relatedEntityId: record.TikTokOrderId);
+                    $"Shipment #{shipment.Id} of the order {order.CustomOrderNumber} has no items of this TikTok Shop order.", null, order.Id, sku: record.TikTokOrderId);
                 continue;
             }
 
@@ -71,7 +71,7 @@ public partial class TikTokShopManager
             {
                 waiting = $"Shipment #{shipment.Id} has an invalid tracking number.";
                 await _logService.LogAsync(account, TikTokShopLogType.Shipment, TikTokShopLogLevel.Warning,
-                    $"Shipment #{shipment.Id} of the order {order.CustomOrderNumber} has an invalid tracking number: {trackingNumber}.", null, order.Id, relatedEntityId: record.TikTokOrderId);
+                    $"Shipment #{shipment.Id} of the order {order.CustomOrderNumber} has an invalid tracking number: {trackingNumber}.", null, order.Id, sku: record.TikTokOrderId);
                 break;
             }
 
@@ -81,7 +81,7 @@ public partial class TikTokShopManager
                 error = $"Shipment #{shipment.Id}: {missingProvider}";
                 permanent = true;
                 await _logService.LogAsync(account, TikTokShopLogType.Shipment, TikTokShopLogLevel.Error,
-                    $"Shipment #{shipment.Id} of the order {order.CustomOrderNumber}: {missingProvider}", null, order.Id, relatedEntityId: record.TikTokOrderId);
+                    $"Shipment #{shipment.Id} of the order {order.CustomOrderNumber}: {missingProvider}", null, order.Id, sku: record.TikTokOrderId);
                 break;
             }
 
@@ -90,7 +90,7 @@ public partial class TikTokShopManager
             var wholePackage = false;
             string shipError = null;
 
-            var useShipPackage = region.ShipFlow != TikTokShopProceduresFlow.PackageBeforeShip;
+            var useShipPackage = region.ShipFlow != TikTokShopShipFlow.MarkPackageAsShipped;
             string details = null;
 
             if (!useShipPackage)
@@ -115,7 +115,7 @@ public partial class TikTokShopManager
                     {
                         await _logService.LogAsync(account, TikTokShopLogType.Shipment, TikTokShopLogLevel.Warning,
                             $"Shipment #{shipment.Id} of the order {order.CustomOrderNumber}: {createResponse.Data.Warning.Message}",
-                            details, order.Id, relatedEntityId: record.TikTokOrderId);
+                            details, order.Id, sku: record.TikTokOrderId);
                     }
                 }
                 else if (createResponse.Code == TikTokShopDefaults.RegionNotSupportedErrorCode)
@@ -168,7 +168,7 @@ public partial class TikTokShopManager
                 error = $"Shipment #{shipment.Id}: {shipError}";
                 //do not miss the package of other line items - log the error and stop processing
                 await _logService.LogAsync(account, TikTokShopLogType.Shipment, TikTokShopLogLevel.Error,
-                    $"Shipment #{shipment.Id} of the order {order.CustomOrderNumber}: {shipError}", details, order.Id, relatedEntityId: record.TikTokOrderId);
+                    $"Shipment #{shipment.Id} of the order {order.CustomOrderNumber}: {shipError}", details, order.Id, sku: record.TikTokOrderId);
                 break;
             }
 
@@ -195,7 +195,7 @@ public partial class TikTokShopManager
                 //the package is already marked as shipped on TikTok Shop
                 await AddOrderNoteAsync(order.Id, $"Shipment #{shipment.Id} - {shipError}.");
                 await _logService.LogAsync(account, TikTokShopLogType.Shipment, TikTokShopLogLevel.Warning,
-                    $"Shipment #{shipment.Id} of the order {order.CustomOrderNumber}: {shipError}", details, order.Id, relatedEntityId: record.TikTokOrderId);
+                    $"Shipment #{shipment.Id} of the order {order.CustomOrderNumber}: {shipError}", details, order.Id, sku: record.TikTokOrderId);
             }
             else
             {
@@ -211,7 +211,7 @@ public partial class TikTokShopManager
 
                 await _logService.LogAsync(account, TikTokShopLogType.Shipment, TikTokShopLogLevel.Information,
                     $"Shipment #{shipment.Id} of the order {order.CustomOrderNumber} is marked as shipped via \"{provider.Name}\" and tracking number {trackingNumber}, " +
-                    $"{shippedItems.Count} line items (package \"{packageId}\").", details, order.Id, relatedEntityId: record.TikTokOrderId);
+                    $"{shippedItems.Count} line items (package \"{packageId}\").", details, order.Id, sku: record.TikTokOrderId);
 
                 //do not duplicate details for further shipments of the same order
                 details = null;

@@ -227,7 +227,7 @@ public partial class TikTokShopManager
     static readonly SemaphoreSlim RunLock = new(1, 1);
     static readonly Regex PolishLetters = new("[ąćęłńóśźżĄĆĘŁŃÓŚŹŻ]", RegexOptions.Compiled);
 
-    async Task ScrubPiiAsync(int? addressId)
+    async Task DeleteAddressAsync(int? addressId)
     {
         var address = addressId is > 0 ? await _addressService.GetAddressByIdAsync(addressId.Value) : null;
         if (address is null)

@@ -10,7 +10,6 @@ using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Media;
 using Nop.Core.Domain.Messages;
 using Nop.Data;
-using Nop.Plugin.Misc.MelveVo.Core.Services;
 using Nop.Services.Catalog;
 using Nop.Services.Configuration;
 using Nop.Services.Directory;
@@ -36,7 +35,7 @@ public partial class TikTokShopManager
     /// Finds a product by the account's product key (GTIN, manufacturer part number, identifier or SKU),
     /// falling back to a product attribute combination with the same key.
     /// </summary>
-    private async Task<(Product Product, ProductAttributeCombination Combination)> FindProductBySkuAsync(TikTokShopAccount account, string sku)
+    private async Task<(Product Product, ProductAttributeCombination Combination)> FindProductByKeyAsync(TikTokShopAccount account, string sku)
     {
         Product product = null;
         ProductAttributeCombination combination = null;

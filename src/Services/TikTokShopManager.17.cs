@@ -17,7 +17,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
     /// </summary>
     public partial class TikTokShopManager
     {
-        private async Task<(TikTokShopResponse<T> Response, bool WasRetried)> MakeApiCallWithCategoryVersionRetryAsync<T>(Func<Task<TikTokShopResponse<T>>> apiCall, TikTokShopAccount account)
+        private async Task<(TikTokShopResponse<T> Response, bool WasRetried)> CallWithCategoryVersionAsync<T>(TikTokShopAccount account, Func<Task<TikTokShopResponse<T>>> apiCall)
         {
             var initialResponse = await apiCall();
             

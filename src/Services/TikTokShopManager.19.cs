@@ -35,7 +35,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
             var cached = await _staticCacheManager.GetAsync(cacheKey, (List<Brand>)null);
             if (cached != null)
                 return (cached, null);
-            var response = await CallWithCategoryVersionAsync(account, () => _client.GetBrandsAsync(TikTokShopRegionManager.GetAccount(account), name, categoryId));
+            var response = await CallWithCategoryVersionAsync(account, () => _httpClient.GetBrandsAsync(account, name, categoryId));
             if (!response.Item1.IsSuccess)
             {
                 await _logService.LogAsync(account, TikTokShopLogType.Catalog, TikTokShopLogLevel.Warning, "Brand sync failed for '" + name + "'. " + response.Item1.Error, response.Item1.FormatDetails());
@@ -68,7 +68,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
             var cached = await _staticCacheManager.GetAsync(cacheKey, (List<TikTokCategory>)null);
             if (cached != null)
                 return (cached, null);
-            var response = await CallWithCategoryVersionAsync(account, () => _client.GetCategoriesAsync(TikTokShopRegionManager.GetAccount(account), categoryKeyword));
+            var response = await CallWithCategoryVersionAsync(account, () => _httpClient.GetCategoriesAsync(account, categoryKeyword));
             if (!response.Item1.IsSuccess)
             {
                 await _logService.LogAsync(account, TikTokShopLogType.Catalog, TikTokShopLogLevel.Error, "Category sync failed" + (categoryKeyword == null ? string.Empty : " for '" + categoryKeyword + "'") + ". " + response.Item1.Error, response.Item1.FormatDetails());

@@ -4,9 +4,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using MelveVo.Plugin.Marketplace.TikTokShop.Api;
-using MelveVo.Plugin.Marketplace.TikTokShop.Commands.Models;
 using MelveVo.Plugin.Marketplace.TikTokShop.Domain;
-using MelveVo.Plugin.Marketplace.TikTokShop.Models.Product;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Services.Catalog;
@@ -51,68 +49,6 @@ public partial class TikTokShopManager
         await _accountService.UpdateAccountAsync(account);
         await _logService.LogAsync(account, TikTokShopLogType.Connection, TikTokShopLogLevel.Warning,
             $"{TikTokShopLocales.Localizer.Value[TikTokShopLocales.A2AuthorizationDeclined]}{(string.IsNullOrWhiteSpace(error) ? string.Empty : $" {TikTokShopLocales.Localizer.Value[TikTokShopLocales.A7Reason, error]}")}");
-    }
-
-    private sealed class TikTokShopAuthorizationSaveConflictException(Exception exception) : Exception(exception.Message, exception)
-    {
-    }
-
-    public virtual async Task<TikTokShopConnectionResult> CompleteAuthorizationAsync(TikTokShopAccount account, string code)
-    {
-        await a.WaitAsync();
-        try
-        {
-            var project = await _accountService.GetProjectAsync(account.ProjectId)
-                ?? throw new InvalidOperationException(TikTokShopLocales.Localizer.Value[TikTokShopLocales.A5CommunicationError, TikTokShopLocales.Localizer.Value[TikTokShopLocales.A90Unavailable]]);
-            var settings = await _httpClient.GetActiveSettingsAsync(project);
-            var redirectUri = (settings.IsEnabled ? settings.CallbackUri : null) ?? account.CallbackUri;
-            var refreshAccessToken = account.AccessToken;
-            var refreshRefreshToken = account.RefreshToken;
-            var authorization = await _httpClient.CompleteAuthorizationAsync(code, settings, redirectUri)
-                ?? throw new InvalidOperationException(TikTokShopLocales.Localizer.Value[TikTokShopLocales.A22AuthenticationDataMissing]);
-            TikTokShopAccount savedAccount;
-            try
-            {
-                savedAccount = await _accountService.CompleteAuthorizationAsync(
-                    account.Id,
-                    authorization.AccessToken ?? string.Empty,
-                    authorization.AccessTokenExpiresOnUtc,
-                    authorization.RefreshToken,
-                    authorization.RefreshTokenExpiresOnUtc,
-                    authorization.OpenId,
-                    authorization.SellerName,
-                    authorization.SellerBaseRegion,
-                    authorization.GrantedScopes,
-                    refreshAccessToken,
-                    refreshRefreshToken);
-            }
-            catch (DbException exception) when (TikTokShopAccountService.IsConcurrencyException(exception))
-            {
-                throw new TikTokShopAuthorizationSaveConflictException(exception);
-            }
-            TikTokShopHttpClient.ClearTokens(account);
-            var shopsResponse = await _httpClient.GetAuthorizedShopsAsync(savedAccount, settings);
-            var shops = shopsResponse.Data?.Shops ?? [];
-            await CacheShopsAsync(savedAccount, shops);
-            await _logService.LogAsync(savedAccount, TikTokShopLogType.Connection, TikTokShopLogLevel.Success,
-                TikTokShopLocales.Localizer.Value[TikTokShopLocales.A3Connected],
-                $"Response: Type=OAuthTokenData, AccessToken={(char.IsDigit(savedAccount.TokenAtRest!.TokenVersion[0]) ? savedAccount.TokenAtRest!.TokenVersion : "present")}, AccessTokenExpiresOnUtc={savedAccount.AccessTokenExpiresOnUtc:o}, RefreshToken={(char.IsDigit(savedAccount.TokenAtRest!.TokenVersion[0]) ? savedAccount.TokenAtRest!.TokenVersion : "present")}, RefreshTokenExpiresOnUtc={savedAccount.RefreshTokenExpiresOnUtc:o}, OpenId={savedAccount.OpenId ?? string.Empty}, SellerName={savedAccount.SellerName ?? string.Empty}, SellerBaseRegion={savedAccount.SellerBaseRegion ?? string.Empty}, GrantedScopes={savedAccount.GrantedScopes ?? string.Empty}\n\nResponse: Type=AuthorizedShops, shops=[{string.Join(", ", shops.Select(shop => $"{{ID={shop.Id}, Name={shop.Name}, Region={shop.Region}, Code={shop.Code}, SellerType={shop.SellerType}}}"))}]");
-            return new TikTokShopConnectionResult(true, new TikTokShopInfo { Name = savedAccount.SellerName }, shops);
-        }
-        catch (WebException exception) when (exception.Status == WebExceptionStatus.Timeout)
-        {
-            return new TikTokShopConnectionResult(false, null, [], TikTokShopLocales.Localizer.Value[TikTokShopLocales.A89TimedOut]);
-        }
-        catch (Exception exception)
-        {
-            await _logService.LogAsync(account, TikTokShopLogType.Connection, TikTokShopLogLevel.Error,
-                $"{TikTokShopLocales.Localizer.Value[TikTokShopLocales.A4CommunicationError, exception.Message]}\n\nException: {exception}");
-            return new TikTokShopConnectionResult(false, null, [], exception.Message);
-        }
-        finally
-        {
-            a.Release();
-        }
     }
 
     protected virtual async Task CacheShopsAsync(TikTokShopAccount account, IList<AuthorizedShop> shops)
@@ -169,29 +105,6 @@ public partial class TikTokShopManager
         await _accountService.UpdateAccountAsync(account);
         await ClearAccountCacheAsync(account);
         await _logService.LogAsync(account, TikTokShopLogType.Connection, TikTokShopLogLevel.Warning, TikTokShopLocales.Localizer.Value[TikTokShopLocales.A6Disconnected]);
-    }
-
-    public virtual async Task<TikTokShopConnectionResult> TestConnectionAsync(TikTokShopAccount account)
-    {
-        try
-        {
-            var project = await _accountService.GetProjectAsync(account.ProjectId)
-                ?? throw new InvalidOperationException(TikTokShopLocales.Localizer.Value[TikTokShopLocales.A5CommunicationError, TikTokShopLocales.Localizer.Value[TikTokShopLocales.A90Unavailable]]);
-            var settings = await _httpClient.GetActiveSettingsAsync(project);
-            var response = await _httpClient.GetAuthorizedShopsAsync(account, settings);
-            var shops = response.Data?.Shops ?? [];
-            var isConnected = shops.Any();
-            await CacheShopsAsync(account, shops);
-            return new TikTokShopConnectionResult(isConnected, new TikTokShopInfo { Name = account.SellerName }, shops);
-        }
-        catch (WebException exception) when (exception.Status == WebExceptionStatus.Timeout)
-        {
-            return new TikTokShopConnectionResult(false, null, [], TikTokShopLocales.Localizer.Value[TikTokShopLocales.A89TimedOut]);
-        }
-        catch (Exception exception)
-        {
-            return new TikTokShopConnectionResult(false, null, [], exception.Message);
-        }
     }
 
     public virtual async Task<(IList<TikTokShopWarehouseInfo> Warehouses, string Error)> LoadWarehousesAsync(TikTokShopAccount account)
@@ -255,7 +168,7 @@ public partial class TikTokShopManager
 
     public virtual async Task<(IList<Brand> Brands, string Error)> SearchBrandsAsync(TikTokShopAccount account, string name)
     {
-        var response = await _httpClient.SearchBrandsAsync(account, name);
+        var response = await _httpClient.GetBrandsAsync(account, name, null);
         return response.IsSuccess
             ? ((IList<Brand>)(response.Data?.Brands ?? []), null)
             : ([], response.Error);
@@ -269,39 +182,12 @@ public partial class TikTokShopManager
             return ([], TikTokShopLocales.Localizer.Value[TikTokShopLocales.A86DeliveryOptionsUnavailable]);
 
         var result = await GetShippingProvidersAsync(account, order.DeliveryOptionId);
-        var names = result.Providers
+        var names = result.ShippingProviders
             .Select(provider => provider.Name)
             .Where(name => !string.IsNullOrEmpty(name))
             .Distinct()
             .ToList();
         return (names, result.Error);
-    }
-
-    public virtual async Task<(IList<TikTokCategory> Categories, string Error)> GetCategoriesAsync(TikTokShopAccount account, string keyword = null)
-    {
-        var response = await _httpClient.GetCategoriesAsync(account);
-        if (!response.IsSuccess)
-            return ([], response.Error);
-
-        var categories = response.Data?.Categories ?? [];
-        var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(TikTokShopDefaults.CategoriesCacheKey, account.Id);
-        cacheKey.CacheTime = TikTokShopDefaults.CategoryCacheTime;
-        var tree = await _staticCacheManager.GetAsync(cacheKey, async () =>
-        {
-            var metadataResponse = await _httpClient.GetCategoryMetadataAsync(account);
-            return metadataResponse.IsSuccess && metadataResponse.Data?.Items != null
-                ? metadataResponse.Data.Items
-                : categories;
-        }) ?? categories;
-
-        IEnumerable<TikTokCategory> matches = TikTokShopDefaults.AddListingCategoryOverride is { } overridden
-            && tree.FirstOrDefault(category => category.Id == overridden && IsUsableCategory(category)) is TikTokCategory forced
-            ? [forced]
-            : tree.Where(IsUsableCategory);
-        if (!string.IsNullOrWhiteSpace(keyword))
-            matches = matches.Where(category => GetCategoryInfos(categories, tree).Any(info => info.Id == category.Id && info.Path.Contains(keyword, StringComparison.InvariantCultureIgnoreCase)));
-
-        return ([.. matches.OrderBy(category => string.Join(" > ", GetCategoryInfos(categories, tree).Where(info => info.Id == category.Id).Select(info => info.Path))).Take(2000)], null);
     }
 
     protected static IList<TikTokShopCategoryInfo> GetCategoryInfos(IEnumerable<TikTokCategory> categories, IList<TikTokCategory> tree)

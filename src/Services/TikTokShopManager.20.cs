@@ -31,7 +31,7 @@ public partial class TikTokShopManager
         if (cached is not null)
             return (cached, null);
 
-        var (response, _) = await CallWithCategoryVersionAsync(account, () => _httpClient.GetAttributesAsync(account, categoryId));
+        var (response, _) = await CallWithCategoryVersionAsync(account, () => _httpClient.GetCategoryAttributesAsync(account, categoryId));
         if (!response.IsSuccess)
         {
             await _logService.LogAsync(account, TikTokShopLogType.Catalog, TikTokShopLogLevel.Error,
@@ -42,7 +42,7 @@ public partial class TikTokShopManager
         var attributes = response.Data?.Attributes?.Where(attribute => !string.IsNullOrEmpty(attribute.Id)).ToList() ?? [];
 
         var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(TikTokShopDefaults.AttributesCacheKey,
-            account.Id, $"{categoryId}-{account.CategoryVersion}");
+            account.Id, $"{categoryId.Trim()}:{account.CategoryVersion}");
         cacheKey.CacheTime = TikTokShopDefaults.CatalogCacheTime;
         await _staticCacheManager.SetAsync(cacheKey, attributes);
 

@@ -18,7 +18,7 @@ public partial class TikTokShopManager
     /// <param name="record">TikTok Shop order mapping whose buyer cancellation flag is being processed.</param>
     /// <param name="account">Account evaluating the cancellation.</param>
     /// <returns>A task that completes when cancellation handling for the record has finished.</returns>
-    public async Task ProcessBuyerCancellationAsync(TikTokShopOrder record, TikTokShopAccount account)
+    public async Task HandleCancellationRequestAsync(TikTokShopAccount account, TikTokShopOrder record)
     {
         if (!record.BuyerRequestCancel
             || record.OrderId <= 0

@@ -42,7 +42,7 @@ public partial class TikTokShopManager
 {
     #region Utilities
 
-    protected async Task<Nop.Core.Domain.Common.Address> MapTikTokAddressAsync(RecipientAddress recipient, TikTokShopRegionInfo region, string email)
+    protected async Task<Nop.Core.Domain.Common.Address> PrepareAddressAsync(RecipientAddress recipient, string email, TikTokShopRegionInfo region)
     {
         var countryCode = string.IsNullOrWhiteSpace(recipient?.RegionCode)
             ? region.Code

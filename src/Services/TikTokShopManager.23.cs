@@ -46,7 +46,7 @@ public partial class TikTokShopManager
                         result.Processed++;
                         var existingListings = await _listingService.GetListingsByTikTokProductIdAsync(account.Id, productId);
                         var listing = existingListings.FirstOrDefault();
-                        var error = response.Data?.Errors?.FirstOrDefault(item => item.ProductId == productId);
+                        var error = response.Data?.Errors?.FirstOrDefault(item => item.Detail?.ProductId == productId);
                         if (response.IsSuccess && (error == null || error.Code == TikTokShopDefaults.ProductStatusNotAvailableErrorCode || TikTokShopDefaults.ProductNotFoundErrorCodes.Contains(error.Code)))
                         {
                             await MarkRemovedAsync(existingListings, "ALREADY_INACTIVE");

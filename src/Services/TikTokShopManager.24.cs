@@ -8,7 +8,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
 {
     public partial class TikTokShopManager
     {
-        private async Task MarkSubmittedAsync(TikTokShopProductData productData, CreateProductData responseData, IList<TikTokShopListing> rows, IList<TikTokShopListing> skuRows, string categoryId = null)
+        private async Task SaveSubmissionAsync(IList<TikTokShopListing> rows, IList<TikTokShopListing> skuRows, TikTokShopProductData productData, CreateProductData responseData, string categoryId = null)
         {
             var submittedOn = DateTime.UtcNow;
             var productId = string.IsNullOrEmpty(responseData?.ProductId) ? rows.First().TikTokProductId : responseData.ProductId;
@@ -55,7 +55,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
             if (!TikTokShopAccountService.HasCredentials(account))
                 return (new List<Brand>(), "missing_valid_token");
 
-            var response = (await CallWithCategoryVersionAsync(account, () => _httpClient.GetBrandsAsync(account, name))).Item1;
+            var response = (await CallWithCategoryVersionAsync(account, () => _httpClient.GetBrandsAsync(account, name, null))).Item1;
             if (!response.IsSuccess)
             {
                 await _logService.LogAsync(account, TikTokShopLogType.Catalog, TikTokShopLogLevel.Error, "brand_search_failed" + name + "_failed," + response.Error, response.FormatDetails());

@@ -39,7 +39,7 @@ public partial class TikTokShopManager
     #region public methods
 
     /// <summary>Loads orders for cancellation, validates each against the eligibility endpoint, then submits approved reasons.</summary>
-    public async Task ProcessOrderCancellationsAsync(TikTokShopAccount account)
+    public async Task SendCancellationsAsync(TikTokShopAccount account)
     {
         var orders = await _tikTokOrderService.GetOrdersForCancellationAsync(account.Id);
         
@@ -113,7 +113,7 @@ public partial class TikTokShopManager
                 $@"TikTok Shop cancel accepted (status: {cancel.Data?.CancelStatus}, reason: {reason})");
             await _logService.LogAsync(account, TikTokShopLogType.Cancel, TikTokShopLogLevel.Information,
                 $@"TikTok Shop order {order.TikTokOrderId} cancelled (cancel_id {cancel.Data?.CancelId}, status {cancel.Data?.CancelStatus}, reason {reason})",
-                cancel.FormatDetails(), nopOrder.Id, orderId: order.TikTokOrderId);
+                cancel.FormatDetails(), nopOrder.Id, sku: order.TikTokOrderId);
         }
     }
     #endregion

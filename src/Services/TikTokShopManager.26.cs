@@ -103,7 +103,7 @@ public partial class TikTokShopManager
 
         var (categoryResponse, versionChanged) = await CallWithCategoryVersionAsync(
             account,
-            () => _httpClient.GetMainCategoriesAsync(account));
+            () => _httpClient.GetCategoriesAsync(account, null));
         if (versionChanged)
         {
             result.Warnings.Add($"{Configuration.TikTokShopLocalizationService.TranslationKey("TikTokShop.Msg.CategoryVersionUpdated")}{account.CategoryVersion}");

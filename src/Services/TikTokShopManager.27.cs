@@ -16,7 +16,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
         /// Submits a product (and its combinations) to TikTok Shop; decides whether to create, edit, or skip the listing.
         /// Activates the product on TikTok Shop before editing when its TikTok status is Draft.
         /// </summary>
-        private async Task SyncProductListingAsync(TikTokShopAccount account, TikTokShopRegionInfo region, Store store, Product product, int productId, bool force, TikTokShopRunResult result)
+        private async Task UploadProductAsync(TikTokShopAccount account, TikTokShopRegionInfo region, Store store, Product product, int productId, bool force, TikTokShopRunResult result)
         {
             var listingRows = await _listingService.GetListingsByProductAsync(productId, account.Id);
             var activeListings = listingRows.Where(row => !row.Sku.StartsWith(TikTokShopDefaults.SkippedSkuPrefix, StringComparison.InvariantCulture)).ToList();

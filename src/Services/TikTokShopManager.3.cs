@@ -198,7 +198,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
         /// </summary>
         protected static TikTokShopListingStatus GetListingStatus(string tikTokStatus) => tikTokStatus?.Trim().ToUpperInvariant() switch
         {
-            "LIVE" => TikTokShopListingStatus.Active,
+            "ACTIVATE" => TikTokShopListingStatus.Active,
             "PENDING" => TikTokShopListingStatus.Submitted,
             "FAILED" => TikTokShopListingStatus.Error,
             "DELETED" => TikTokShopListingStatus.Removed,
@@ -268,7 +268,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
         /// Save a listing row, requeuing when asked; returns null row with an error when invalid
         /// </summary>
         protected virtual async Task<(TikTokShopListing Listing, string Error)> SaveListingRowAsync(TikTokShopAccount account,
-            int productId, int combinationId, bool isParent, string sku, bool requeue)
+            int productId, int combinationId, bool isParent, string sku, bool requeue = false)
         {
             var now = DateTime.UtcNow;
             var listing = await _listingService.GetListingAsync(account.Id, productId, combinationId);

@@ -159,7 +159,7 @@ public partial class TikTokShopManager
         await _logService.LogAsync(account, TikTokShopLogType.Listing, errors.Any() ? TikTokShopLogLevel.Warning : TikTokShopLogLevel.Information, $"Queued {queued} TikTok Shop products for listing{(errors.Any() ? $" with {errors.Count} skipped" : string.Empty)}", errors.Any() ? string.Join(Environment.NewLine, errors) : null);
     }
 
-    protected virtual async Task FailListingAsync(TikTokShopAccount account, IList<TikTokShopListing> rows, string error, string issues, string details, bool permanent)
+    protected virtual async Task FailListingAsync(TikTokShopAccount account, IList<TikTokShopListing> rows, string error, string issues = null, string details = null, bool isPermanent = false)
     {
         var settings = await LoadSettingsAsync();
         var maxAttempts = Math.Max(1, settings.MaxAttempts);
@@ -170,13 +170,13 @@ public partial class TikTokShopManager
 
         //permanent failures stay in Error without a retry; others are retried until the attempt limit is reached
         var nextAttempt = (DateTime?)null;
-        var status = permanent
+        var status = isPermanent
             ? TikTokShopListingStatus.Error
             : attempts >= maxAttempts
                 ? TikTokShopListingStatus.Abandoned
                 : TikTokShopListingStatus.Error;
 
-        if (!permanent && (status == TikTokShopListingStatus.Error))
+        if (!isPermanent && (status == TikTokShopListingStatus.Error))
         {
             nextAttempt = DateTime.UtcNow.Add(GetRetryDelay(attempts));
         }
@@ -192,7 +192,7 @@ public partial class TikTokShopManager
             await _listingService.UpdateListingAsync(listing);
         }
 
-        await _logService.LogAsync(account, TikTokShopLogType.Listing, TikTokShopLogLevel.Error, $"Listing failed for SKU {main.Sku} (attempt {attempts}/{(permanent ? "manual" : maxAttempts.ToString())}): {error}", details, productId: main.ProductId, sku: main.Sku);
+        await _logService.LogAsync(account, TikTokShopLogType.Listing, TikTokShopLogLevel.Error, $"Listing failed for SKU {main.Sku} (attempt {attempts}/{(isPermanent ? "manual" : maxAttempts.ToString())}): {error}", details, productId: main.ProductId, sku: main.Sku);
     }
 
     protected virtual async Task SkipListingsAsync(TikTokShopAccount account, IList<TikTokShopListing> rows, string reason)

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using FluentValidation;
 using MelveVo.Plugin.Marketplace.TikTokShop.Api;
 using MelveVo.Plugin.Marketplace.TikTokShop.Domain;
-using MelveVo.Plugin.Marketplace.TikTokShop.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;

@@ -381,7 +381,7 @@ public partial class TikTokShopManager
         {
             var attributes = await _listingBuilder.GetCombinationAttributesAsync(combination);
             if (attributes.Count == skuAttributes.Length && attributes.All(attribute =>
-                    skuAttributes.Contains(attribute.Value, StringComparer.InvariantCultureIgnoreCase)))
+                    skuAttributes.Contains(attribute.value, StringComparer.InvariantCultureIgnoreCase)))
             {
                 return combination;
             }

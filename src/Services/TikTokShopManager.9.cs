@@ -44,7 +44,7 @@ public partial class TikTokShopManager
             {
                 return await SaveOrderRecordAsync(account, record, tikTokOrder, TikTokShopOrderImportStatus.Blocked, 0,
                     trackingStatus: TikTokShopTrackingStatus.NotRequired,
-                    message: $"The seller SKU '{first.SellerSku}' or TikTok SKU '{first.SkuId}' could not be mapped to an accessible product variant.");
+                    error: $"The seller SKU '{first.SellerSku}' or TikTok SKU '{first.SkuId}' could not be mapped to an accessible product variant.");
             }
 
             if (!string.IsNullOrEmpty(issue))
@@ -254,7 +254,7 @@ public partial class TikTokShopManager
         order.CustomOrderNumber = _customNumberFormatter.GenerateOrderCustomNumber(order);
         await _orderService.UpdateOrderAsync(order);
 
-        record = await SaveOrderRecordAsync(account, record, tikTokOrder, TikTokShopOrderImportStatus.Imported, order.Id, message: null, trackingStatus: trackingStatus);
+        record = await SaveOrderRecordAsync(account, record, tikTokOrder, TikTokShopOrderImportStatus.Imported, order.Id, error: null, trackingStatus: trackingStatus);
 
         var fulfillmentDeadline = TikTokShopHttpClient.FromUnixTime(tikTokOrder.RtsSlaTime);
         await AddOrderNoteAsync(order.Id,
@@ -325,7 +325,7 @@ public partial class TikTokShopManager
 
         await _logService.LogAsync(account, TikTokShopLogType.Import, TikTokShopLogLevel.Information,
             $"Imported TikTok Shop order {tikTokOrderId} as nopCommerce order {order.CustomOrderNumber}. TikTok status: {tikTokOrder.Status}; import items: {lineItems.Count}.",
-            relatedOrderId: order.Id, externalOrderId: tikTokOrderId);
+            orderId: order.Id, sku: tikTokOrderId);
 
         return record;
     }

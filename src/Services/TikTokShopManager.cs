@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -76,6 +77,20 @@ public partial class TikTokShopManager
     protected readonly TikTokShopLogService _logService;
     protected readonly TikTokShopOrderService _tikTokOrderService;
     protected readonly TestDataPlugin _vsn;
+
+    //one run at a time: authorization and product linking, listing upload, order import, price and quantity sync
+    protected static readonly SemaphoreSlim a = new(1, 1);
+    protected static readonly SemaphoreSlim _listingUploadSemaphore = new(1, 1);
+    protected static readonly SemaphoreSlim _ordersGate = new(1, 1);
+    protected static readonly SemaphoreSlim d = new(1, 1);
+
+    //last refresh-token expiry warning per account
+    protected static readonly ConcurrentDictionary<int, DateTime> c = new();
+
+    //TikTok product statuses whose inventory is sent
+    protected static readonly string[] _orderedStatuses = [TikTokShopDefaults.ProductStatusActive, "PENDING", "SELLER_DEACTIVATED"];
+
+    protected static readonly Regex TrackingNumberRegex = new("^[A-Za-z0-9-]+$", RegexOptions.Compiled);
 
     #endregion
 
@@ -225,6 +240,8 @@ public partial class TikTokShopManager
     }
 
     protected static TimeSpan GetRetryDelay(int attempts) => TikTokShopDefaults.RetryDelays[Math.Clamp(attempts, 1, TikTokShopDefaults.RetryDelays.Length) - 1];
+    protected static decimal TaxRoundIfNeeded(decimal value) => Math.Round(value, 2, MidpointRounding.AwayFromZero);
+    protected static bool Matches(TikTokShopAccount account, AuthorizedShop shop) => TikTokShopProductPayloadBuilder.IdentifiersMatch(shop.Id, shop.Cipher, account.ShopId);
     protected static decimal ParseAmount(string value) => decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var amount) ? amount : 0;
 
     protected static void ThrowIfRateLimited<T>(TikTokShopResponse<T>? response)
@@ -247,14 +264,16 @@ public partial class TikTokShopManager
         if (string.IsNullOrEmpty(key))
             return (null, null);
 
-        var product = await _productService.GetProductBySkuAsync(key);
-        if (product is not null)
-            return (product, null);
+        var found = await FindProductByKeyAsync(account, key);
+        if (found.Product is not null)
+            return found;
+
+        Product? product;
 
         var match = Regex.Match(key, @"^(?<p>\d+)-(?<c>\d+)$");
         if (match.Success
             && int.TryParse(match.Groups["c"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var combinationId)
-            && (product = await _productService.GetProductBySkuAsync(match.Groups["p"].Value)) is not null
+            && (product = (await FindProductByKeyAsync(account, match.Groups["p"].Value)).Product) is not null
             && await _productAttributeService.GetProductAttributeCombinationByIdAsync(combinationId) is { } combination
             && combination.ProductId == product.Id)
             return (product, combination);

@@ -3,6 +3,7 @@
 using Microsoft.Extensions.FileProviders;
 using Nop.Core.Infrastructure;
 using Nop.Services;
+using Nop.Web.Framework.Infrastructure.Extensions;
 using Nop.Web;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -14,7 +15,7 @@ var pluginAssemblies = StoreHost.FindPluginAssemblies();
 builder.Services.AddNopCore(connectionString, root, pluginAssemblies);
 builder.Services.AddStoreHost(builder.Configuration, pluginAssemblies);
 
-var mvc = builder.Services.AddControllersWithViews();
+var mvc = builder.Services.AddControllersWithViews().AddNopValidation();
 foreach (var assembly in pluginAssemblies)
     mvc.AddApplicationPart(assembly);
 mvc.AddRazorRuntimeCompilation(options => options.FileProviders.Add(new PluginViewsFileProvider(AppContext.BaseDirectory, pluginAssemblies)));

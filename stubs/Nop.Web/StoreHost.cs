@@ -43,8 +43,6 @@ namespace Nop.Web
                 options.HttpMessageHandlerBuilderActions.Add(handlers => handlers.AdditionalHandlers.Add(new TikTokShopApiRedirectHandler(apiUrl))));
             services.AddSingleton(new TikTokShopApiRedirectHandler(apiUrl));
             services.AddHostedService<ScheduleTaskRunner>();
-            //The licence check's stand-in, until the plug-in's own start-up registers it
-            services.AddScoped<MelveVo.Plugin.Marketplace.TikTokShop.TestDataPlugin>();
 
             foreach (var startup in Instances<INopStartup>(pluginAssemblies).OrderBy(s => s.Order))
                 startup.ConfigureServices(services, configuration);
