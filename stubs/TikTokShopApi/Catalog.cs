@@ -9,7 +9,7 @@ public partial class ShopState
 {
     private const string Pending = "PENDING", Draft = "DRAFT", Failed = "FAILED", Deactivated = "SELLER_DEACTIVATED", Deleted = "DELETED";
 
-    private string LiveStatus => _settings["LiveProductStatus"] ?? "LIVE";
+    private string LiveStatus => _settings["LiveProductStatus"] ?? "ACTIVATE";
 
     private Category FindCategory(string id) => Seed.Categories.FirstOrDefault(category => category.Id == id);
 

@@ -167,7 +167,7 @@ public partial class ShopState
             product.CreateTime = product.CreateTime > 0 ? product.CreateTime : now - 30 * 86400;
             product.UpdateTime = product.UpdateTime > 0 ? product.UpdateTime : product.CreateTime;
             product.Audit ??= new JObject { ["status"] = "APPROVED" };
-            product.Status = product.Status == "LIVE" ? state.LiveStatus : product.Status;
+            product.Status = product.Status == "ACTIVATE" ? state.LiveStatus : product.Status;
             state._products.Add(product);
         }
 

@@ -46,6 +46,24 @@ public sealed class TestStore : IAsyncDisposable
 
     public T Create<T>() => ActivatorUtilities.CreateInstance<T>(Scope.ServiceProvider);
 
+    public async Task<T> InsertAsync<T>(T entity) where T : Nop.Core.BaseEntity
+    {
+        await Get<Nop.Data.IRepository<T>>().InsertAsync(entity);
+        return entity;
+    }
+
+    /// <summary>
+    /// Calls a protected method of the manager: the work a licence-gated job does behind its gate
+    /// </summary>
+    public async Task<T> CallAsync<T>(object target, string method, params object[] args)
+    {
+        var info = target.GetType().GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)
+            .First(m => m.Name == method && m.GetParameters().Length == args.Length);
+        var task = (Task)info.Invoke(target, args);
+        await task;
+        return (T)task.GetType().GetProperty("Result")?.GetValue(task);
+    }
+
     public async ValueTask DisposeAsync()
     {
         Scope?.Dispose();
