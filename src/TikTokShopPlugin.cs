@@ -1,16 +1,19 @@
+using MelveVo.Plugin.Marketplace.TikTokShop.Areas.Admin.Components;
 using Microsoft.AspNetCore.Routing;
 using Nop.Core.Domain.ScheduleTasks;
+using Nop.Services.Cms;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
 using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
+using Nop.Web.Framework.Infrastructure;
 
 namespace MelveVo.Plugin.Marketplace.TikTokShop;
 
 /// <summary>
 /// Represents the TikTok Shop marketplace plugin
 /// </summary>
-public class TikTokShopPlugin : BasePlugin
+public class TikTokShopPlugin : BasePlugin, IWidgetPlugin
 {
     #region Fields
 
@@ -265,6 +268,29 @@ public class TikTokShopPlugin : BasePlugin
     {
         return _linkGenerator.GetPathByRouteValues(TikTokShopDefaults.ConfigurationRouteName, null);
     }
+
+    /// <summary>
+    /// Gets the widget zones where the plugin's panels are shown
+    /// </summary>
+    public Task<IList<string>> GetWidgetZonesAsync()
+    {
+        return Task.FromResult<IList<string>>(new List<string> { AdminWidgetZones.ProductDetailsBlock, AdminWidgetZones.OrderDetailsBlock });
+    }
+
+    /// <summary>
+    /// Gets the view component of a widget zone
+    /// </summary>
+    public Type GetWidgetViewComponent(string widgetZone)
+    {
+        return widgetZone == AdminWidgetZones.ProductDetailsBlock
+            ? typeof(TikTokShopProductPanelViewComponent)
+            : typeof(TikTokShopOrderPanelViewComponent);
+    }
+
+    /// <summary>
+    /// Gets a value indicating whether to hide this plugin on the widget list page
+    /// </summary>
+    public bool HideInWidgetList => false;
 
     /// <summary>
     /// Install the plugin
