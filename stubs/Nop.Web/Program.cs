@@ -1,6 +1,6 @@
 // Stand-in host for nopCommerce: creates the store's database, installs the plug-in on first start,
 // runs its start-up code and routes, serves a small admin and runs the schedule tasks.
-using Microsoft.Extensions.FileProviders;
+using System.Text.RegularExpressions;
 using Nop.Core.Infrastructure;
 using Nop.Services;
 using Nop.Web.Framework.Infrastructure.Extensions;
@@ -8,7 +8,7 @@ using Nop.Web;
 
 var builder = WebApplication.CreateBuilder(args);
 var root = builder.Environment.ContentRootPath;
-var connectionString = builder.Configuration.GetConnectionString("Store").Replace("Data Source=", $"Data Source={root}{Path.DirectorySeparatorChar}");
+var connectionString = Regex.Replace(builder.Configuration.GetConnectionString("Store"), "Data Source=([^;]+)", match => "Data Source=" + Path.Combine(root, match.Groups[1].Value));
 Directory.CreateDirectory(Path.Combine(root, "App_Data"));
 
 var pluginAssemblies = StoreHost.FindPluginAssemblies();
