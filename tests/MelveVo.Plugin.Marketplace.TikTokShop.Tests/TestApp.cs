@@ -1,4 +1,7 @@
 using System.Net;
+using MelveVo.Plugin.Marketplace.TikTokShop.Domain;
+using MelveVo.Plugin.Marketplace.TikTokShop.Services;
+using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -40,6 +43,32 @@ public sealed class TestApp : IAsyncDisposable
     }
 
     public IServiceScope CreateScope() => Host.Services.CreateScope();
+
+    /// <summary>
+    /// Creates an account with the stand-in's app credentials and authorizes it the way the seller does
+    /// </summary>
+    public async Task<TikTokShopAccount> ConnectAccountAsync(Action<TikTokShopAccount> configure = null)
+    {
+        using var scope = CreateScope();
+        var accountService = scope.ServiceProvider.GetRequiredService<TikTokShopAccountService>();
+        var manager = scope.ServiceProvider.GetRequiredService<TikTokShopManager>();
+        var account = new TikTokShopAccount
+        {
+            Name = "Stand-in shop", Active = true, StoreId = 1, AppKey = "6a1standin0app", AppSecret = "s3cret0f7he5tand1nserver0000beef",
+            ServiceId = "7310000000000000001", ListingMode = ListingMode.Manual, ProductKey = ProductKey.Sku,
+            UnknownProductBehaviour = UnknownProductBehaviour.CreateUnpublishedProduct, CreatedOnUtc = DateTime.UtcNow, UpdatedOnUtc = DateTime.UtcNow
+        };
+        configure?.Invoke(account);
+        await accountService.InsertAccountAsync(account);
+
+        var authorizeUrl = new Uri(await manager.StartAuthorizationAsync(account));
+        var seller = Api.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        var callback = (await seller.GetAsync(authorizeUrl.PathAndQuery)).Headers.Location;
+        var result = await manager.CompleteAuthorizationAsync(account, QueryHelpers.ParseQuery(callback.Query)["code"]);
+        Assert.Null(result.Error);
+
+        return await accountService.GetAccountByIdAsync(account.Id);
+    }
 
     public async Task<string> GetStringAsync(string url)
     {
