@@ -62,7 +62,7 @@ public class TikTokShopAuthController : BasePluginController
             _notificationService.WarningNotification(warn);
         }
 
-        var test = await _tikTokShopManager.TestConnectionAsync(account);
+        var test = await _tikTokShopManager.ConnectAsync(account);
 
         if (!string.IsNullOrEmpty(test.Error))
         {

@@ -19,7 +19,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Infrastructure
       endpointRouteBuilder.MapControllerRoute(
           TikTokShopDefaults.AuthCallbackRouteName,
           TikTokShopDefaults.AuthCallbackPath,
-          new { controller = "TikTokShopAuth", action = "AuthCallback" });
+          new { controller = "TikTokShopAuth", action = "Callback" });
     }
 
     public int Priority => 0;

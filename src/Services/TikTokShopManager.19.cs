@@ -50,7 +50,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
         {
             var store = await _storeService.GetStoreByIdAsync(storeId);
             var url = string.IsNullOrWhiteSpace(store?.Url) ? _webHelper.GetStoreLocation() : store.Url.Trim();
-            url = url.TrimEnd('/') + "/";
+            url = url.TrimEnd('/');
             var callbackUrl = url + TikTokShopDefaults.AuthCallbackPath;
             return (callbackUrl, callbackUrl.StartsWith("https://", StringComparison.InvariantCultureIgnoreCase));
         }

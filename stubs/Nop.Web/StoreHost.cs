@@ -219,6 +219,6 @@ namespace Nop.Web
 
         public IDirectoryContents GetDirectoryContents(string subpath) => Map(subpath) is { } path ? _files.GetDirectoryContents(path) : NotFoundDirectoryContents.Singleton;
 
-        public IChangeToken Watch(string filter) => _files.Watch(filter);
+        public IChangeToken Watch(string filter) => _files.Watch(Map(filter) ?? filter);
     }
 }

@@ -103,7 +103,9 @@ namespace TikTokShopApi
         public static async Task<ApiRequest> ReadAsync(HttpContext context)
         {
             var http = context.Request;
-            var rawTarget = context.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpRequestFeature>()?.RawTarget ?? http.Path.Value;
+            var rawTarget = context.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpRequestFeature>()?.RawTarget;
+            if (string.IsNullOrEmpty(rawTarget) || !rawTarget.StartsWith('/'))
+                rawTarget = Uri.TryCreate(rawTarget, UriKind.Absolute, out var absolute) ? absolute.PathAndQuery : http.Path.Value;
             var rawPath = rawTarget.Split('?')[0];
             var request = new ApiRequest
             {

@@ -35,7 +35,7 @@ public sealed class TestApp : IAsyncDisposable
             .UseSetting("TikTokShop:CallbackUrl", "http://localhost/marketplace/tiktok/callback"));
         Host = new WebApplicationFactory<Nop.Web.AdminHomeController>().WithWebHostBuilder(builder => builder
             .UseContentRoot(_folder)
-            .UseSetting("ConnectionStrings:Store", "Data Source=App_Data/store.db;Pooling=False")
+            .UseSetting("ConnectionStrings:Store", "Data Source=App_Data/store.db")
             .UseSetting("TikTokShopApi:Url", "http://127.0.0.1:5081")
             .ConfigureServices(services => services.ConfigureAll<HttpClientFactoryOptions>(options =>
                 options.HttpMessageHandlerBuilderActions.Add(handlers => handlers.PrimaryHandler = Api.Server.CreateHandler()))));
@@ -85,6 +85,7 @@ public sealed class TestApp : IAsyncDisposable
         Client.Dispose();
         await Host.DisposeAsync();
         await Api.DisposeAsync();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try
         {
             Directory.Delete(_folder, true);

@@ -22,7 +22,7 @@ public sealed class TestStore : IAsyncDisposable
     {
         var store = new TestStore();
         Directory.CreateDirectory(store._folder);
-        store.ConnectionString = $"Data Source={Path.Combine(store._folder, "store.db")};Pooling=False";
+        store.ConnectionString = $"Data Source={Path.Combine(store._folder, "store.db")}";
 
         var configuration = new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string> { ["TikTokShopApi:Url"] = "http://127.0.0.1:5081" })
@@ -68,6 +68,7 @@ public sealed class TestStore : IAsyncDisposable
     {
         Scope?.Dispose();
         await Services.DisposeAsync();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try
         {
             Directory.Delete(_folder, true);

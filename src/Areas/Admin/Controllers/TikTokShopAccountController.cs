@@ -108,7 +108,7 @@ public class TikTokShopAccountController : BaseAdminController
     /// </summary>
     protected async Task PrepareReadOnlyValuesAsync(AccountModel model, TikTokShopAccount account)
     {
-        (model.CallbackUrl, model.CallbackUrlIsHttps) = await _tikTokShopManager.GetCallbackUrlAsync(account?.StoreId ?? model.StoreId);
+        (model.CallbackUrl, model.CallbackUrlIsHttps) = await _tikTokShopManager.GetAuthBaseUrlAsync(account?.StoreId ?? model.StoreId);
 
         if (account == null)
             return;
@@ -301,7 +301,7 @@ public class TikTokShopAccountController : BaseAdminController
             && !string.Equals(model.ShopId.Trim(), account.ShopId, StringComparison.InvariantCulture)
             && TikTokShopAccountService.HasCredentials(account))
         {
-            var warning = await _tikTokShopManager.SelectShopAsync(account, model.ShopId);
+            var warning = await _tikTokShopManager.RefreshAuthorizedShopAsync(model.ShopId, account);
             if (!string.IsNullOrEmpty(warning))
                 _notificationService.ErrorNotification(warning);
         }
@@ -312,7 +312,7 @@ public class TikTokShopAccountController : BaseAdminController
     /// </summary>
     protected async Task TestConnectionAsync(TikTokShopAccount account)
     {
-        var result = await _tikTokShopManager.TestConnectionAsync(account);
+        var result = await _tikTokShopManager.ConnectAsync(account);
 
         if (!string.IsNullOrEmpty(result.Error))
         {
@@ -558,7 +558,7 @@ public class TikTokShopAccountController : BaseAdminController
             return Json(new { success = false, message = string.Format(format, result.Error) });
         }
 
-        var test = await _tikTokShopManager.TestConnectionAsync(account);
+        var test = await _tikTokShopManager.ConnectAsync(account);
         var messages = new List<string>();
         if (!string.IsNullOrEmpty(test.Error))
         {
