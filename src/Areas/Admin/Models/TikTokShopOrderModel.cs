@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel.DataAnnotations;
 using Microsoft.AspNetCore.Mvc.ModelBinding.Validation;
 using Nop.Web.Framework.Models;
 using Nop.Web.Framework.Mvc.ModelBinding;
@@ -59,4 +60,15 @@ public record TikTokShopOrderModel : BaseNopEntityModel
     public string LastError { get; set; }
 
     public DateTime UpdatedOn { get; set; }
+
+    [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.TikTokShop.Order.Fields.OrderStatus")]
+    public string OrderStatus { get; set; }
+
+    [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.TikTokShop.Order.Fields.PaidTime")]
+    [UIHint("DateTime")]
+    public DateTime? PaidTime { get; set; }
+
+    [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.TikTokShop.Order.Fields.UpdateTime")]
+    [UIHint("DateTime")]
+    public DateTime? UpdateTime { get; set; }
 }
