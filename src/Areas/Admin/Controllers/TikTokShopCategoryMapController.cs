@@ -55,7 +55,7 @@ public class TikTokShopCategoryMapController : BaseAdminController
         model.SetGridPageSize();
         model.AccountId = await _modelFactory.PrepareAccountsAsync(model.AvailableAccounts, accountId);
 
-        return View("~/Plugins/Marketplace.TikTokShop/Areas/Admin/Views/CategoryMap/List.cshtml", model);
+        return View("~/Plugins/MelveVo.Marketplace.TikTokShop/Areas/Admin/Views/TikTokShopCategoryMap/List.cshtml", model);
     }
 
     [HttpPost]
