@@ -103,7 +103,7 @@ namespace TikTokShopApi
         public static async Task<ApiRequest> ReadAsync(HttpContext context)
         {
             var http = context.Request;
-            var rawTarget = context.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpRequestFeature>()?.RawTarget ?? http.Path.Value;
+            var rawTarget = context.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpRequestFeature>()?.RawTarget is { Length: > 0 } target ? target : http.Path.Value; //empty in process (TestServer)
             var rawPath = rawTarget.Split('?')[0];
             var request = new ApiRequest
             {
