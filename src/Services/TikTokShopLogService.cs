@@ -87,6 +87,47 @@ public class TikTokShopLogService
     }
 
     /// <summary>
+    /// Searches the log rows, newest first
+    /// </summary>
+    /// <param name="createdFromUtc">Written at or after (UTC)</param>
+    /// <param name="createdToUtc">Written before (UTC)</param>
+    /// <param name="accountId">Account identifier; 0 for all</param>
+    /// <param name="logTypeId">Log type identifier; 0 for all</param>
+    /// <param name="logLevelId">Log level identifier; 0 for all</param>
+    /// <param name="orderId">Store order identifier; 0 for all</param>
+    /// <param name="productId">Store product identifier; 0 for all</param>
+    /// <param name="text">Text in the message, details or SKU</param>
+    /// <param name="pageIndex">Page index</param>
+    /// <param name="pageSize">Page size</param>
+    /// <returns>One page of rows</returns>
+    public virtual async Task<IPagedList<TikTokShopLog>> SearchLogsAsync(DateTime? createdFromUtc = null, DateTime? createdToUtc = null,
+        int accountId = 0, int logTypeId = 0, int logLevelId = 0, int orderId = 0, int productId = 0, string text = null,
+        int pageIndex = 0, int pageSize = int.MaxValue)
+    {
+        return await _logRepository.GetAllPagedAsync(query =>
+        {
+            if (createdFromUtc.HasValue)
+                query = query.Where(log => log.CreatedOnUtc >= createdFromUtc.Value);
+            if (createdToUtc.HasValue)
+                query = query.Where(log => log.CreatedOnUtc < createdToUtc.Value);
+            if (accountId > 0)
+                query = query.Where(log => log.AccountId == accountId);
+            if (logTypeId > 0)
+                query = query.Where(log => log.LogTypeId == logTypeId);
+            if (logLevelId > 0)
+                query = query.Where(log => log.LogLevelId == logLevelId);
+            if (orderId > 0)
+                query = query.Where(log => log.OrderId == orderId);
+            if (productId > 0)
+                query = query.Where(log => log.ProductId == productId);
+            if (!string.IsNullOrWhiteSpace(text))
+                query = query.Where(log => log.Message.Contains(text) || log.Details.Contains(text) || log.Sku.Contains(text));
+
+            return query.OrderByDescending(log => log.CreatedOnUtc).ThenByDescending(log => log.Id);
+        }, pageIndex, pageSize);
+    }
+
+    /// <summary>
     /// Deletes the log rows written before the date
     /// </summary>
     /// <param name="olderThanUtc">Date and time in UTC</param>
