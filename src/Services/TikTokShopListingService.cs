@@ -317,6 +317,11 @@ public class TikTokShopListingService
         return await _imageRepository.Table.FirstOrDefaultAsync(image => image.AccountId == accountId && image.PictureId == pictureId);
     }
 
+    public virtual async Task<IList<TikTokShopImage>> GetImagesAsync(int accountId)
+    {
+        return await _imageRepository.Table.Where(image => image.AccountId == accountId).OrderByDescending(image => image.Id).ToListAsync();
+    }
+
     public virtual async Task SaveImageAsync(TikTokShopImage image)
     {
         var existing = await GetImageAsync(image.AccountId, image.PictureId);

@@ -72,6 +72,23 @@ public class AdminScreensTests
     }
 
     [Fact]
+    public async Task ImagesScreenListsTheAccountsImages()
+    {
+        await using var app = new TestApp();
+        var account = await app.ConnectAccountAsync();
+        using var scope = app.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<TikTokShopListingService>().SaveImageAsync(new TikTokShopImage
+        {
+            AccountId = account.Id, PictureId = 12, Uri = "tos-image-12", Url = "https://img.example/12.jpg", Width = 800, Height = 600, CreatedOnUtc = DateTime.UtcNow
+        });
+
+        var page = await app.GetStringAsync($"/Admin/TikTokShopImage/List?accountId={account.Id}");
+
+        Assert.Contains("<td>12</td><td>tos-image-12</td>", page);
+        Assert.Contains("800 × 600", page);
+    }
+
+    [Fact]
     public async Task LogScreenFiltersTheRows()
     {
         await using var app = new TestApp();
