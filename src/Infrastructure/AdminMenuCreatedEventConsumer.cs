@@ -71,7 +71,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
     }
 
     //Create company if non-existent
-    var companyNode = rootMenuItem.ChildNodes.FirstOrDefault(x => x.SystemName == "NS.MarketplacePlugins");
+    var companyNode = rootMenuItem.ChildNodes.FirstOrDefault(x => x.SystemName == "NS Marketplace Plugins");
 
     if (companyNode is null)
     {
@@ -95,12 +95,12 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
     companyNode.ChildNodes.Add(pluginMenuItem);
     companyNode.ChildNodes = companyNode.ChildNodes.OrderBy(p => p.Title).ToList();
 
-    pluginMenuItem.ChildNodes.Add(await CreateMenuItemAsync("Account.List", "Account", "Accounts"));
-    pluginMenuItem.ChildNodes.Add(await CreateMenuItemAsync("Listing.List", "Listing", "Listings"));
-    pluginMenuItem.ChildNodes.Add(await CreateMenuItemAsync("Order.List", "Order", "Orders"));
-    pluginMenuItem.ChildNodes.Add(await CreateMenuItemAsync("CategoryMap.List", "Admin/TikTokShop/Account", "CategoryMaps"));
-    pluginMenuItem.ChildNodes.Add(await CreateMenuItemAsync("Image.List", "Image", "Images"));
-    pluginMenuItem.ChildNodes.Add(await CreateMenuItemAsync("Log.List", "Log", "Logs"));
+    pluginMenuItem.ChildNodes.Add(await CreateMenuItemAsync("Account.List", "Admin/TikTokShopAccount/List", "Accounts"));
+    pluginMenuItem.ChildNodes.Add(await CreateMenuItemAsync("Listing.List", "Admin/TikTokShopListing/List", "Listings"));
+    pluginMenuItem.ChildNodes.Add(await CreateMenuItemAsync("Order.List", "Admin/TikTokShopOrder/List", "Orders"));
+    pluginMenuItem.ChildNodes.Add(await CreateMenuItemAsync("CategoryMap.List", "Admin/TikTokShopCategoryMap/List", "CategoryMaps"));
+    pluginMenuItem.ChildNodes.Add(await CreateMenuItemAsync("Image.List", "Admin/TikTokShopImage/List", "Images"));
+    pluginMenuItem.ChildNodes.Add(await CreateMenuItemAsync("Log.List", "Admin/TikTokShopLog/List", "Logs"));
   }
 
   /// <summary>

@@ -1,11 +1,13 @@
-// Stand-in host for nopCommerce: the admin home (system warnings, plug-ins, schedule tasks with "run now").
+// Stand-in host for nopCommerce: the admin home (admin menu, system warnings, plug-ins, schedule tasks with "run now").
 using System.Net;
 using System.Text;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core.Events;
 using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
+using Nop.Web.Framework.Events;
 using Nop.Web.Framework.Infrastructure;
+using Nop.Web.Framework.Menu;
 
 namespace Nop.Web
 {
@@ -24,12 +26,33 @@ namespace Nop.Web
 
         private static string E(string text) => WebUtility.HtmlEncode(text);
 
+        /// <summary>The visible menu items as nested lists of links.</summary>
+        private static void AppendMenu(StringBuilder html, IEnumerable<AdminMenuItem> items)
+        {
+            if (items?.Any(item => item.Visible) != true)
+                return;
+
+            html.Append("<ul class=\"admin-menu\">");
+            foreach (var item in items.Where(item => item.Visible))
+            {
+                html.Append(string.IsNullOrEmpty(item.Url) ? $"<li>{E(item.Title)}" : $"<li><a href=\"/{E(item.Url.TrimStart('~', '/'))}\">{E(item.Title)}</a>");
+                AppendMenu(html, item.ChildNodes);
+                html.Append("</li>");
+            }
+            html.Append("</ul>");
+        }
+
         [HttpGet("/Admin")]
         public async Task<IActionResult> Index(string message = null)
         {
             var html = new StringBuilder("<!DOCTYPE html><html><head><title>Administration</title></head><body><h1>Administration</h1>");
             if (!string.IsNullOrEmpty(message))
                 html.Append($"<p class=\"message\">{E(message)}</p>");
+
+            var menu = new AdminMenuItem { SystemName = "Home", Visible = true };
+            await _eventPublisher.PublishAsync(new AdminMenuCreatedEvent(menu));
+            html.Append("<h2>Menu</h2>");
+            AppendMenu(html, menu.ChildNodes);
 
             var warnings = new SystemWarningCreatedEvent();
             await _eventPublisher.PublishAsync(warnings);

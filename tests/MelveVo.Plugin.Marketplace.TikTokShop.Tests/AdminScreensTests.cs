@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.RegularExpressions;
 using MelveVo.Plugin.Marketplace.TikTokShop.Domain;
 using MelveVo.Plugin.Marketplace.TikTokShop.Logger;
 using MelveVo.Plugin.Marketplace.TikTokShop.Services;
@@ -69,6 +70,18 @@ public class AdminScreensTests
         Assert.Contains("The debug log file is empty.", await app.GetStringAsync(ConfigurationUrl));
         if (recreated)
             Directory.Delete(Path.GetDirectoryName(folder), true);
+    }
+
+    [Fact]
+    public async Task AdminMenuLinksEveryScreen()
+    {
+        await using var app = new TestApp();
+
+        var links = Regex.Matches(await app.GetStringAsync("/Admin"), "href=\"(/Admin/TikTokShop\\w+/List)\"").Select(match => match.Groups[1].Value).ToList();
+
+        Assert.Equal(new[] { "Account", "Listing", "Order", "CategoryMap", "Image", "Log" }.Select(screen => $"/Admin/TikTokShop{screen}/List"), links);
+        foreach (var link in links.Skip(4))
+            await app.GetStringAsync(link);
     }
 
     [Fact]
