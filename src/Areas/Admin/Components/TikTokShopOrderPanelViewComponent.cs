@@ -135,7 +135,7 @@ public class TikTokShopOrderPanelViewComponent : NopViewComponent
 
         ViewBag.HideOrderBlock = await _genericAttributeService.GetAttributeAsync<bool>(await _workContext.GetCurrentCustomerAsync(), TikTokShopDefaults.HideOrderBlock);
 
-        return View("~/Plugin/Marketplace/TikTokShop/Areas/Admin/Views/_TikTokShopOrderPanel.cshtml", model);
+        return View("~/Plugins/MelveVo.Marketplace.TikTokShop/Areas/Admin/Views/_TikTokShopOrderPanel.cshtml", model);
     }
 
     #endregion
