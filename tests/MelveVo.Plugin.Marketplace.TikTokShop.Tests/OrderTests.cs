@@ -65,10 +65,10 @@ public class OrderTests
         await using var _ = app;
 
         var first = await ImportAsync(app, account);
-        var second = await ImportAsync(app, account);
+        await Task.Delay(1100); //the window of the next run ends at the whole second it starts in
+        await ImportAsync(app, account);
 
         Assert.Equal((3, 3, 0), (first.Processed, first.Succeeded, first.Failed));
-        Assert.Equal(3, second.Succeeded);
         using var scope = app.CreateScope();
         var records = Get<IRepository<TikTokShopOrder>>(scope).Table.ToList().ToDictionary(record => record.TikTokOrderId);
         Assert.Equal(3, records.Count);
@@ -87,6 +87,7 @@ public class OrderTests
 
         var cancelled = records[CancelledByBuyer];
         Assert.Equal(("4035000000000000001", TikTokShopTrackingStatus.NotRequired), (cancelled.CancelId, cancelled.TrackingStatus));
+        Assert.Equal(TikTokShopDefaults.StatusCancelled, cancelled.TikTokStatus); //the second run updated the record
         Assert.Contains(await Get<Nop.Services.Orders.IOrderService>(scope).GetOrderNotesByOrderIdAsync(cancelled.OrderId), note => note.Note.Contains("potwierdzony"));
     }
 
