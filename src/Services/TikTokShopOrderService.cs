@@ -66,7 +66,7 @@ public class TikTokShopOrderService
     }
 
     /// <summary>
-    /// Gets the orders whose tracking is to be sent: pending, waiting, or failed with the retry due
+    /// Gets the orders whose tracking is to be sent: pending, waiting, or failed with the retry due (a permanent failure has none)
     /// </summary>
     public virtual async Task<IList<TikTokShopOrder>> GetOrdersForTrackingAsync(int accountId, DateTime nowUtc, int batchSize)
     {
@@ -74,7 +74,7 @@ public class TikTokShopOrderService
             .Where(record => record.AccountId == accountId && record.ImportStatusId == (int)TikTokShopOrderImportStatus.Imported &&
                 (record.TrackingStatusId == (int)TikTokShopTrackingStatus.Pending ||
                  record.TrackingStatusId == (int)TikTokShopTrackingStatus.Waiting ||
-                 record.TrackingStatusId == (int)TikTokShopTrackingStatus.Failed && (record.NextTrackingAttemptOnUtc == null || record.NextTrackingAttemptOnUtc <= nowUtc)))
+                 record.TrackingStatusId == (int)TikTokShopTrackingStatus.Failed && record.NextTrackingAttemptOnUtc != null && record.NextTrackingAttemptOnUtc <= nowUtc))
             .OrderBy(record => record.NextTrackingAttemptOnUtc).ThenBy(record => record.Id)
             .Take(batchSize)
             .ToListAsync();

@@ -13,12 +13,12 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Tests;
 
 public class OrderTests
 {
-    private const string FirstOrder = "5764000000000000001", CancelledByBuyer = "5764000000000000002", ThirdOrder = "5764000000000000003";
+    internal const string FirstOrder = "5764000000000000001", CancelledByBuyer = "5764000000000000002", ThirdOrder = "5764000000000000003";
 
     /// <summary>
     /// A connected account importing orders, and the store products the seed orders name
     /// </summary>
-    private static async Task<(TestApp App, TikTokShopAccount Account)> CreateAsync(Action<TikTokShopAccount> configure = null, params string[] skus)
+    internal static async Task<(TestApp App, TikTokShopAccount Account)> CreateAsync(Action<TikTokShopAccount> configure = null, params string[] skus)
     {
         var app = new TestApp();
         var account = await app.ConnectAccountAsync(account =>
@@ -44,7 +44,7 @@ public class OrderTests
     /// <summary>
     /// The import job's work behind its licence gate, as ImportOrdersAsync runs it for an account
     /// </summary>
-    private static async Task<TikTokShopRunResult> ImportAsync(TestApp app, TikTokShopAccount account)
+    internal static async Task<TikTokShopRunResult> ImportAsync(TestApp app, TikTokShopAccount account)
     {
         using var scope = app.CreateScope();
         var manager = scope.ServiceProvider.GetRequiredService<TikTokShopManager>();
