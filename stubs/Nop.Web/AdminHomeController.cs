@@ -2,7 +2,10 @@
 using System.Net;
 using System.Text;
 using Microsoft.AspNetCore.Mvc;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Orders;
 using Nop.Core.Events;
+using Nop.Data;
 using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
 using Nop.Web.Framework.Events;
@@ -16,9 +19,14 @@ namespace Nop.Web
         private readonly IEventPublisher _eventPublisher;
         private readonly IPluginService _pluginService;
         private readonly IScheduleTaskService _scheduleTaskService;
+        private readonly IRepository<Order> _orderRepository;
+        private readonly IRepository<Product> _productRepository;
 
-        public AdminHomeController(IEventPublisher eventPublisher, IPluginService pluginService, IScheduleTaskService scheduleTaskService)
+        public AdminHomeController(IEventPublisher eventPublisher, IPluginService pluginService, IScheduleTaskService scheduleTaskService,
+            IRepository<Order> orderRepository, IRepository<Product> productRepository)
         {
+            _orderRepository = orderRepository;
+            _productRepository = productRepository;
             _eventPublisher = eventPublisher;
             _pluginService = pluginService;
             _scheduleTaskService = scheduleTaskService;
@@ -75,7 +83,13 @@ namespace Nop.Web
             foreach (var task in await _scheduleTaskService.GetAllTasksAsync(true))
                 html.Append($"<tr><td>{E(task.Name)}</td><td>{task.Seconds}</td><td>{task.Enabled}</td><td>{task.LastStartUtc:u}</td><td>{task.LastSuccessUtc:u}</td>" +
                     $"<td><form method=\"post\" action=\"/Admin/ScheduleTask/RunNow/{task.Id}\"><button>Run now</button></form></td></tr>");
-            html.Append("</table></body></html>");
+            html.Append("</table><h2>Orders</h2><ul>");
+            foreach (var order in _orderRepository.Table.OrderByDescending(o => o.Id).Take(20).ToList())
+                html.Append($"<li><a href=\"/Admin/Order/Edit/{order.Id}\">Order {E(order.CustomOrderNumber)}</a> {order.OrderStatus} {order.OrderTotal}</li>");
+            html.Append("</ul><h2>Products</h2><ul>");
+            foreach (var product in _productRepository.Table.Where(p => !p.Deleted).OrderByDescending(p => p.Id).Take(20).ToList())
+                html.Append($"<li><a href=\"/Admin/Product/Edit/{product.Id}\">{E(product.Name)}</a> {E(product.Sku)}</li>");
+            html.Append("</ul></body></html>");
 
             return Content(html.ToString(), "text/html");
         }
