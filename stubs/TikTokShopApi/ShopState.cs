@@ -265,7 +265,7 @@ public partial class ShopState
     public ApiResult Handle(ApiRequest r)
     {
         var s = r.Segments;
-        var error = Verify(r, r.Method == "GET" && s.Length == 0 && !r.Query.ContainsKey("shop_cipher"));
+        var error = Verify(r, r.IsMultipart || r.Method == "GET" && s.Length == 0 && !r.Query.ContainsKey("shop_cipher"));
         if (error != null)
         {
             r.Call = "(rejected)";

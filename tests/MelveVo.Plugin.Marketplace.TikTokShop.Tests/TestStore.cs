@@ -55,7 +55,7 @@ public sealed class TestStore : IAsyncDisposable
     /// <summary>
     /// Calls a protected method of the manager: the work a licence-gated job does behind its gate
     /// </summary>
-    public async Task<T> CallAsync<T>(object target, string method, params object[] args)
+    public static async Task<T> CallAsync<T>(object target, string method, params object[] args)
     {
         var info = target.GetType().GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)
             .First(m => m.Name == method && m.GetParameters().Length == args.Length);
