@@ -1,4 +1,5 @@
 using MelveVo.Plugin.Marketplace.TikTokShop.Domain;
+using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Stores;
 using Nop.Data;
@@ -216,6 +217,32 @@ public class TikTokShopListingService
             .ToListAsync();
 
         return counts.Select(count => (count.AccountId, (TikTokShopListingStatus)count.StatusId, count.Count)).ToList();
+    }
+
+    /// <summary>
+    /// Searches the listings by account, status, store category of the product and text (SKU, TikTok IDs or product name); 0 and empty match all
+    /// </summary>
+    public virtual async Task<IPagedList<TikTokShopListing>> SearchListingsAsync(int accountId, int statusId, int categoryId, string searchText, int pageIndex = 0, int pageSize = int.MaxValue)
+    {
+        searchText = searchText?.Trim();
+        return await _listingRepository.GetAllPagedAsync(query => query
+            .Where(listing => (accountId == 0 || listing.AccountId == accountId) && (statusId == 0 || listing.StatusId == statusId) &&
+                (categoryId == 0 || _productCategoryRepository.Table.Any(productCategory => productCategory.ProductId == listing.ProductId && productCategory.CategoryId == categoryId)) &&
+                (string.IsNullOrEmpty(searchText) || listing.Sku.Contains(searchText) || listing.TikTokProductId == searchText || listing.TikTokSkuId == searchText ||
+                    _productRepository.Table.Any(product => product.Id == listing.ProductId && product.Name.Contains(searchText))))
+            .OrderBy(listing => listing.AccountId).ThenBy(listing => listing.ProductId).ThenBy(listing => listing.CombinationId), pageIndex, pageSize);
+    }
+
+    /// <summary>
+    /// Searches the store's products to add to the listings by name or SKU and store category; 0 and empty match all
+    /// </summary>
+    public virtual async Task<IPagedList<Product>> SearchProductsAsync(string keywords, int categoryId, int pageIndex = 0, int pageSize = int.MaxValue)
+    {
+        keywords = keywords?.Trim();
+        return await _productRepository.GetAllPagedAsync(query => query
+            .Where(product => !product.Deleted && (string.IsNullOrEmpty(keywords) || product.Name.Contains(keywords) || product.Sku.Contains(keywords)) &&
+                (categoryId == 0 || _productCategoryRepository.Table.Any(productCategory => productCategory.ProductId == product.Id && productCategory.CategoryId == categoryId)))
+            .OrderBy(product => product.Name).ThenBy(product => product.Id), pageIndex, pageSize);
     }
 
     public virtual async Task InsertListingAsync(TikTokShopListing listing)
