@@ -251,6 +251,7 @@ public class TikTokShopPlugin : BasePlugin, IWidgetPlugin
         ["Plugins.MelveVo.Marketplace.TikTokShop.Configuration.Fields.MaxAttempts.Range"] = "The attempts must be between 1 and {0}.",
         ["Plugins.MelveVo.Marketplace.TikTokShop.Configuration.Fields.ListingsPerRun.Range"] = "Upload at least one product per run.",
         ["Plugins.MelveVo.Marketplace.TikTokShop.Configuration.Fields.PriceQuantityPerRun.Range"] = "Synchronize at least one product per run.",
+        ["Plugins.MelveVo.Marketplace.TikTokShop.Listing.CategorySaved"] = "The TikTok category of {0} listing row(s) was saved.",
         ["Plugins.MelveVo.Marketplace.TikTokShop.Listing.Linked"] = "TikTok products linked: {0}, already linked: {1}, without a matching SKU: {2}.",
         ["Plugins.MelveVo.Marketplace.TikTokShop.Listing.Queued"] = "{0} product(s) added to the queue.",
         ["Plugins.MelveVo.Marketplace.TikTokShop.Listing.RunResult"] = "Processed: {0}, succeeded: {1}, failed: {2}, skipped: {3}.",

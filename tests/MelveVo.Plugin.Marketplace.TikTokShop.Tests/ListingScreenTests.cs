@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text.Json;
 using MelveVo.Plugin.Marketplace.TikTokShop.Domain;
 using MelveVo.Plugin.Marketplace.TikTokShop.Services;
@@ -90,5 +91,36 @@ public class ListingScreenTests
         Assert.Equal($"Processed: 0, succeeded: 0, failed: 0, skipped: 0.{Environment.NewLine}{Licence}", await MessageAsync(app, "UploadNow", ("accountId", account.Id.ToString())));
         Assert.Equal($"TikTok products linked: 0, already linked: 0, without a matching SKU: 0.{Environment.NewLine}{Licence}",
             await MessageAsync(app, "LinkExisting", ("accountId", account.Id.ToString())));
+    }
+
+    [Fact]
+    public async Task ProductPanelShowsListingsAndSetsTheCategoryAndUploads()
+    {
+        await using var app = new TestApp();
+        var (account, mug, _) = await PrepareAsync(app);
+        Product bare;
+        using (var scope = app.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<TikTokShopManager>().EnqueueProductsAsync(account.Id, [mug.Id]);
+            bare = await ListingJobTests.AddProductAsync(scope.ServiceProvider, account.Id, "BARE-2", category: false);
+        }
+        (string, string)[] Form(Product product, params (string, string)[] fields) => fields.Append(("accountId", account.Id.ToString())).Append(("productId", product.Id.ToString())).ToArray();
+
+        var page = await app.GetStringAsync($"/Admin/Product/Edit/{mug.Id}");
+        Assert.Contains("Stand-in shop Maple &amp; Pine Home (US)", page);
+        Assert.Contains("TikTok category: 600102 Drinkware", page);
+        Assert.Contains("<td>MUG-1</td><td>Pending</td>", page);
+        Assert.Contains("Cannot be listed: No TikTok category mapping resolves", await app.GetStringAsync($"/Admin/Product/Edit/{bare.Id}"));
+
+        var back = await app.PostAsync("/Admin/TikTokShopListing/SetCategory", Form(mug, ("categoryId", "600200")));
+        Assert.Equal((HttpStatusCode.Redirect, $"/Admin/Product/Edit/{mug.Id}"), (back.StatusCode, back.Headers.Location.OriginalString));
+        page = await app.GetStringAsync($"/Admin/Product/Edit/{mug.Id}");
+        Assert.Contains("The TikTok category of 1 listing row(s) was saved.", page);
+        Assert.Contains("TikTok category: 600200 (set for this product)", page);
+        await app.PostAsync("/Admin/TikTokShopListing/SetCategory", Form(mug, ("categoryId", "")));
+        Assert.Contains("TikTok category: 600102 Drinkware", await app.GetStringAsync($"/Admin/Product/Edit/{mug.Id}"));
+
+        await app.PostAsync("/Admin/TikTokShopListing/UploadProduct", Form(mug));
+        Assert.Contains(WebUtility.HtmlEncode(Licence), await app.GetStringAsync($"/Admin/Product/Edit/{mug.Id}"));
     }
 }

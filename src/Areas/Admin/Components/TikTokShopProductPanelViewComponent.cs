@@ -115,7 +115,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Areas.Admin.Components
 
             ViewBag.HasCustomerPanelPreference = await _genericAttributeService.GetAttributeAsync<bool>(
                 await _workContext.GetCurrentCustomerAsync(), TikTokShopDefaults.HideProductBlock);
-            return View("~/Plugins/Marketplace.TikTokShop/Areas/Admin/Views/ProductTab.cshtml", model);
+            return View("~/Plugins/MelveVo.Marketplace.TikTokShop/Areas/Admin/Views/ProductTab.cshtml", model);
         }
     }
 }

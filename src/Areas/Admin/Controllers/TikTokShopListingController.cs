@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Services;
 using Nop.Services.Catalog;
 using Nop.Services.Localization;
+using Nop.Services.Messages;
 using Nop.Services.Security;
 using Nop.Web.Areas.Admin.Controllers;
 using Nop.Web.Framework.Models.Extensions;
@@ -15,7 +16,7 @@ using Nop.Web.Framework.Mvc.Filters;
 namespace MelveVo.Plugin.Marketplace.TikTokShop.Areas.Admin.Controllers;
 
 /// <summary>
-/// The TikTok Shop listings admin controller.
+/// The TikTok Shop listings admin controller: the listings screen and the actions of the product panel.
 /// </summary>
 [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
 public class TikTokShopListingController : BaseAdminController
@@ -24,6 +25,7 @@ public class TikTokShopListingController : BaseAdminController
 
     protected readonly ICategoryService _categoryService;
     protected readonly ILocalizationService _localizationService;
+    protected readonly INotificationService _notificationService;
     protected readonly IProductService _productService;
     protected readonly TikTokShopAccountService _accountService;
     protected readonly TikTokShopListingService _listingService;
@@ -36,6 +38,7 @@ public class TikTokShopListingController : BaseAdminController
 
     public TikTokShopListingController(ICategoryService categoryService,
         ILocalizationService localizationService,
+        INotificationService notificationService,
         IProductService productService,
         TikTokShopAccountService accountService,
         TikTokShopListingService listingService,
@@ -44,6 +47,7 @@ public class TikTokShopListingController : BaseAdminController
     {
         _categoryService = categoryService;
         _localizationService = localizationService;
+        _notificationService = notificationService;
         _productService = productService;
         _accountService = accountService;
         _listingService = listingService;
@@ -62,6 +66,19 @@ public class TikTokShopListingController : BaseAdminController
     {
         var (message, success) = await _modelFactory.FormatRunResultAsync(result, $"{TikTokShopDefaults.LocalizationPrefix}Listing.RunResult");
         return Json(new { success, message });
+    }
+
+    /// <summary>
+    /// Goes back to the product page with the message of a product panel action.
+    /// </summary>
+    protected IActionResult BackToProduct(int productId, string message, bool success)
+    {
+        if (success)
+            _notificationService.SuccessNotification(message);
+        else
+            _notificationService.ErrorNotification(message);
+
+        return Redirect($"/Admin/Product/Edit/{productId}");
     }
 
     #endregion
@@ -159,6 +176,23 @@ public class TikTokShopListingController : BaseAdminController
     public async Task<IActionResult> UploadNow(int accountId)
     {
         return await RunResultAsync(await _tikTokShopManager.UploadListingsAsync(accountId, waitForRun: true));
+    }
+
+    [HttpPost]
+    public async Task<IActionResult> UploadProduct(int accountId, int productId)
+    {
+        var (message, success) = await _modelFactory.FormatRunResultAsync(await _tikTokShopManager.UploadProductNowAsync(accountId, productId),
+            $"{TikTokShopDefaults.LocalizationPrefix}Listing.RunResult");
+
+        return BackToProduct(productId, message, success);
+    }
+
+    [HttpPost]
+    public async Task<IActionResult> SetCategory(int accountId, int productId, string categoryId)
+    {
+        var count = await _tikTokShopManager.SetCategoryAsync(accountId, productId, categoryId);
+
+        return BackToProduct(productId, string.Format(await _localizationService.GetResourceAsync($"{TikTokShopDefaults.LocalizationPrefix}Listing.CategorySaved"), count), true);
     }
 
     #endregion
