@@ -113,6 +113,18 @@ public class ListingJobTests
         var images = await services.GetRequiredService<IRepository<TikTokShopImage>>().Table.ToListAsync();
         Assert.Equal(2, images.Count);
         Assert.All(images, image => Assert.StartsWith("tts-img-", image.Uri));
+
+        //a changed product is edited on TikTok Shop with the same SKU ids and pictures
+        (mug.Name, mug.UpdatedOnUtc) = ("Maple & Pine enamel camping mug, forest green", DateTime.UtcNow);
+        await services.GetRequiredService<IRepository<Product>>().UpdateAsync(mug);
+        var changed = await listingService.GetChangedListingsAsync(account.Id, 10);
+        result = new TikTokShopRunResult();
+        await TestStore.CallAsync<object>(services.GetRequiredService<TikTokShopManager>(), "UploadListingRowsAsync", account, changed, false, result);
+        Assert.Equal((1, 1), (result.Processed, result.Succeeded));
+        var mugRow = (await listingService.GetListingsByProductAsync(mug.Id, account.Id))[0];
+        var edited = (await httpClient.GetProductAsync(account, mugRow.TikTokProductId)).Data;
+        Assert.Equal((mug.Name, mugRow.TikTokSkuId), (edited.Title, edited.Skus.Single().Id));
+        Assert.Equal(2, await services.GetRequiredService<IRepository<TikTokShopImage>>().Table.CountAsync());
     }
 
     [Fact]
@@ -243,5 +255,24 @@ public class ListingJobTests
         Assert.Equal(1, queued);
         Assert.Equal(new[] { $"Product '{noPicture.Name}' ({noPicture.Id}) skipped: Product has no picture", $"Product '{noCategory.Name}' ({noCategory.Id}) skipped: No TikTok category is mapped for the product" }, errors);
         Assert.Empty(await store.Get<TikTokShopListingService>().GetListingsByProductAsync(noPicture.Id, account.Id));
+    }
+
+    [Fact]
+    public async Task AutomaticModeQueuesEligibleProductsAndSetsTheOthersAside()
+    {
+        await using var store = await TestStore.CreateAsync();
+        var services = store.Scope.ServiceProvider;
+        var manager = store.Get<TikTokShopManager>();
+        var listingService = store.Get<TikTokShopListingService>();
+        var account = await store.InsertAsync(new TikTokShopAccount { Name = "Shop", StoreId = 1, Region = "US", ProductKey = ProductKey.Sku, ListingMode = ListingMode.Automatic });
+        var ok = await AddProductAsync(services, account.Id, "AUTO-1");
+        var bare = await AddProductAsync(services, account.Id, "AUTO-2", picture: false);
+
+        await TestStore.CallAsync<object>(manager, "EnqueueAutomaticAsync", account);
+        await TestStore.CallAsync<object>(manager, "EnqueueAutomaticAsync", account);
+
+        Assert.Equal(new[] { ok.Id }, (await listingService.GetListingsToUploadAsync(account.Id, DateTime.UtcNow, 10)).Select(row => row.ProductId));
+        var aside = Assert.Single(await listingService.GetListingsByProductAsync(bare.Id, account.Id));
+        Assert.Equal((TikTokShopListingStatus.Skipped, $"Product '{bare.Name}' ({bare.Id}) skipped: Product has no picture"), (aside.Status, aside.LastError));
     }
 }
