@@ -79,17 +79,17 @@ public class TrackingAndSyncTests
         var manager = store.Get<TikTokShopManager>();
         var record = await store.InsertAsync(new TikTokShopOrder { TikTokOrderId = "1", ImportStatus = TikTokShopOrderImportStatus.Imported, CreatedOnUtc = DateTime.UtcNow, UpdatedOnUtc = DateTime.UtcNow });
 
-        await store.CallAsync<object>(manager, "FailTrackingAsync", record, "timeout", false);
+        await TestStore.InvokeAsync(manager, "FailTrackingAsync", record, "timeout", false);
         Assert.Equal(TikTokShopTrackingStatus.Failed, record.TrackingStatus);
         Assert.InRange(record.NextTrackingAttemptOnUtc.Value - DateTime.UtcNow, TimeSpan.FromMinutes(4), TimeSpan.FromMinutes(5));
         Assert.Empty(await store.Get<TikTokShopOrderService>().GetOrdersForTrackingAsync(0, DateTime.UtcNow, 10));
 
-        await store.CallAsync<object>(manager, "FailTrackingAsync", record, "bad tracking", true);
+        await TestStore.InvokeAsync(manager, "FailTrackingAsync", record, "bad tracking", true);
         Assert.Equal((TikTokShopTrackingStatus.Failed, (DateTime?)null), (record.TrackingStatus, record.NextTrackingAttemptOnUtc));
         Assert.Empty(await store.Get<TikTokShopOrderService>().GetOrdersForTrackingAsync(0, DateTime.UtcNow.AddYears(1), 10));
 
         record.TrackingAttempts = TikTokShopDefaults.RetryDelays.Length - 1;
-        await store.CallAsync<object>(manager, "FailTrackingAsync", record, "timeout", false);
+        await TestStore.InvokeAsync(manager, "FailTrackingAsync", record, "timeout", false);
         Assert.Equal(TikTokShopTrackingStatus.Abandoned, record.TrackingStatus);
     }
 
