@@ -279,8 +279,6 @@ public class TikTokShopPlugin : BasePlugin, IWidgetPlugin
         ["MelveVo.TikTokShop.Image.List"] = "Images",
         ["MelveVo.TikTokShop.Log.List"] = "Log",
         ["Plugins.MelveVo.Marketplace.TikTokShop.Order.RetryQueued"] = "{0} orders will be imported again on the next run.",
-        ["Plugins.MelveVo.Marketplace.TikTokShop.Order.TrackingSent"] = "Tracking: {0} processed, {1} sent, {2} failed, {3} skipped.",
-        ["Plugins.MelveVo.Marketplace.TikTokShop.Order.Imported"] = "Orders: {0} processed, {1} imported, {2} failed, {3} skipped.",
         ["Plugins.MelveVo.Marketplace.TikTokShop.Listing.CategorySaved"] = "The TikTok category of {0} listing row(s) was saved.",
         ["Plugins.MelveVo.Marketplace.TikTokShop.Listing.Linked"] = "TikTok products linked: {0}, already linked: {1}, without a matching SKU: {2}.",
         ["Plugins.MelveVo.Marketplace.TikTokShop.Listing.Queued"] = "{0} product(s) added to the queue.",

@@ -114,6 +114,17 @@ public class TikTokShopOrderController : BaseAdminController
         }));
     }
 
+    protected async Task<IActionResult> NotifyRunResultAsync(TikTokShopRunResult result)
+    {
+        var (message, success) = await _modelFactory.FormatRunResultAsync(result, $"{TikTokShopDefaults.LocalizationPrefix}Listing.RunResult");
+        if (success)
+            _notificationService.SuccessNotification(message);
+        else
+            _notificationService.ErrorNotification(message);
+
+        return RedirectToAction(nameof(List));
+    }
+
     #endregion
 
     #region Methods
@@ -150,25 +161,14 @@ public class TikTokShopOrderController : BaseAdminController
     public async Task<IActionResult> SendTrackingNow(ICollection<int> selectedIds)
     {
         var result = await _tikTokShopManager.SendTrackingNowAsync(selectedIds?.ToList() ?? new List<int>());
-        return await NotifyRunResultAsync(result, "Order.TrackingSent");
+        return await NotifyRunResultAsync(result);
     }
 
     [HttpPost]
     public async Task<IActionResult> ImportNow(int accountId)
     {
         var result = await _tikTokShopManager.ImportOrdersAsync(accountId, waitForRun: true);
-        return await NotifyRunResultAsync(result, "Order.Imported");
-    }
-
-    protected async Task<IActionResult> NotifyRunResultAsync(TikTokShopRunResult result, string resourceName)
-    {
-        var (message, success) = await _modelFactory.FormatRunResultAsync(result, $"{TikTokShopDefaults.LocalizationPrefix}{resourceName}");
-        if (success)
-            _notificationService.SuccessNotification(message);
-        else
-            _notificationService.ErrorNotification(message);
-
-        return RedirectToAction(nameof(List));
+        return await NotifyRunResultAsync(result);
     }
 
     #endregion
