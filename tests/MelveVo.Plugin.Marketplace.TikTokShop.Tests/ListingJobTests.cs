@@ -81,7 +81,7 @@ public class ListingJobTests
         foreach (var product in products)
         {
             var rows = await services.GetRequiredService<TikTokShopListingService>().GetListingsByProductAsync(product.Id, account.Id);
-            await TestStore.CallAsync<object>(manager, "UploadListingRowsAsync", account, rows, true, result);
+            await TestStore.InvokeAsync<object>(manager, "UploadListingRowsAsync", account, rows, true, result);
         }
         return result;
     }
@@ -119,7 +119,7 @@ public class ListingJobTests
         await services.GetRequiredService<IRepository<Product>>().UpdateAsync(mug);
         var changed = await listingService.GetChangedListingsAsync(account.Id, 10);
         result = new TikTokShopRunResult();
-        await TestStore.CallAsync<object>(services.GetRequiredService<TikTokShopManager>(), "UploadListingRowsAsync", account, changed, false, result);
+        await TestStore.InvokeAsync<object>(services.GetRequiredService<TikTokShopManager>(), "UploadListingRowsAsync", account, changed, false, result);
         Assert.Equal((1, 1), (result.Processed, result.Succeeded));
         var mugRow = (await listingService.GetListingsByProductAsync(mug.Id, account.Id))[0];
         var edited = (await httpClient.GetProductAsync(account, mugRow.TikTokProductId)).Data;
@@ -139,7 +139,7 @@ public class ListingJobTests
         var listingService = services.GetRequiredService<TikTokShopListingService>();
         var parent = (await listingService.GetListingsByProductAsync(cup.Id, account.Id))[0];
 
-        Assert.Null(await TestStore.CallAsync<string>(services.GetRequiredService<TikTokShopManager>(), "RefreshProductAsync", account, parent));
+        Assert.Null(await TestStore.InvokeAsync<string>(services.GetRequiredService<TikTokShopManager>(), "RefreshProductAsync", account, parent));
 
         var rows = await listingService.GetListingsByProductAsync(cup.Id, account.Id);
         Assert.All(rows, row => Assert.Equal((TikTokShopListingStatus.Active, "ACTIVATE", "APPROVED"), (row.Status, row.TikTokStatus, row.AuditStatus)));
@@ -161,7 +161,7 @@ public class ListingJobTests
         //the work of DeactivateTikTokListingsAsync behind its gate: deactivate on TikTok, then mark the rows removed
         var response = await httpClient.DeactivateProductsAsync(account, [rows[0].TikTokProductId]);
         Assert.True(response.IsSuccess && response.Data.Errors.Count == 0);
-        await TestStore.CallAsync<object>(services.GetRequiredService<TikTokShopManager>(), "MarkRemovedAsync", rows, "SELLER_DEACTIVATED");
+        await TestStore.InvokeAsync<object>(services.GetRequiredService<TikTokShopManager>(), "MarkRemovedAsync", rows, "SELLER_DEACTIVATED");
 
         Assert.Equal(TikTokShopListingStatus.Removed, (await services.GetRequiredService<TikTokShopListingService>().GetListingsByIdsAsync([rows[0].Id]))[0].Status);
         Assert.Equal("SELLER_DEACTIVATED", (await httpClient.GetProductAsync(account, rows[0].TikTokProductId)).Data.Status);
@@ -182,13 +182,13 @@ public class ListingJobTests
             new Api.SearchProductsRequest { Status = TikTokShopDefaults.ProductStatusActive }, null)).Data.Products;
         var outcomes = new List<bool?>();
         foreach (var product in found)
-            outcomes.Add(await TestStore.CallAsync<bool?>(manager, "LinkProductAsync", account, product));
+            outcomes.Add(await TestStore.InvokeAsync<bool?>(manager, "LinkProductAsync", account, product));
 
         Assert.Equal(new bool?[] { true, null, null }, outcomes);
         var row = Assert.Single(await services.GetRequiredService<TikTokShopListingService>().GetListingsByProductAsync(saucepan.Id, account.Id));
         Assert.Equal(("SKU-1001", "1729500000000000101", "1729600000000000101", TikTokShopListingStatus.Active, 34.99M, 40),
             (row.Sku, row.TikTokProductId, row.TikTokSkuId, row.Status, row.LastPrice, row.LastQuantity));
-        Assert.False(await TestStore.CallAsync<bool?>(manager, "LinkProductAsync", account, found[0]));
+        Assert.False(await TestStore.InvokeAsync<bool?>(manager, "LinkProductAsync", account, found[0]));
     }
 
     [Fact]
@@ -202,7 +202,7 @@ public class ListingJobTests
             await store.InsertAsync(new TikTokShopListing { AccountId = 1, ProductId = 1, Sku = "A", IsParent = true }),
             await store.InsertAsync(new TikTokShopListing { AccountId = 1, ProductId = 1, CombinationId = 2, Sku = "A-2" })
         };
-        async Task Fail(bool permanent) => await TestStore.CallAsync<object>(manager, "FailListingAsync", account, rows, "Timeout", null, null, permanent);
+        async Task Fail(bool permanent) => await TestStore.InvokeAsync<object>(manager, "FailListingAsync", account, rows, "Timeout", null, null, permanent);
 
         for (var attempt = 1; attempt < TikTokShopDefaults.RetryDelays.Length; attempt++)
         {
@@ -239,7 +239,7 @@ public class ListingJobTests
         var services = store.Scope.ServiceProvider;
         var manager = store.Get<TikTokShopManager>();
         var account = await store.InsertAsync(new TikTokShopAccount { Name = "Shop", StoreId = 1, Region = "US", ProductKey = ProductKey.Sku });
-        async Task<string> Reason(Product product) => await TestStore.CallAsync<string>(manager, "GetIneligibilityReasonAsync", account, product);
+        async Task<string> Reason(Product product) => await TestStore.InvokeAsync<string>(manager, "GetIneligibilityReasonAsync", account, product);
 
         var ok = await AddProductAsync(services, account.Id, "OK-1");
         Assert.Null(await Reason(ok));
@@ -268,8 +268,8 @@ public class ListingJobTests
         var ok = await AddProductAsync(services, account.Id, "AUTO-1");
         var bare = await AddProductAsync(services, account.Id, "AUTO-2", picture: false);
 
-        await TestStore.CallAsync<object>(manager, "EnqueueAutomaticAsync", account);
-        await TestStore.CallAsync<object>(manager, "EnqueueAutomaticAsync", account);
+        await TestStore.InvokeAsync<object>(manager, "EnqueueAutomaticAsync", account);
+        await TestStore.InvokeAsync<object>(manager, "EnqueueAutomaticAsync", account);
 
         Assert.Equal(new[] { ok.Id }, (await listingService.GetListingsToUploadAsync(account.Id, DateTime.UtcNow, 10)).Select(row => row.ProductId));
         var aside = Assert.Single(await listingService.GetListingsByProductAsync(bare.Id, account.Id));

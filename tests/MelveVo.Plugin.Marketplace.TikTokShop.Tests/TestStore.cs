@@ -55,8 +55,6 @@ public sealed class TestStore : IAsyncDisposable
     /// <summary>
     /// Calls a protected method of the manager: the work a licence-gated job does behind its gate
     /// </summary>
-    public static Task<T> CallAsync<T>(object target, string method, params object[] args) => InvokeAsync<T>(target, method, args);
-
     public static async Task InvokeAsync(object target, string method, params object[] args) => await InvokeAsync<object>(target, method, args);
 
     public static async Task<T> InvokeAsync<T>(object target, string method, params object[] args)

@@ -36,7 +36,7 @@ public class TikTokShopManagerTests
         var account = new TikTokShopAccount { SkuPrefix = "NS-", ProductKey = ProductKey.Sku };
 
         async Task<(Product Product, ProductAttributeCombination Combination)> Find(string sku)
-            => await TestStore.CallAsync<(Product, ProductAttributeCombination)>(manager, "FindProductBySkuAsync", account, sku);
+            => await TestStore.InvokeAsync<(Product, ProductAttributeCombination)>(manager, "FindProductBySkuAsync", account, sku);
 
         Assert.Equal(shirt.Id, (await Find("NS-SH-1")).Product.Id);
         Assert.Equal((shirt.Id, red.Id), ((await Find("ns-SH-1-RED")).Product.Id, (await Find("SH-1-RED")).Combination.Id));
