@@ -153,7 +153,7 @@ public class TikTokShopListingService
     }
 
     /// <summary>
-    /// Gets the listed rows whose product was changed after its last submission, for at most the number of products
+    /// Gets the listed rows whose product was changed after its last submission (or its link, if never submitted), for at most the number of products
     /// </summary>
     public virtual async Task<IList<TikTokShopListing>> GetChangedListingsAsync(int accountId, int limit)
     {
@@ -161,7 +161,7 @@ public class TikTokShopListingService
         var productIds = await (from listing in _listingRepository.Table
                                 join product in _productRepository.Table on listing.ProductId equals product.Id
                                 where listing.AccountId == accountId && statusIds.Contains(listing.StatusId) &&
-                                    (listing.SubmittedOnUtc == null || product.UpdatedOnUtc > listing.SubmittedOnUtc)
+                                    product.UpdatedOnUtc > (listing.SubmittedOnUtc ?? listing.UpdatedOnUtc)
                                 select listing.ProductId)
             .Distinct()
             .Take(limit)

@@ -189,6 +189,12 @@ public class ListingJobTests
         Assert.Equal(("SKU-1001", "1729500000000000101", "1729600000000000101", TikTokShopListingStatus.Active, 34.99M, 40),
             (row.Sku, row.TikTokProductId, row.TikTokSkuId, row.Status, row.LastPrice, row.LastQuantity));
         Assert.False(await TestStore.InvokeAsync<bool?>(manager, "LinkProductAsync", account, found[0]));
+
+        //the upload's changed-rows step leaves the linked TikTok product as it is while the store product is unchanged
+        var changed = await services.GetRequiredService<TikTokShopListingService>().GetChangedListingsAsync(account.Id, 10);
+        await TestStore.InvokeAsync<object>(manager, "UploadListingRowsAsync", account, changed, false, new TikTokShopRunResult());
+        var kept = (await services.GetRequiredService<TikTokShopHttpClient>().GetProductAsync(account, row.TikTokProductId)).Data;
+        Assert.Equal(("600101", "7000000000000000002"), (kept.CategoryChains?.Last().Id, kept.Brand?.Id));
     }
 
     [Fact]
