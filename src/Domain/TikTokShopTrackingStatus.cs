@@ -10,7 +10,7 @@ public enum TikTokShopTrackingStatus
     NotReady = 3,
     Pending = 4,
     Waiting = 5,
-    Sent = 6,
+    Sent = Shipped,
     Shipped = 7,
     Synced = 8,
     Failed = 9,

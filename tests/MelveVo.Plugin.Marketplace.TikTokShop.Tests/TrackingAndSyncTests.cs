@@ -46,6 +46,10 @@ public class TrackingAndSyncTests
         var packageId = Get<IRepository<TikTokShopOrderItem>>(check).Table.First(item => item.TikTokOrderId == queued.Id).PackageId;
         var package = await Get<TikTokShopHttpClient>(check).GetPackageDetailAsync(account, packageId);
         Assert.Equal(("1Z999AA10123456784", "6700000000000000001"), (package.Data.TrackingNumber, package.Data.ShippingProviderId));
+
+        //a second shipment after the tracking was sent leaves the record as it is
+        await app.PostAsync($"/Admin/Order/Ship/{orderId}", ("trackingNumber", "1Z999AA10123456785"));
+        Assert.Equal(TikTokShopTrackingStatus.Shipped, Record(check, OrderTests.FirstOrder).TrackingStatus);
     }
 
     [Fact]

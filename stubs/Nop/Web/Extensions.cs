@@ -16,7 +16,7 @@ namespace Nop.Services
         {
             var localizationService = useLocalization ? EngineContext.Current.Resolve<ILocalizationService>() : null;
             var items = new List<SelectListItem>();
-            foreach (var value in Enum.GetValues<TEnum>())
+            foreach (var value in Enum.GetValues<TEnum>().Distinct())
             {
                 var number = Convert.ToInt32(value);
                 if (valuesToExclude?.Contains(number) == true)
