@@ -6,19 +6,13 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services;
 public static class TikTokShopLocales
 {
     public const string A2AuthorizationDeclined = nameof(A2AuthorizationDeclined);
-    public const string A3Connected = nameof(A3Connected);
-    public const string A4CommunicationError = nameof(A4CommunicationError);
-    public const string A5CommunicationError = nameof(A5CommunicationError);
     public const string A6Disconnected = nameof(A6Disconnected);
     public const string A7Reason = nameof(A7Reason);
-    public const string A22AuthenticationDataMissing = nameof(A22AuthenticationDataMissing);
     public const string A36SelectedShopNotFound = nameof(A36SelectedShopNotFound);
     public const string A36ShopSelectionRequired = nameof(A36ShopSelectionRequired);
     public const string A75WarehousesLoaded = nameof(A75WarehousesLoaded);
     public const string A86DeliveryOptionsUnavailable = nameof(A86DeliveryOptionsUnavailable);
     public const string A87WarehousesFetchFailed = nameof(A87WarehousesFetchFailed);
-    public const string A89TimedOut = nameof(A89TimedOut);
-    public const string A90Unavailable = nameof(A90Unavailable);
     public const string A119ShopSelected = nameof(A119ShopSelected);
 
     /// <summary>

@@ -68,7 +68,7 @@ namespace Nop.Web
             T Repository<T>() => services.GetRequiredService<T>();
             var language = new Language { Name = "English", LanguageCulture = "en-US", UniqueSeoCode = "en", Published = true, DisplayOrder = 1 };
             await Repository<IRepository<Language>>().InsertAsync(language);
-            await Repository<IRepository<Store>>().InsertAsync(new Store { Name = "Your store", Url = "http://127.0.0.1:5000/", DefaultLanguageId = language.Id, CompanyName = "Your company" });
+            await Repository<IRepository<Store>>().InsertAsync(new Store { Name = "Your store", Url = "http://127.0.0.1:5000/", DefaultLanguageId = language.Id });
 
             var currency = new Currency { Name = "US Dollar", CurrencyCode = "USD", Rate = 1, DisplayLocale = "en-US", Published = true, DisplayOrder = 1 };
             await Repository<IRepository<Currency>>().InsertAsync(currency);

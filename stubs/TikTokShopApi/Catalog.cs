@@ -7,9 +7,7 @@ namespace TikTokShopApi;
 
 public partial class ShopState
 {
-    private const string Pending = "PENDING", Draft = "DRAFT", Failed = "FAILED", Deactivated = "SELLER_DEACTIVATED", Deleted = "DELETED";
-
-    private string LiveStatus => _settings["LiveProductStatus"] ?? "ACTIVATE";
+    private const string Pending = "PENDING", Draft = "DRAFT", Failed = "FAILED", Deactivated = "SELLER_DEACTIVATED", Deleted = "DELETED", Live = "ACTIVATE";
 
     private Category FindCategory(string id) => Seed.Categories.FirstOrDefault(category => category.Id == id);
 
@@ -250,7 +248,7 @@ public partial class ShopState
         var product = _products.FirstOrDefault(item => item.Id == id && item.Status != Deleted);
         if (product is { Status: Pending } && product.AuditDueAt <= Now)
         {
-            product.Status = LiveStatus;
+            product.Status = Live;
             product.Audit = new JObject { ["status"] = "APPROVED" };
         }
         return product;
@@ -290,9 +288,7 @@ public partial class ShopState
         var status = ((string)body["status"])?.Trim().ToUpperInvariant();
         var sellerSkus = body["seller_skus"]?.Values<string>().ToList();
         var products = _products.Select(item => FindProduct(item.Id)).Where(item => item != null)
-            .Where(item => status is null or "ALL"
-                || string.Equals(item.Status, status, StringComparison.InvariantCultureIgnoreCase)
-                || (status is "ACTIVATE" or "ACTIVE" or "LIVE" && item.Status == LiveStatus))
+            .Where(item => status is null || string.Equals(item.Status, status, StringComparison.InvariantCultureIgnoreCase))
             .Where(item => sellerSkus == null || sellerSkus.Count == 0 || item.Skus.Any(sku => sellerSkus.Contains(sku.SellerSku)))
             .ToList();
         var (page, next) = Slice(products, offset, size);
@@ -311,7 +307,7 @@ public partial class ShopState
             var product = FindProduct(id);
             if (product == null)
                 errors.Add(new { code = Codes.ProductNotFound, message = $"Product {id} was not found.", detail = new { product_id = id } });
-            else if (activate ? product.Status is not (Draft or Deactivated) : product.Status != LiveStatus && product.Status != Pending)
+            else if (activate ? product.Status is not (Draft or Deactivated) : product.Status != Live && product.Status != Pending)
                 errors.Add(new { code = Codes.ProductStatusNotAvailable, message = $"Product {id} is {product.Status}.", detail = new { product_id = id } });
             else
             {

@@ -167,7 +167,6 @@ public partial class ShopState
             product.CreateTime = product.CreateTime > 0 ? product.CreateTime : now - 30 * 86400;
             product.UpdateTime = product.UpdateTime > 0 ? product.UpdateTime : product.CreateTime;
             product.Audit ??= new JObject { ["status"] = "APPROVED" };
-            product.Status = product.Status == "ACTIVATE" ? state.LiveStatus : product.Status;
             state._products.Add(product);
         }
 
@@ -193,7 +192,7 @@ public partial class ShopState
     {
         string Value(params string[] keys) => keys.Select(query.GetValueOrDefault).FirstOrDefault(value => !string.IsNullOrEmpty(value));
 
-        if (Value("app_key") != Seed.App.AppKey || Value("app_secret", "secret") != Seed.App.AppSecret)
+        if (Value("app_key") != Seed.App.AppKey || Value("app_secret") != Seed.App.AppSecret)
             return Fail(Codes.InvalidCredentials, "Invalid app_key or app_secret.");
 
         var grantType = Value("grant_type");
@@ -212,10 +211,10 @@ public partial class ShopState
         }
         else
         {
-            if (grantType is not ("authorized_code" or "authorization_code"))
+            if (grantType != "authorized_code")
                 return Fail(Codes.InvalidGrantType, "grant_type must be authorized_code.");
 
-            var code = Value("auth_code", "code") ?? string.Empty;
+            var code = Value("auth_code") ?? string.Empty;
             if (!_authCodes.Remove(code, out var codeExpiry) || codeExpiry <= Now)
                 return Fail(Codes.InvalidAuthCode, "The authorization code is invalid, used or expired.");
         }
@@ -307,8 +306,7 @@ public partial class ShopState
     /// <summary>
     /// GET "/": authorized shops (no shop_cipher), order detail (order ids), brands (brand keys), categories
     /// (category keys); with only the common parameters the prerequisites and warehouse calls (and a
-    /// categories call without a version, or a brands call with other key names) cannot be told apart,
-    /// so one object carries the fields of all of them.
+    /// categories call without a version) cannot be told apart, so one object carries the fields of all of them.
     /// </summary>
     private ApiResult GetRoot(ApiRequest r)
     {
@@ -319,8 +317,7 @@ public partial class ShopState
             return Ok(new { shops = new[] { new { id = shop.Id, name = shop.Name, region = shop.Region, seller_type = shop.SellerType, cipher = shop.Cipher, code = shop.Code } } });
         }
 
-        var orderIds = r.Q("ids", "order_ids", "order_id_list") ?? r.Query.Where(item => item.Key is not ("app_key" or "timestamp" or "sign" or "shop_cipher"))
-            .Select(item => item.Value).FirstOrDefault(value => value.Split(',').Any(id => FindOrder(id.Trim()) != null));
+        var orderIds = r.Q("ids");
         if (orderIds != null)
         {
             r.Call = "GetOrders";
@@ -339,11 +336,10 @@ public partial class ShopState
             return GetCategories(r.Q("keyword"));
         }
 
-        r.Call = "CheckListingPrerequisites/GetWarehouses/GetCategories/GetBrands";
+        r.Call = "CheckListingPrerequisites/GetWarehouses/GetCategories";
         var data = (JObject)Json.From(GetPrerequisites().Data);
         data.Merge(Json.From(new { warehouses = Seed.Warehouses }));
         data.Merge(Json.From(GetCategories(null).Data));
-        data.Merge(Json.From(GetBrands(r).Data));
         return Ok(data);
     }
 
@@ -361,7 +357,7 @@ public partial class ShopState
             return call("CancelOrder", () => CancelOrder(body));
         if (Has("cancel_types", "cancel_status", "order_ids") || r.Query.ContainsValue("SELLER"))
             return call("SearchCancellations", () => SearchCancellations(body));
-        if (Has("order_status", "update_time_ge", "update_time_lt", "create_time_ge", "create_time_lt", "shipping_type", "is_buyer_request_cancel")
+        if (Has("order_status", "update_time_ge", "update_time_lt", "create_time_ge", "create_time_lt", "shipping_type")
             || r.Query.Keys.Any(key => key.StartsWith("sort_", StringComparison.Ordinal)))
             return call("SearchOrders", () => SearchOrders(body, r));
         return call("SearchProducts", () => SearchProducts(body, r));
@@ -381,7 +377,7 @@ public partial class ShopState
         if (sizeText != null && (!int.TryParse(sizeText, out size) || size < 1 || size > 100))
             return (0, 0, Fail(Codes.InvalidParameter, "page_size must be between 1 and 100."));
 
-        var token = r.Q("page_token", "next_page_token");
+        var token = r.Q("page_token");
         if (token == null)
             return (0, size, null);
 

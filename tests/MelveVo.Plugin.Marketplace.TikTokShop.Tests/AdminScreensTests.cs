@@ -114,8 +114,9 @@ public class AdminScreensTests
         Assert.Contains("Upload failed", page);
         Assert.DoesNotContain("Order imported", page);
 
-        var grid = await app.PostAsync("/Admin/TikTokShopLog/LogList", ("SearchText", "imported"), ("Length", "15"));
-        Assert.Contains("\"message\":\"Order imported\"", await grid.Content.ReadAsStringAsync());
+        page = await app.GetStringAsync("/Admin/TikTokShopLog/List?SearchText=imported");
+        Assert.Contains("Order imported", page);
+        Assert.DoesNotContain("Upload failed", page);
     }
 
     [Fact]

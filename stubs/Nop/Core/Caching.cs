@@ -32,9 +32,7 @@ namespace Nop.Core.Caching
         Task<T> GetAsync<T>(CacheKey key, Func<Task<T>> acquire);
         Task<T> GetAsync<T>(CacheKey key, T defaultValue = default);
         Task SetAsync<T>(CacheKey key, T data);
-        Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters);
         Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters);
-        Task ClearAsync();
     }
 
     /// <summary>Cache over MemoryCache; keys are remembered so a prefix can be removed.</summary>
@@ -86,14 +84,6 @@ namespace Nop.Core.Caching
             return Task.CompletedTask;
         }
 
-        public Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters)
-        {
-            var key = PrepareKeyForDefaultCache(cacheKey, cacheKeyParameters).Key;
-            _memoryCache.Remove(key);
-            _keys.TryRemove(key, out _);
-            return Task.CompletedTask;
-        }
-
         public Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters)
         {
             prefix = Format(prefix, prefixParameters);
@@ -104,7 +94,5 @@ namespace Nop.Core.Caching
             }
             return Task.CompletedTask;
         }
-
-        public Task ClearAsync() => RemoveByPrefixAsync(string.Empty);
     }
 }

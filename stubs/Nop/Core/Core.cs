@@ -44,8 +44,6 @@ namespace Nop.Core
         int PageSize { get; }
         int TotalCount { get; }
         int TotalPages { get; }
-        bool HasPreviousPage { get; }
-        bool HasNextPage { get; }
     }
 
     /// <summary>One page of a list with the totals of the whole list.</summary>
@@ -66,8 +64,6 @@ namespace Nop.Core
         public int PageSize { get; }
         public int TotalCount { get; }
         public int TotalPages { get; }
-        public bool HasPreviousPage => PageIndex > 0;
-        public bool HasNextPage => PageIndex + 1 < TotalPages;
     }
 }
 

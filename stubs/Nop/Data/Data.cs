@@ -87,14 +87,10 @@ namespace Nop.Data
         IQueryable<TEntity> Table { get; }
         Task<TEntity> GetByIdAsync(int? id, Func<IStaticCacheManager, CacheKey> getCacheKey = null, bool includeDeleted = true, bool useShortTermCache = false);
         Task<IList<TEntity>> GetByIdsAsync(IList<int> ids, Func<IStaticCacheManager, CacheKey> getCacheKey = null, bool includeDeleted = true);
-        Task<IList<TEntity>> GetAllAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null, Func<IStaticCacheManager, CacheKey> getCacheKey = null, bool includeDeleted = true);
         Task<IPagedList<TEntity>> GetAllPagedAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null, int pageIndex = 0, int pageSize = int.MaxValue, bool getOnlyTotalCount = false, bool includeDeleted = true);
         Task InsertAsync(TEntity entity, bool publishEvent = true);
-        Task InsertAsync(IList<TEntity> entities, bool publishEvent = true);
         Task UpdateAsync(TEntity entity, bool publishEvent = true);
-        Task UpdateAsync(IList<TEntity> entities, bool publishEvent = true);
         Task DeleteAsync(TEntity entity, bool publishEvent = true);
-        Task DeleteAsync(IList<TEntity> entities, bool publishEvent = true);
         Task<int> DeleteAsync(Expression<Func<TEntity, bool>> predicate);
     }
 
@@ -121,9 +117,6 @@ namespace Nop.Data
             return ids.Select(id => entities.FirstOrDefault(entity => entity.Id == id)).Where(entity => entity != null).ToList();
         }
 
-        public async Task<IList<TEntity>> GetAllAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null, Func<IStaticCacheManager, CacheKey> getCacheKey = null, bool includeDeleted = true)
-            => await (func?.Invoke(Table) ?? Table).ToListAsync();
-
         public async Task<IPagedList<TEntity>> GetAllPagedAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null, int pageIndex = 0, int pageSize = int.MaxValue, bool getOnlyTotalCount = false, bool includeDeleted = true)
             => await (func?.Invoke(Table) ?? Table).ToPagedListAsync(pageIndex, pageSize, getOnlyTotalCount);
 
@@ -134,12 +127,6 @@ namespace Nop.Data
             entity.Id = await connection.InsertWithInt32IdentityAsync(entity);
         }
 
-        public async Task InsertAsync(IList<TEntity> entities, bool publishEvent = true)
-        {
-            foreach (var entity in entities)
-                await InsertAsync(entity, publishEvent);
-        }
-
         public async Task UpdateAsync(TEntity entity, bool publishEvent = true)
         {
             ArgumentNullException.ThrowIfNull(entity);
@@ -147,23 +134,11 @@ namespace Nop.Data
             await connection.UpdateAsync(entity);
         }
 
-        public async Task UpdateAsync(IList<TEntity> entities, bool publishEvent = true)
-        {
-            foreach (var entity in entities)
-                await UpdateAsync(entity, publishEvent);
-        }
-
         public async Task DeleteAsync(TEntity entity, bool publishEvent = true)
         {
             ArgumentNullException.ThrowIfNull(entity);
             using var connection = _dataProvider.CreateDataConnection();
             await connection.DeleteAsync(entity);
-        }
-
-        public async Task DeleteAsync(IList<TEntity> entities, bool publishEvent = true)
-        {
-            foreach (var entity in entities)
-                await DeleteAsync(entity, publishEvent);
         }
 
         public async Task<int> DeleteAsync(Expression<Func<TEntity, bool>> predicate)
@@ -178,9 +153,6 @@ namespace System.Linq
     {
         public static Task<List<TSource>> ToListAsync<TSource>(this IQueryable<TSource> source)
             => LinqToDB.Async.AsyncExtensions.ToListAsync(source);
-
-        public static Task<TSource[]> ToArrayAsync<TSource>(this IQueryable<TSource> source)
-            => LinqToDB.Async.AsyncExtensions.ToArrayAsync(source);
 
         public static Task<TSource> FirstOrDefaultAsync<TSource>(this IQueryable<TSource> source)
             => LinqToDB.Async.AsyncExtensions.FirstOrDefaultAsync(source);

@@ -6,7 +6,6 @@ namespace Nop.Services.Customers
 {
     public interface ICustomerService
     {
-        Task<Customer> GetCustomerByIdAsync(int customerId);
         Task<Customer> GetCustomerByEmailAsync(string email);
         Task InsertCustomerAsync(Customer customer);
         Task UpdateCustomerAsync(Customer customer);
@@ -37,7 +36,6 @@ namespace Nop.Services.Customers
             _customerRoleMappingRepository = customerRoleMappingRepository;
         }
 
-        public Task<Customer> GetCustomerByIdAsync(int customerId) => _customerRepository.GetByIdAsync(customerId);
 
         /// <summary>The first customer with the e-mail (case-insensitive), deleted ones included.</summary>
         public async Task<Customer> GetCustomerByEmailAsync(string email)

@@ -10,7 +10,7 @@ namespace Nop.Core.Domain.Security
 {
     public class SecuritySettings : ISettings
     {
-        /// <summary>Key of EncryptText/DecryptText when the caller passes none.</summary>
+        /// <summary>Key of EncryptText when the caller passes none.</summary>
         public string EncryptionKey { get; set; }
     }
 }
@@ -22,7 +22,6 @@ namespace Nop.Services.Security
         string CreateSaltKey(int size);
         string CreatePasswordHash(string password, string saltkey, string passwordFormat);
         string EncryptText(string plainText, string encryptionPrivateKey = "");
-        string DecryptText(string cipherText, string encryptionPrivateKey = "");
     }
 
     public class EncryptionService : IEncryptionService
@@ -71,18 +70,6 @@ namespace Nop.Services.Security
             aes.Key = Key(encryptionPrivateKey);
             var cipher = aes.EncryptCbc(Encoding.UTF8.GetBytes(plainText), aes.IV);
             return Convert.ToBase64String([.. aes.IV, .. cipher]);
-        }
-
-        public string DecryptText(string cipherText, string encryptionPrivateKey = "")
-        {
-            if (string.IsNullOrEmpty(cipherText))
-                return cipherText;
-
-            var data = Convert.FromBase64String(cipherText);
-            using var aes = Aes.Create();
-            aes.Key = Key(encryptionPrivateKey);
-            var ivLength = aes.BlockSize / 8;
-            return Encoding.UTF8.GetString(aes.DecryptCbc(data.AsSpan(ivLength), data.AsSpan(0, ivLength)));
         }
     }
 

@@ -7,7 +7,6 @@ namespace Nop.Services.Shipping
 {
     public interface IShipmentService
     {
-        Task<Shipment> GetShipmentByIdAsync(int shipmentId);
         Task<IList<Shipment>> GetShipmentsByOrderIdAsync(int orderId, bool? shipped = null, bool? readyForPickup = null, bool? delivered = null, int vendorId = 0);
         Task InsertShipmentAsync(Shipment shipment);
         Task UpdateShipmentAsync(Shipment shipment);
@@ -28,7 +27,6 @@ namespace Nop.Services.Shipping
             _shipmentItemRepository = shipmentItemRepository;
         }
 
-        public Task<Shipment> GetShipmentByIdAsync(int shipmentId) => _shipmentRepository.GetByIdAsync(shipmentId);
 
         /// <summary>The order's shipments, filtered by the shipped, ready-for-pickup and delivered dates when asked (vendors do not exist here).</summary>
         public async Task<IList<Shipment>> GetShipmentsByOrderIdAsync(int orderId, bool? shipped = null, bool? readyForPickup = null, bool? delivered = null, int vendorId = 0)

@@ -13,7 +13,6 @@ namespace Nop.Web.Framework.Menu
         public string Url { get; set; }
         public string IconClass { get; set; }
         public bool Visible { get; set; }
-        public bool OpenUrlInNewTab { get; set; }
         public IList<string> PermissionNames { get; set; } = new List<string>();
         public IList<AdminMenuItem> ChildNodes { get; set; } = new List<AdminMenuItem>();
 

@@ -87,16 +87,10 @@ public class TikTokShopLogController : BaseAdminController
         foreach (var account in await _accountService.GetAllAccountsAsync())
             searchModel.AvailableAccounts.Add(new SelectListItem(account.Name, account.Id.ToString()));
         searchModel.AvailableLogTypes = (await TikTokShopLogType.General.ToSelectListAsync(false)).Select(item => new SelectListItem(item.Text, item.Value)).ToList();
-        searchModel.AvailableLogLevels = (await TikTokShopLogLevel.Information.ToSelectListAsync(false)).DistinctBy(item => item.Value).Select(item => new SelectListItem(item.Text, item.Value)).ToList();
+        searchModel.AvailableLogLevels = (await TikTokShopLogLevel.Information.ToSelectListAsync(false)).Select(item => new SelectListItem(item.Text, item.Value)).ToList();
 
         ViewBag.Logs = await PrepareLogListModelAsync(searchModel);
         return View("~/Plugins/MelveVo.Marketplace.TikTokShop/Areas/Admin/Views/TikTokShopLog/List.cshtml", searchModel);
-    }
-
-    [HttpPost]
-    public async Task<IActionResult> LogList(LogSearchModel searchModel)
-    {
-        return Json(await PrepareLogListModelAsync(searchModel));
     }
 
     #endregion

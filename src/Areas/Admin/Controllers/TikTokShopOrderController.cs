@@ -144,12 +144,6 @@ public class TikTokShopOrderController : BaseAdminController
     }
 
     [HttpPost]
-    public async Task<IActionResult> OrderList(TikTokShopOrderSearchModel searchModel)
-    {
-        return Json(await PrepareOrderListModelAsync(searchModel));
-    }
-
-    [HttpPost]
     public async Task<IActionResult> RetryImport(ICollection<int> selectedIds)
     {
         var queued = await _tikTokShopManager.RetryImportAsync(selectedIds?.ToList() ?? new List<int>());

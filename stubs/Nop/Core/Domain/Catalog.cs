@@ -139,7 +139,6 @@ namespace Nop.Core.Domain.Catalog
     {
         public int ProductId { get; set; }
         public int ProductAttributeId { get; set; }
-        public string TextPrompt { get; set; }
         public bool IsRequired { get; set; }
         public int AttributeControlTypeId { get; set; }
         public AttributeControlType AttributeControlType { get => (AttributeControlType)AttributeControlTypeId; set => AttributeControlTypeId = (int)value; }
@@ -156,9 +155,6 @@ namespace Nop.Core.Domain.Catalog
         public string Name { get; set; }
         public decimal PriceAdjustment { get; set; }
         public bool PriceAdjustmentUsePercentage { get; set; }
-        public decimal WeightAdjustment { get; set; }
-        public decimal Cost { get; set; }
-        public bool IsPreSelected { get; set; }
         public int DisplayOrder { get; set; }
     }
 
@@ -167,7 +163,6 @@ namespace Nop.Core.Domain.Catalog
         public int ProductId { get; set; }
         public string AttributesXml { get; set; }
         public int StockQuantity { get; set; }
-        public bool AllowOutOfStockOrders { get; set; }
         public string Sku { get; set; }
         public string ManufacturerPartNumber { get; set; }
         public string Gtin { get; set; }

@@ -11,7 +11,6 @@ namespace Nop.Core.Domain.Common
         public string Company { get; set; }
         public int? CountryId { get; set; }
         public int? StateProvinceId { get; set; }
-        public string County { get; set; }
         public string City { get; set; }
         public string Address1 { get; set; }
         public string Address2 { get; set; }
@@ -34,10 +33,7 @@ namespace Nop.Core.Domain.Common
 
     public class AddressSettings : ISettings
     {
-        public bool CompanyEnabled { get; set; } = true;
         public bool StreetAddress2Enabled { get; set; } = true;
-        public bool PhoneEnabled { get; set; } = true;
-        public bool FaxEnabled { get; set; }
     }
 
     public class DateTimeSettings : ISettings

@@ -20,7 +20,6 @@ namespace Nop.Core.Domain.Customers
         public int VendorId { get; set; }
         public bool Active { get; set; }
         public bool Deleted { get; set; }
-        public bool IsSystemAccount { get; set; }
         public string TimeZoneId { get; set; }
         public int RegisteredInStoreId { get; set; }
         public DateTime CreatedOnUtc { get; set; }
@@ -39,12 +38,6 @@ namespace Nop.Core.Domain.Customers
     {
         public int CustomerId { get; set; }
         public int CustomerRoleId { get; set; }
-    }
-
-    public class CustomerAddressMapping : BaseEntity
-    {
-        public int CustomerId { get; set; }
-        public int AddressId { get; set; }
     }
 
     public class CustomerPassword : BaseEntity
@@ -71,6 +64,5 @@ namespace Nop.Core.Domain.Customers
         public static string AdministratorsRoleName => "Administrators";
         public static string RegisteredRoleName => "Registered";
         public static string GuestsRoleName => "Guests";
-        public static string VendorsRoleName => "Vendors";
     }
 }

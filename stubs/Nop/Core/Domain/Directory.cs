@@ -7,7 +7,6 @@ namespace Nop.Core.Domain.Directory
     {
         public string Name { get; set; }
         public string TwoLetterIsoCode { get; set; }
-        public string ThreeLetterIsoCode { get; set; }
         public bool Published { get; set; }
         public int DisplayOrder { get; set; }
     }

@@ -5,9 +5,6 @@ namespace Nop.Core.Domain.Media
     {
         public string MimeType { get; set; }
         public string SeoFilename { get; set; }
-        public string AltAttribute { get; set; }
-        public string TitleAttribute { get; set; }
-        public bool IsNew { get; set; }
     }
 
     /// <summary>A picture's bytes when they are kept in the database.</summary>

@@ -14,7 +14,6 @@ namespace Nop.Core.Domain.Shipping
     {
         public int OrderId { get; set; }
         public string TrackingNumber { get; set; }
-        public decimal? TotalWeight { get; set; }
         public DateTime? ShippedDateUtc { get; set; }
         public DateTime? ReadyForPickupDateUtc { get; set; }
         public DateTime? DeliveryDateUtc { get; set; }

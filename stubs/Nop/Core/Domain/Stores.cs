@@ -5,11 +5,8 @@ namespace Nop.Core.Domain.Stores
     {
         public string Name { get; set; }
         public string Url { get; set; }
-        public bool SslEnabled { get; set; }
-        public string Hosts { get; set; }
         public int DefaultLanguageId { get; set; }
         public int DisplayOrder { get; set; }
-        public string CompanyName { get; set; }
     }
 
     /// <summary>An entity that can be limited to some stores.</summary>

@@ -9,12 +9,6 @@ namespace Nop.Core.Domain.Tax
         ExcludingTax = 10
     }
 
-    public class TaxCategory : BaseEntity
-    {
-        public string Name { get; set; }
-        public int DisplayOrder { get; set; }
-    }
-
     /// <summary>The tax rate (percent) of a tax category.</summary>
     public class TaxRate : BaseEntity
     {
@@ -25,7 +19,6 @@ namespace Nop.Core.Domain.Tax
     public class TaxSettings : ISettings
     {
         public TaxDisplayType TaxDisplayType { get; set; } = TaxDisplayType.IncludingTax;
-        public bool PricesIncludeTax { get; set; }
         public int DefaultTaxCategoryId { get; set; }
     }
 }
