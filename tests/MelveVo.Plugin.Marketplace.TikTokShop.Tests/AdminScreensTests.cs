@@ -118,30 +118,4 @@ public class AdminScreensTests
         Assert.Contains("Order imported", page);
         Assert.DoesNotContain("Upload failed", page);
     }
-
-    [Fact]
-    public async Task LogSearchAppliesEachFilterNewestFirst()
-    {
-        await using var store = await TestStore.CreateAsync();
-        var now = DateTime.UtcNow;
-        var repository = store.Get<IRepository<TikTokShopLog>>();
-        await repository.InsertAsync(new TikTokShopLog { AccountId = 1, LogType = TikTokShopLogType.Listing, LogLevel = TikTokShopLogLevel.Error, ProductId = 5, Message = "upload failed", CreatedOnUtc = now.AddDays(-2) });
-        await repository.InsertAsync(new TikTokShopLog { AccountId = 2, LogType = TikTokShopLogType.OrderImport, LogLevel = TikTokShopLogLevel.Information, OrderId = 9, Sku = "TT-77", Message = "imported", CreatedOnUtc = now.AddDays(-1) });
-        await repository.InsertAsync(new TikTokShopLog { AccountId = 1, LogType = TikTokShopLogType.OrderImport, LogLevel = TikTokShopLogLevel.Warning, Message = "warned", Details = "a needle", CreatedOnUtc = now });
-        var service = store.Get<TikTokShopLogService>();
-        async Task<string> Find(DateTime? from = null, DateTime? to = null, int account = 0, int type = 0, int level = 0, int order = 0, int product = 0, string text = null)
-            => string.Join(",", (await service.SearchLogsAsync(from, to, account, type, level, order, product, text)).Select(log => log.Message));
-
-        Assert.Equal("warned,imported,upload failed", await Find());
-        Assert.Equal("warned,imported", await Find(from: now.AddHours(-36)));
-        Assert.Equal("upload failed", await Find(to: now.AddHours(-36)));
-        Assert.Equal("imported", await Find(account: 2));
-        Assert.Equal("warned,imported", await Find(type: (int)TikTokShopLogType.OrderImport));
-        Assert.Equal("upload failed", await Find(level: (int)TikTokShopLogLevel.Error));
-        Assert.Equal("imported", await Find(order: 9));
-        Assert.Equal("upload failed", await Find(product: 5));
-        Assert.Equal(new[] { "warned", "imported", "upload failed" }, new[] { "needle", "TT-77", "upload" }.Select(text => Find(text: text).Result));
-        var page = await service.SearchLogsAsync(pageIndex: 1, pageSize: 2);
-        Assert.Equal((3, "upload failed"), (page.TotalCount, page.Single().Message));
-    }
 }

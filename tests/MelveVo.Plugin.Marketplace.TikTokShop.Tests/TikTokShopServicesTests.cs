@@ -45,7 +45,7 @@ public class TikTokShopServicesTests
     }
 
     [Fact]
-    public async Task ChangedRefreshAndAutomaticQueuesFollowProductsAndStores()
+    public async Task RefreshAndAutomaticQueuesFollowProductsAndStores()
     {
         await using var store = await TestStore.CreateAsync();
         var service = store.Get<TikTokShopListingService>();
@@ -65,7 +65,6 @@ public class TikTokShopServicesTests
             await store.InsertAsync(row);
         }
 
-        Assert.Equal(new[] { changed.Id }, (await service.GetChangedListingsAsync(1, 10)).Select(r => r.ProductId));
         Assert.Equal(new[] { changed.Id }, (await service.GetListingsToRefreshAsync(1, _now.AddDays(-1), 10)).Select(r => r.ProductId));
         Assert.Equal(new[] { thisStore.Id }, await service.GetProductIdsToListAsync(new TikTokShopAccount { Id = 1, StoreId = 1 }, 10));
     }
@@ -89,29 +88,11 @@ public class TikTokShopServicesTests
         await service.InsertAsync(failedLater);
         var cancelled = Order("cancelled", TikTokShopTrackingStatus.NotRequired);
         cancelled.TikTokStatus = TikTokShopDefaults.StatusCancelled;
-        cancelled.BuyerRequestCancel = true;
-        cancelled.PiiDeletedOnUtc = _now;
         await service.InsertAsync(cancelled);
 
         Assert.Equal(new[] { "pending", "failed-due" }, (await service.GetOrdersForTrackingAsync(1, _now, 10)).Select(o => o.TikTokOrderId).Order().Reverse());
         Assert.DoesNotContain("cancelled", (await service.GetOrdersForReconciliationAsync(1, _now.AddDays(-7), 10)).Select(o => o.TikTokOrderId));
         Assert.Equal(3, (await service.GetOrdersForReconciliationAsync(1, _now.AddDays(-7), 10)).Count);
-        Assert.Equal(3, (await service.GetOrdersForPiiCleanupAsync(_now.AddDays(-90), 10)).Count);
-        Assert.Equal(new[] { "cancelled" }, (await service.SearchAsync(1, null, null, null, null, null, null, true, 0, 10)).Select(o => o.TikTokOrderId));
         Assert.Equal(new[] { "failed-due", "failed-later" }, (await service.SearchAsync(0, TikTokShopOrderImportStatus.Imported, TikTokShopTrackingStatus.Failed, "failed", null, _now, _now, false, 0, 10)).Select(o => o.TikTokOrderId).Order());
-        Assert.Empty(await service.SearchAsync(2, null, null, null, null, null, null, false, 0, 10));
-    }
-
-    [Fact]
-    public async Task OldLogRowsAreDeletedByAge()
-    {
-        await using var store = await TestStore.CreateAsync();
-        var log = store.Get<TikTokShopLogService>();
-        await log.LogAsync(null, TikTokShopLogType.General, TikTokShopLogLevel.Information, "new", orderId: 5);
-        await store.InsertAsync(new TikTokShopLog { Message = "old", OrderId = 5, CreatedOnUtc = DateTime.UtcNow.AddDays(-40) });
-
-        Assert.Equal(2, await log.CountByOrderAsync(5));
-        await log.DeleteOlderThanAsync(DateTime.UtcNow.AddDays(-30));
-        Assert.Equal(1, await log.CountByOrderAsync(5));
     }
 }

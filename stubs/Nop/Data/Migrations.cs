@@ -14,8 +14,7 @@ namespace Nop.Data.Migrations
     {
         NoMatter,
         Installation,
-        Update,
-        NoDependencies
+        Update
     }
 
     /// <summary>A migration whose version is its date.</summary>

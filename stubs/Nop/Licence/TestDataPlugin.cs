@@ -5,7 +5,6 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop
     public enum LicenseStatus
     {
         Active = 1,
-        Trial = 2,
         TrialExpired = 3,
         Expired = 4
     }

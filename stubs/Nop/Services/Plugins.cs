@@ -10,9 +10,7 @@ namespace Nop.Services.Plugins
     {
         public string SystemName { get; set; }
         public string FriendlyName { get; set; }
-        public string Group { get; set; }
         public string Version { get; set; }
-        public string Author { get; set; }
         public bool Installed { get; set; }
         public Type PluginType { get; set; }
 
@@ -43,8 +41,7 @@ namespace Nop.Services.Plugins
     public enum LoadPluginsMode
     {
         All = 0,
-        InstalledOnly = 10,
-        NotInstalledOnly = 20
+        InstalledOnly = 10
     }
 
     public interface IPluginService

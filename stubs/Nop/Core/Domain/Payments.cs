@@ -5,9 +5,6 @@ namespace Nop.Core.Domain.Payments
     {
         Pending = 10,
         Authorized = 20,
-        Paid = 30,
-        PartiallyRefunded = 35,
-        Refunded = 40,
-        Voided = 50
+        Paid = 30
     }
 }

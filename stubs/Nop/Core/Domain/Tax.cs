@@ -5,8 +5,7 @@ namespace Nop.Core.Domain.Tax
 {
     public enum TaxDisplayType
     {
-        IncludingTax = 0,
-        ExcludingTax = 10
+        IncludingTax = 0
     }
 
     /// <summary>The tax rate (percent) of a tax category.</summary>
