@@ -154,7 +154,7 @@ namespace TikTokShopApi
         }
 
         /// <summary>First present query value among the given keys.</summary>
-        public string Q(params string[] keys) => keys.Select(key => Query.GetValueOrDefault(key)).FirstOrDefault(value => !string.IsNullOrEmpty(value));
+        public string Q(string key) => Query.GetValueOrDefault(key) is { Length: > 0 } value ? value : null;
 
         public bool HasQuery(params string[] keys) => keys.Any(Query.ContainsKey);
     }

@@ -190,7 +190,7 @@ public partial class ShopState
     /// <summary>Token get (grant authorized_code + auth_code) and refresh (grant refresh_token + refresh_token).</summary>
     public ApiResult Token(Dictionary<string, string> query, bool refresh)
     {
-        string Value(params string[] keys) => keys.Select(query.GetValueOrDefault).FirstOrDefault(value => !string.IsNullOrEmpty(value));
+        string Value(string key) => query.GetValueOrDefault(key) is { Length: > 0 } value ? value : null;
 
         if (Value("app_key") != Seed.App.AppKey || Value("app_secret") != Seed.App.AppSecret)
             return Fail(Codes.InvalidCredentials, "Invalid app_key or app_secret.");
