@@ -203,7 +203,7 @@ public class TikTokShopListingBuilder
         if (value <= 0)
             return 0;
 
-        foreach (var (keyword, factor) in new[] { ("millimetre", 0.1M), ("centimetre", 100M), ("inch", 2.54M) })
+        foreach (var (keyword, factor) in new[] { ("millimetre", 0.1M), ("centimetre", 1M), ("inch", 2.54M) })
         {
             var measureDimension = await _measureService.GetMeasureDimensionBySystemKeywordAsync(keyword);
             if (measureDimension is not null)
@@ -239,7 +239,7 @@ public class TikTokShopListingBuilder
         {
             12 => "UPC",
             8 or 13 => "EAN",
-            14 => "ISBN",
+            14 => "GTIN",
             _ => null
         };
 

@@ -48,7 +48,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
                 else if (parent.IsParent != combinationCount > 0)
                 {
                     (parent, _) = await SaveListingRowAsync(account, productId, 0, combinationCount > 0, parent.Sku);
-                    activeListings = (await _listingService.GetListingsByProductAsync(productId, account.Id)).ToList();
+                    activeListings = (await _listingService.GetListingsByProductAsync(productId, account.Id)).Where(row => !row.Sku.StartsWith(TikTokShopDefaults.SkippedSkuPrefix, StringComparison.InvariantCulture)).ToList();
                 }
             }
 
@@ -78,7 +78,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
             if (parent.IsParent)
             {
                 await AddMissingCombinationListingsAsync(account, product, parent);
-                activeListings = (await _listingService.GetListingsByProductAsync(productId, account.Id)).ToList();
+                activeListings = (await _listingService.GetListingsByProductAsync(productId, account.Id)).Where(row => !row.Sku.StartsWith(TikTokShopDefaults.SkippedSkuPrefix, StringComparison.InvariantCulture)).ToList();
                 parent = activeListings.First(row => row.CombinationId == 0);
             }
 

@@ -95,6 +95,13 @@ public class ListingJobTests
         var services = scope.ServiceProvider;
         var mug = await AddProductAsync(services, account.Id, "MUG-1");
         var cup = await AddProductAsync(services, account.Id, "CUP-1", colors: ["Black", "White"]);
+        //a store that measures in centimetres (no millimetre unit); the mug is 10 inches each way and has a 14-digit GTIN
+        var measures = services.GetRequiredService<IRepository<Nop.Core.Domain.Directory.MeasureDimension>>();
+        var millimetre = measures.Table.Single(measure => measure.SystemKeyword == "millimetre");
+        (millimetre.SystemKeyword, millimetre.Ratio) = ("centimetre", 2.54M);
+        await measures.UpdateAsync(millimetre);
+        (mug.Length, mug.Width, mug.Height, mug.Gtin) = (10, 10, 10, "00012345678905");
+        await services.GetRequiredService<IRepository<Product>>().UpdateAsync(mug);
 
         var result = await UploadAsync(services, account, mug, cup);
 
@@ -109,6 +116,8 @@ public class ListingJobTests
             var created = (await httpClient.GetProductAsync(account, rows[0].TikTokProductId)).Data;
             Assert.Equal(skus, created.Skus.Select(sku => sku.SellerSku).Order());
             Assert.All(rows.Where(row => !row.IsParent), row => Assert.Contains(created.Skus, sku => sku.Id == row.TikTokSkuId && sku.SellerSku == row.Sku));
+            if (product == mug)
+                Assert.Equal(("26", "GTIN"), (created.PackageDimensions?.Length, created.Skus[0].IdentifierCode?.Type));
         }
         var images = await services.GetRequiredService<IRepository<TikTokShopImage>>().Table.ToListAsync();
         Assert.Equal(2, images.Count);
@@ -125,6 +134,28 @@ public class ListingJobTests
         var edited = (await httpClient.GetProductAsync(account, mugRow.TikTokProductId)).Data;
         Assert.Equal((mug.Name, mugRow.TikTokSkuId), (edited.Title, edited.Skus.Single().Id));
         Assert.Equal(2, await services.GetRequiredService<IRepository<TikTokShopImage>>().Table.CountAsync());
+    }
+
+    [Fact]
+    public async Task TheExclusionPlaceholderOfAProductIsNeitherItsParentNorUploaded()
+    {
+        await using var app = new TestApp();
+        var account = await ConnectAsync(app);
+        using var scope = app.CreateScope();
+        var services = scope.ServiceProvider;
+        var cup = await AddProductAsync(services, account.Id, "CUP-4", colors: ["Black", "White"]);
+        //the placeholder automatic mode left while the product was ineligible, then the queued parent whose combinations are added on upload
+        var placeholder = await Insert(services, new TikTokShopListing { AccountId = account.Id, ProductId = cup.Id, Sku = TikTokShopDefaults.SkippedSkuPrefix + cup.Id, Status = TikTokShopListingStatus.Skipped });
+        var parent = await Insert(services, new TikTokShopListing { AccountId = account.Id, ProductId = cup.Id, Sku = "CUP-4", IsParent = true, Status = TikTokShopListingStatus.Pending });
+
+        var result = new TikTokShopRunResult();
+        await TestStore.InvokeAsync<object>(services.GetRequiredService<TikTokShopManager>(), "UploadListingRowsAsync", account, new List<TikTokShopListing> { parent }, true, result);
+
+        Assert.Equal((1, 1), (result.Processed, result.Succeeded));
+        var rows = (await services.GetRequiredService<TikTokShopListingService>().GetListingsByProductAsync(cup.Id, account.Id)).ToDictionary(row => row.Sku);
+        Assert.Equal((TikTokShopListingStatus.Skipped, null), (rows[placeholder.Sku].Status, rows[placeholder.Sku].TikTokProductId));
+        Assert.All(rows.Values.Where(row => row != rows[placeholder.Sku]), row => Assert.Equal(TikTokShopListingStatus.Submitted, row.Status));
+        Assert.Equal(3, rows.Values.Count(row => row.TikTokProductId == rows["CUP-4"].TikTokProductId));
     }
 
     [Fact]

@@ -63,6 +63,12 @@ public class OrderTests
     {
         var (app, account) = await CreateAsync();
         await using var _ = app;
+        using (var setup = app.CreateScope()) //the store's primary currency is the euro; the buyers pay in US dollars, 2 to the euro
+        {
+            var euro = new Nop.Core.Domain.Directory.Currency { Name = "Euro", CurrencyCode = "EUR", Rate = 0.5M, Published = true };
+            await Get<IRepository<Nop.Core.Domain.Directory.Currency>>(setup).InsertAsync(euro);
+            await Get<ISettingService>(setup).SaveSettingAsync(new Nop.Core.Domain.Directory.CurrencySettings { PrimaryStoreCurrencyId = euro.Id, PrimaryExchangeRateCurrencyId = euro.Id });
+        }
 
         var first = await ImportAsync(app, account);
         await Task.Delay(1100); //the window of the next run ends at the whole second it starts in
@@ -80,7 +86,7 @@ public class OrderTests
         var order = orders.Single(order => order.Id == records[FirstOrder].OrderId);
         var items = await Get<Nop.Services.Orders.IOrderService>(scope).GetOrderItemsAsync(order.Id);
         Assert.Equal(new[] { 1, 2 }, items.Select(item => item.Quantity).Order());
-        Assert.True(order.OrderTotal > 0);
+        Assert.Equal((93.76M / 2, 2M, 69.98M / 2), (order.OrderTotal, order.CurrencyRate, items.Single(item => item.Quantity == 2).PriceInclTax));
         Assert.Equal((OrderStatus.Processing, Nop.Core.Domain.Payments.PaymentStatus.Paid), (order.OrderStatus, order.PaymentStatus));
         Assert.NotNull(await Get<IRepository<Address>>(scope).GetByIdAsync(order.ShippingAddressId));
         Assert.Equal(3, Get<IRepository<TikTokShopOrderItem>>(scope).Table.Count(item => item.TikTokOrderId == records[FirstOrder].Id));
