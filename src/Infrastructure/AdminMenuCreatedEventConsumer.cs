@@ -120,7 +120,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
       Url = url,
       Visible = true,
       SystemName = TikTokShopDefaults.SystemName + ".Manage." + systemName,
-      IconClass = "far dot-circle"
+      IconClass = "far fa-dot-circle"
     };
   }
 

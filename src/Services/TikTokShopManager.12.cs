@@ -299,7 +299,7 @@ public partial class TikTokShopManager
         else
         {
             result.Succeeded++;
-            foreach (var row in rows.Where(row => row.LastError?.StartsWith("Response:", StringComparison.InvariantCulture) == true
+            foreach (var row in rows.Where(row => row.LastError?.StartsWith("Price:", StringComparison.InvariantCulture) == true
                 || row.LastError?.StartsWith("Inventory:", StringComparison.InvariantCulture) == true))
             {
                 row.LastError = null;

@@ -36,6 +36,7 @@ public partial class TikTokShopManager
                     .Distinct()
                     .Take(TikTokShopDefaults.MaxRowsPerAdminRequest)
                     .ToList();
+                result.Skipped += listings.Where(listing => !string.IsNullOrEmpty(listing.TikTokProductId)).Select(listing => listing.TikTokProductId).Distinct().Count() - productIds.Count;
 
                 foreach (var batch in productIds.Chunk(TikTokShopDefaults.MaxBatchIds))
                 {
@@ -49,9 +50,9 @@ public partial class TikTokShopManager
                         var error = response.Data?.Errors?.FirstOrDefault(item => item.Detail?.ProductId == productId);
                         if (response.IsSuccess && (error == null || error.Code == TikTokShopDefaults.ProductStatusNotAvailableErrorCode || TikTokShopDefaults.ProductNotFoundErrorCodes.Contains(error.Code)))
                         {
-                            await MarkRemovedAsync(existingListings, "ALREADY_INACTIVE");
+                            await MarkRemovedAsync(existingListings, error == null ? "SELLER_DEACTIVATED" : "ALREADY_INACTIVE");
                             result.Succeeded++;
-                            await _logService.LogAsync(account, TikTokShopLogType.Listing, TikTokShopLogLevel.Information, $"Listing {listing?.Sku ?? productId} (TikTok product {productId}) was already unavailable on TikTok and is marked as removed.", response.FormatDetails(), 0, listing?.ProductId ?? 0, listing?.Sku ?? productId);
+                            await _logService.LogAsync(account, TikTokShopLogType.Listing, TikTokShopLogLevel.Information, $"Listing {listing?.Sku ?? productId} (TikTok product {productId}) {(error == null ? "was deactivated" : "was already unavailable")} on TikTok and is marked as removed.", response.FormatDetails(), 0, listing?.ProductId ?? 0, listing?.Sku ?? productId);
                         }
                         else
                         {

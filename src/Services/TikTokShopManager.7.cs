@@ -202,7 +202,8 @@ public partial class TikTokShopManager
             .Select(group => group.OrderByDescending(listing => listing.CombinationId == 0).First())
             .Take(TikTokShopDefaults.MaxRowsPerAdminRequest)
             .ToList();
-        result.Skipped = Math.Max(0, rows.Count(listing => string.IsNullOrEmpty(listing.TikTokProductId)));
+        result.Skipped = Math.Max(0, rows.Count(listing => string.IsNullOrEmpty(listing.TikTokProductId)))
+            + rows.Where(listing => !string.IsNullOrEmpty(listing.TikTokProductId)).Select(listing => (listing.AccountId, listing.TikTokProductId)).Distinct().Count() - uniqueTargets.Count;
         foreach (var group in await GroupByAccountAsync(uniqueTargets))
         {
             try

@@ -227,13 +227,17 @@ public class TikTokShopAccountController : BaseAdminController
         account.UseUsPartnerCenter = model.UseUsPartnerCenter;
         if (!string.IsNullOrWhiteSpace(model.CategoryVersion))
             account.CategoryVersion = model.CategoryVersion.Trim();
-        //the display name of the selected warehouse is taken from the cached warehouse list when available
+        //the display name of the selected warehouse is taken from the cached warehouse list when available;
+        //a changed warehouse that the list doesn't hold has no name
+        var previousWarehouseId = account.WarehouseId;
         account.WarehouseId = string.IsNullOrWhiteSpace(model.WarehouseId) ? null : model.WarehouseId.Trim();
         if (!string.IsNullOrEmpty(account.WarehouseId))
         {
             var selectedWarehouse = (await _tikTokShopManager.GetCachedWarehousesAsync(account)).FirstOrDefault(item => item.Id == account.WarehouseId);
             if (selectedWarehouse != null)
                 account.WarehouseName = CommonHelper.EnsureMaximumLength(selectedWarehouse.Name, 400);
+            else if (account.WarehouseId != previousWarehouseId)
+                account.WarehouseName = null;
         }
         else
             account.WarehouseName = null;
