@@ -98,7 +98,7 @@ public partial class TikTokShopManager
 
             record = await CreateOrderAsync(account, region, tikTokOrder, record);
 
-            if (record.ImportStatus == TikTokShopOrderImportStatus.Skipped)
+            if (record.ImportStatus is TikTokShopOrderImportStatus.Skipped or TikTokShopOrderImportStatus.Blocked)
             {
                 await _logService.LogAsync(account, TikTokShopLogType.OrderImport, TikTokShopLogLevel.Warning,
                     $"TikTok Shop order {record.TikTokOrderId} was skipped: {record.LastError}",

@@ -110,13 +110,13 @@ public class OrderTests
         }, "SKU-1002", "SKU-1003");
         await using var _ = app;
 
-        await ImportAsync(app, account);
+        var result = await ImportAsync(app, account);
 
         using var scope = app.CreateScope();
         var record = Get<IRepository<TikTokShopOrder>>(scope).Table.Single(record => record.TikTokOrderId == FirstOrder);
         var products = Get<IRepository<Product>>(scope).Table.ToList();
         if (behaviour == UnknownProductBehaviour.SkipOrder)
-            Assert.Equal((TikTokShopOrderImportStatus.Blocked, 0), (record.ImportStatus, record.OrderId));
+            Assert.Equal((TikTokShopOrderImportStatus.Blocked, 0, 2, 1), (record.ImportStatus, record.OrderId, result.Succeeded, result.Skipped));
         else
         {
             Assert.Equal(TikTokShopOrderImportStatus.Imported, record.ImportStatus);
