@@ -258,10 +258,10 @@ public partial class TikTokShopManager
         if (account.RefreshTokenExpiresOnUtc is null || account.RefreshTokenExpiresOnUtc > DateTime.UtcNow.AddDays(TikTokShopDefaults.RefreshTokenWarningDays))
             return;
 
-        if (c.TryGetValue(account.Id, out var lastWarning) && lastWarning > DateTime.UtcNow.AddDays(-1))
+        if (_refreshTokenWarnings.TryGetValue(account.Id, out var lastWarning) && lastWarning > DateTime.UtcNow.AddDays(-1))
             return;
 
-        c[account.Id] = DateTime.UtcNow;
+        _refreshTokenWarnings[account.Id] = DateTime.UtcNow;
 
         await _logService.LogAsync(account, TikTokShopLogType.Security, TikTokShopLogLevel.Warning,
             $"The authorization token for TikTok Shop account {account.Name} expires on {account.RefreshTokenExpiresOnUtc.Value:yyyy-MM-dd} UTC. Refresh the app authorization before expiry.");

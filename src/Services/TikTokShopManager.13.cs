@@ -71,7 +71,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
         public virtual async Task<TikTokShopRunResult> SyncPriceQuantityAsync(int? accountId = null, bool waitForRun = false)
         {
             var result = new TikTokShopRunResult();
-            if (!await d.WaitAsync(waitForRun ? TikTokShopDefaults.ManualRunWait : TimeSpan.Zero))
+            if (!await _priceQuantitySyncSemaphore.WaitAsync(waitForRun ? TikTokShopDefaults.ManualRunWait : TimeSpan.Zero))
             {
                 result.IsBusy = true;
                 return result;
@@ -115,7 +115,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
             }
             finally
             {
-                d.Release();
+                _priceQuantitySyncSemaphore.Release();
             }
 
             return result;
@@ -158,7 +158,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
                 return result;
             }
 
-            if (!await d.WaitAsync(TikTokShopDefaults.ManualRunWait))
+            if (!await _priceQuantitySyncSemaphore.WaitAsync(TikTokShopDefaults.ManualRunWait))
             {
                 result.IsBusy = true;
                 return result;
@@ -188,7 +188,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
             }
             finally
             {
-                d.Release();
+                _priceQuantitySyncSemaphore.Release();
             }
 
             return result;

@@ -39,7 +39,7 @@ public partial class TikTokShopManager
         if (!string.IsNullOrEmpty(licenseError))
             return (0, 0, 0, licenseError);
 
-        if (!await a.WaitAsync(TikTokShopDefaults.ManualRunWait))
+        if (!await _linkingSemaphore.WaitAsync(TikTokShopDefaults.ManualRunWait))
             return (0, 0, 0, "Another link is already running for this store; try again shortly.");
 
         var linked = 0;
@@ -96,7 +96,7 @@ public partial class TikTokShopManager
         }
         finally
         {
-            a.Release();
+            _linkingSemaphore.Release();
         }
 
         await _logService.LogAsync(account, TikTokShopLogType.Listing, unknown.Any() ? TikTokShopLogLevel.Warn : TikTokShopLogLevel.Info,
