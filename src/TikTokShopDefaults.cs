@@ -651,29 +651,14 @@ public class TikTokShopDefaults
     public static string MissingCategoryReason => "No TikTok category is mapped for the product";
 
     /// <summary>
-    /// Category tree version used when the region names none
+    /// Category tree version: the global tree, used when the region names none
     /// </summary>
-    public static string CategoryVersion202309 => "v1";
-
-    /// <summary>
-    /// Category tree version: the global tree
-    /// </summary>
-    public static string CategoryVersion_202309 => "v1";
+    public static string GlobalCategoryVersion => "v1";
 
     /// <summary>
     /// Category tree version: the three-level tree
     /// </summary>
-    public static string CategoryVersion_300 => "v2";
-
-    /// <summary>
-    /// Category tree version offered on the account screen: the three-level tree
-    /// </summary>
-    public static string CatalogVersion202309 => "v2";
-
-    /// <summary>
-    /// Category tree version offered on the account screen: the global tree
-    /// </summary>
-    public static string CatalogVersion202211 => "v1";
+    public static string ThreeLevelCategoryVersion => "v2";
 
     /// <summary>
     /// Warehouse type of warehouses products are sold from

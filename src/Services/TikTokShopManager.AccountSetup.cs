@@ -170,7 +170,7 @@ public partial class TikTokShopManager
     {
         var response = await _httpClient.GetBrandsAsync(account, name, null);
         return response.IsSuccess
-            ? ((IList<Brand>)(response.Data?.Brands ?? []), null)
+            ? (response.Data?.Brands ?? [], null)
             : ([], response.Error);
     }
 

@@ -26,9 +26,9 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
             {
                 var originalVersion = account.CategoryVersion;
                 
-                account.CategoryVersion = string.Equals(account.CategoryVersion, "v1", StringComparison.InvariantCultureIgnoreCase) 
-                    ? "v2" 
-                    : "v1";
+                account.CategoryVersion = string.Equals(account.CategoryVersion, TikTokShopDefaults.GlobalCategoryVersion, StringComparison.InvariantCultureIgnoreCase) 
+                    ? TikTokShopDefaults.ThreeLevelCategoryVersion 
+                    : TikTokShopDefaults.GlobalCategoryVersion;
                    
                 await _accountService.UpdateAccountAsync(account);
                 await ClearAccountCacheAsync(account);

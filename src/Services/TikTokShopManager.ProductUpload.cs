@@ -315,9 +315,9 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
                     statusWarnings.Add(response.FormatDetails());
 
                     var previousCategoryVersion = account.CategoryVersion;
-                    account.CategoryVersion = string.Equals(account.CategoryVersion, TikTokShopDefaults.CategoryVersion_300, StringComparison.InvariantCultureIgnoreCase)
-                        ? TikTokShopDefaults.CategoryVersion_202309
-                        : TikTokShopDefaults.CategoryVersion_300;
+                    account.CategoryVersion = string.Equals(account.CategoryVersion, TikTokShopDefaults.ThreeLevelCategoryVersion, StringComparison.InvariantCultureIgnoreCase)
+                        ? TikTokShopDefaults.GlobalCategoryVersion
+                        : TikTokShopDefaults.ThreeLevelCategoryVersion;
 
                     await _accountService.UpdateAccountAsync(account);
                     await ClearAccountCacheAsync(account);

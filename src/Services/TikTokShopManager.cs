@@ -293,7 +293,7 @@ public partial class TikTokShopManager
         account.Region = CommonHelper.EnsureMaximumLength(shop.Region?.Trim().ToUpperInvariant(), 2);
         account.SellerType = CommonHelper.EnsureMaximumLength(shop.SellerType, 20);
         if (shopChanged || string.IsNullOrWhiteSpace(account.CategoryVersion))
-            account.CategoryVersion = TikTokShopDefaults.GetRegion(account.Region)?.CategoryVersion ?? TikTokShopDefaults.CategoryVersion202309;
+            account.CategoryVersion = TikTokShopDefaults.GetRegion(account.Region)?.CategoryVersion ?? TikTokShopDefaults.GlobalCategoryVersion;
 
         if (!shopChanged) return;
 

@@ -24,8 +24,8 @@ public class AccountValidator : BaseNopValidator<AccountModel>
                     return true;
 
                 var normalized = version.Trim();
-                return normalized == TikTokShopDefaults.CatalogVersion202309 ||
-                       normalized == TikTokShopDefaults.CatalogVersion202211;
+                return normalized == TikTokShopDefaults.ThreeLevelCategoryVersion ||
+                       normalized == TikTokShopDefaults.GlobalCategoryVersion;
             })
             .WithMessageAwait(localizationService.GetResourceAsync("MelveVo.Plugin.Marketplace.TikTokShop.Admin.Accounts.Fields.CategoryVersion.Invalid"));
         RuleFor(x => x.DefaultCategoryId)
