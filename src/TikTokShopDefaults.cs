@@ -1114,7 +1114,7 @@ public class TikTokShopDefaults
     #region Admin blocks
 
     /// <summary>
-    /// Names of the settings that keep admin page blocks collapsed
+    /// Keys of the customer attributes that keep admin page blocks collapsed
     /// </summary>
     public static string HideGeneralBlock => "";
     public static string HideTasksBlock => "";

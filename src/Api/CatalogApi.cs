@@ -21,9 +21,8 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Api;
 public class SelfShipment
 {
     /// <summary>
-    /// Both fields are nullable, so a shipment can be serialized with either part unset; under
-    /// Newtonsoft's default null handling an unset part is written as an explicit JSON null rather
-    /// than left out of the body.
+    /// Both fields are nullable, so a shipment can be serialized with either part unset; the
+    /// client's serializer settings ignore null values, so an unset part is left out of the body.
     /// </summary>
     [JsonProperty("tracking_number")]
     public string? TrackingNumber { get; set; }
@@ -196,9 +195,8 @@ public class ShippingProvider
 public class SearchOrdersRequest
 {
     /// <summary>
-    /// Every filter is nullable so an unset filter stays null; whether a null is left out of the
-    /// request body or sent as JSON null depends on the serializer's NullValueHandling, and
-    /// Newtonsoft's default writes it.
+    /// Every filter is nullable so an unset filter stays null, and the client's serializer settings
+    /// leave a null out of the request body.
     /// </summary>
     [JsonProperty("order_status")]
     public string? OrderStatus { get; set; }
@@ -645,7 +643,7 @@ public class CreateProductRequest
 {
     /// <summary>
     /// SaveMode, Title and CategoryId start as null!, so the caller must set them before
-    /// serializing or they go out as JSON null. EditProductRequest adds nothing and inherits every
+    /// serializing or they are left out of the body. EditProductRequest adds nothing and inherits every
     /// mapped property with its attribute, so create and edit bodies have exactly the same JSON
     /// shape.
     /// </summary>
@@ -682,7 +680,7 @@ public class CreateProductRequest
 
     /// <summary>
     /// TikTokProductAttribute.Values is non-nullable but starts as null!, so an attribute built
-    /// without values serializes its values key as null.
+    /// without values leaves its values key out.
     /// </summary>
     [JsonProperty("product_attributes")]
     public List<TikTokProductAttribute>? ProductAttributes { get; set; }
@@ -800,7 +798,7 @@ public class ProductSku
     public string? ExternalSkuId { get; set; }
 
     /// <summary>
-    /// IdentifierCode requires both Code and Type, which start as null! and are sent as null unless
+    /// IdentifierCode requires both Code and Type, which start as null! and are left out unless
     /// set.
     /// </summary>
     [JsonProperty("identifier_code")]

@@ -86,8 +86,8 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Api
     #region Product Search
 
     /// <summary>
-    /// With Newtonsoft's default NullValueHandling.Include, an unset Status or SellerSkus is
-    /// written as an explicit JSON null rather than left out of the body.
+    /// The client's serializer settings ignore null values, so an unset Status or SellerSkus is
+    /// left out of the body.
     /// </summary>
     public class SearchProductsRequest
     {

@@ -7,7 +7,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Data;
 
 /// <summary>
 /// Base-schema migration. Creates the seven tables the plugin uses during its lifetime.
-/// Guarded by <c>Schema.Table(name).Exists()</c> checks so the migration is safe to re-run
+/// Guarded by column and index <c>Exists()</c> checks so the migration is safe to re-run
 /// after a partial failure or a manual rebuild.
 /// </summary>
 [NopMigration("2026/10/12 21:30:00:0000000", "MelveVo.TikTokShopMarketplace base schema", MigrationProcessType.Installation)]
@@ -76,46 +76,46 @@ public class SchemaMigration : Migration
         if (!Schema.Table(nameof(TikTokShopLog)).Column(nameof(TikTokShopLog.Id)).Exists())
             Create.TableFor<TikTokShopLog>();
 
-        CreateIndexIfNotExists(nameof(TikTokShopCategoryMap), "IX_ZENDATRA_TikTokShopMarketplace_CategoryMap_AccountId_CategoryId",
+        CreateIndexIfNotExists(nameof(TikTokShopCategoryMap), CategoryMapAccountCategoryIndexName,
             unique: true, nameof(TikTokShopCategoryMap.AccountId), nameof(TikTokShopCategoryMap.CategoryId));
 
-        CreateIndexIfNotExists(nameof(TikTokShopListing), "IX_ZENDATRA_TikTokShopMarketplace_Listing_AccountId_Sku",
+        CreateIndexIfNotExists(nameof(TikTokShopListing), ListingAccountSkuIndexName,
             unique: true, nameof(TikTokShopListing.AccountId), nameof(TikTokShopListing.Sku));
-        CreateIndexIfNotExists(nameof(TikTokShopListing), "IX_ZENDATRA_TikTokShopMarketplace_Listing_AccountId_StatusId",
+        CreateIndexIfNotExists(nameof(TikTokShopListing), ListingAccountStatusIndexName,
             unique: false, nameof(TikTokShopListing.AccountId), nameof(TikTokShopListing.StatusId));
-        CreateIndexIfNotExists(nameof(TikTokShopListing), "IX_ZENDATRA_TikTokShopMarketplace_Listing_ProductId",
+        CreateIndexIfNotExists(nameof(TikTokShopListing), ListingProductIndexName,
             unique: false, nameof(TikTokShopListing.ProductId));
-        CreateIndexIfNotExists(nameof(TikTokShopListing), "IX_ZENDATRA_TikTokShopMarketplace_Listing_TikTokProductId",
+        CreateIndexIfNotExists(nameof(TikTokShopListing), ListingTikTokProductIndexName,
             unique: false, nameof(TikTokShopListing.TikTokProductId));
 
-        CreateIndexIfNotExists(nameof(TikTokShopImage), "IX_ZENDATRA_TikTokShopMarketplace_Image_AccountId_PictureId",
+        CreateIndexIfNotExists(nameof(TikTokShopImage), ImageAccountPictureIndexName,
             unique: true, nameof(TikTokShopImage.AccountId), nameof(TikTokShopImage.PictureId));
 
-        CreateIndexIfNotExists(nameof(TikTokShopOrder), "IX_ZENDATRA_TikTokShopMarketplace_Order_TikTokOrderId",
+        CreateIndexIfNotExists(nameof(TikTokShopOrder), OrderTikTokOrderIndexName,
             unique: true, nameof(TikTokShopOrder.TikTokOrderId));
-        CreateIndexIfNotExists(nameof(TikTokShopOrder), "IX_ZENDATRA_TikTokShopMarketplace_Order_OrderId",
+        CreateIndexIfNotExists(nameof(TikTokShopOrder), OrderOrderIndexName,
             unique: false, nameof(TikTokShopOrder.OrderId));
-        CreateIndexIfNotExists(nameof(TikTokShopOrder), "IX_ZENDATRA_TikTokShopMarketplace_Order_AccountId_TrackingStatusId",
+        CreateIndexIfNotExists(nameof(TikTokShopOrder), OrderAccountTrackingStatusIndexName,
             unique: false, nameof(TikTokShopOrder.AccountId), nameof(TikTokShopOrder.TrackingStatusId));
 
-        CreateIndexIfNotExists(nameof(TikTokShopOrderItem), "IX_ZENDATRA_TikTokShopMarketplace_OrderItem_TikTokOrderId",
+        CreateIndexIfNotExists(nameof(TikTokShopOrderItem), OrderItemTikTokOrderIndexName,
             unique: false, nameof(TikTokShopOrderItem.TikTokOrderId));
-        CreateIndexIfNotExists(nameof(TikTokShopOrderItem), "IX_ZENDATRA_TikTokShopMarketplace_OrderItem_OrderItemId",
+        CreateIndexIfNotExists(nameof(TikTokShopOrderItem), OrderItemOrderItemIndexName,
             unique: false, nameof(TikTokShopOrderItem.OrderItemId));
-        CreateIndexIfNotExists(nameof(TikTokShopOrderItem), "IX_ZENDATRA_TikTokShopMarketplace_OrderItem_LineItemId",
+        CreateIndexIfNotExists(nameof(TikTokShopOrderItem), OrderItemLineItemIndexName,
             unique: true, nameof(TikTokShopOrderItem.LineItemId));
 
-        if (!Schema.Table(nameof(TikTokShopLog)).Index("IX_ZENDATRA_TikTokShopMarketplace_Log_CreatedOnUtc").Exists())
+        if (!Schema.Table(nameof(TikTokShopLog)).Index(LogCreatedOnUtcIndexName).Exists())
         {
-            Create.Index("IX_ZENDATRA_TikTokShopMarketplace_Log_CreatedOnUtc")
+            Create.Index(LogCreatedOnUtcIndexName)
                 .OnTable(nameof(TikTokShopLog))
                 .OnColumn(nameof(TikTokShopLog.CreatedOnUtc)).Descending()
                 .WithOptions().NonClustered();
         }
 
-        CreateIndexIfNotExists(nameof(TikTokShopLog), "IX_ZENDATRA_TikTokShopMarketplace_Log_OrderId",
+        CreateIndexIfNotExists(nameof(TikTokShopLog), LogOrderIndexName,
             unique: false, nameof(TikTokShopLog.OrderId));
-        CreateIndexIfNotExists(nameof(TikTokShopLog), "IX_ZENDATRA_TikTokShopMarketplace_Log_ProductId",
+        CreateIndexIfNotExists(nameof(TikTokShopLog), LogProductIndexName,
             unique: false, nameof(TikTokShopLog.ProductId));
     }
 

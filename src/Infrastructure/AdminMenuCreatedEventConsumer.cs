@@ -52,11 +52,11 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
     if (!await _permissionService.AuthorizeAsync(TikTokShopPermissionProvider.ManageMarketplacePlugins))
       return;
 
-    //Add a TikTok Shop admin setting menu item under the 'Third party plugins' node
+    //Add a TikTok Shop admin setting menu item after the category maps of the TikTok Shop plugin node
     var rootMenuItem = eventMessage.RootMenuItem;
-    var thirdPartyPluginsMenuItem = rootMenuItem.GetItemBySystemName("MelveVo.Plugin.Misc.TikTokShopPlugin");
+    var tikTokShopPluginMenuItem = rootMenuItem.GetItemBySystemName("MelveVo.Plugin.Misc.TikTokShopPlugin");
 
-    if (thirdPartyPluginsMenuItem is not null)
+    if (tikTokShopPluginMenuItem is not null)
     {
       var menuItem = new AdminMenuItem
       {
@@ -67,7 +67,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         IconClass = "far fa-circle",
         PermissionNames = [TikTokShopPermissionProvider.ManageMarketplacePlugins]
       };
-      thirdPartyPluginsMenuItem.InsertAfter("CategoryMaps", menuItem);
+      tikTokShopPluginMenuItem.InsertAfter("CategoryMaps", menuItem);
     }
 
     //Create company if non-existent
@@ -112,11 +112,9 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
   /// <returns>Page Item</returns>
   private async Task<AdminMenuItem> CreateMenuItemAsync(string resourceName, string url, string systemName)
   {
-    var Title = await _localizationService.GetResourceAsync(TikTokShopDefaults.ResourcePrefix + resourceName);
-
     return new AdminMenuItem
     {
-      Title = Title,
+      Title = await _localizationService.GetResourceAsync(TikTokShopDefaults.ResourcePrefix + resourceName),
       Url = url,
       Visible = true,
       SystemName = TikTokShopDefaults.SystemName + ".Manage." + systemName,

@@ -921,7 +921,7 @@ public class TikTokShopHttpClient
     /// <param name="account">Account</param>
     /// <param name="orderId">Order ID</param>
     /// <param name="request">Packages to mark as shipped</param>
-    /// <returns>Response with the per-package errors</returns>
+    /// <returns>Response with the shipped package and its warning</returns>
     public virtual async Task<TikTokShopResponse<MarkPackageAsShippedData>> MarkPackageAsShippedAsync(TikTokShopAccount account, string orderId, MarkPackageAsShippedRequest request)
     {
         return await SendAsync<MarkPackageAsShippedData>(account, HttpMethod.Post,
@@ -1001,7 +1001,7 @@ public class TikTokShopHttpClient
     {
         var query = new Dictionary<string, string>
         {
-            ["initiate_aftersale_user"] = "SELLER",
+            ["initiate_aftersale_user"] = TikTokShopDefaults.Seller,
             [TikTokShopDefaults.AftersaleTypeParameter] = TikTokShopDefaults.CancelRequestType
         };
 

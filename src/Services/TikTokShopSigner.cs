@@ -54,7 +54,7 @@ public static class TikTokShopSigner
     {
         return (query ?? Array.Empty<KeyValuePair<string, string>>())
             .Where(parameter => !string.IsNullOrEmpty(parameter.Key)
-                && !parameter.Key.Equals("sign", StringComparison.Ordinal)
+                && !parameter.Key.Equals(TikTokShopDefaults.SignParameter, StringComparison.Ordinal)
                 && !parameter.Key.Equals("access_token", StringComparison.Ordinal))
             .OrderBy(parameter => parameter.Key, StringComparer.Ordinal);
     }

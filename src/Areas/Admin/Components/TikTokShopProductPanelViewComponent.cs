@@ -113,7 +113,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Areas.Admin.Components
                 model.Accounts.Add(accountModel);
             }
 
-            ViewBag.HasCustomerPanelPreference = await _genericAttributeService.GetAttributeAsync<bool>(
+            ViewBag.HideProductBlock = await _genericAttributeService.GetAttributeAsync<bool>(
                 await _workContext.GetCurrentCustomerAsync(), TikTokShopDefaults.HideProductBlock);
             return View("~/Plugins/MelveVo.Marketplace.TikTokShop/Areas/Admin/Views/ProductTab.cshtml", model);
         }

@@ -11,6 +11,7 @@ using Nop.Services;
 using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
+using Nop.Services.Security;
 using Nop.Services.Stores;
 using Nop.Web.Areas.Admin.Controllers;
 using Nop.Web.Framework;
@@ -80,8 +81,8 @@ public class TikTokShopAccountController : BaseAdminController
 
         model.AvailableCategoryVersions =
         [
-            new SelectListItem("v2", "v2"),
-            new SelectListItem("v1", "v1")
+            new SelectListItem(TikTokShopDefaults.ThreeLevelCategoryVersion, TikTokShopDefaults.ThreeLevelCategoryVersion),
+            new SelectListItem(TikTokShopDefaults.GlobalCategoryVersion, TikTokShopDefaults.GlobalCategoryVersion)
         ];
 
         var shops = account == null ? [] : await _tikTokShopManager.GetCachedShopsAsync(account);
@@ -350,7 +351,7 @@ public class TikTokShopAccountController : BaseAdminController
 
     #region Methods
 
-    [CheckPermission("Configuration.ManagePlugins")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public IActionResult List()
     {
         var searchModel = new AccountSearchModel();
@@ -359,7 +360,7 @@ public class TikTokShopAccountController : BaseAdminController
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManagePlugins")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> AccountList(AccountSearchModel searchModel)
     {
         var accounts = (await _accountService.GetAllAccountsAsync(false)).ToPagedList(searchModel);
@@ -371,8 +372,8 @@ public class TikTokShopAccountController : BaseAdminController
             return accounts.SelectAwait(async account =>
             {
                 var listingCounts = new List<string>();
-                foreach (var statusCount in counts.Where(item => item.Item1 == account.Id).OrderBy(item => item.Item2))
-                    listingCounts.Add(string.Format("{0}: {1}", await _localizationService.GetLocalizedEnumAsync(statusCount.Item2), statusCount.Item3));
+                foreach (var statusCount in counts.Where(item => item.AccountId == account.Id).OrderBy(item => item.Status))
+                    listingCounts.Add(string.Format("{0}: {1}", await _localizationService.GetLocalizedEnumAsync(statusCount.Status), statusCount.Count));
 
                 var (connectionState, connectionStateCss) = await _modelFactory.GetConnectionStateAsync(account);
 
@@ -397,7 +398,7 @@ public class TikTokShopAccountController : BaseAdminController
         return Json(model);
     }
 
-    [CheckPermission("Configuration.ManagePlugins")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> Create()
     {
         var stores = await _storeService.GetAllStoresAsync();
@@ -428,7 +429,7 @@ public class TikTokShopAccountController : BaseAdminController
 
     [HttpPost, ParameterBasedOnFormName("save-continue", "continueEditing")]
     [FormValueRequired("save", "save-continue")]
-    [CheckPermission("Configuration.ManagePlugins")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> Create(AccountModel model, bool continueEditing)
     {
         if (await _storeService.GetStoreByIdAsync(model.StoreId) == null)
@@ -451,7 +452,7 @@ public class TikTokShopAccountController : BaseAdminController
         return continueEditing ? RedirectToAction(nameof(Edit), new { id = account.Id }) : RedirectToAction(nameof(List));
     }
 
-    [CheckPermission("Configuration.ManagePlugins")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> Edit(int id)
     {
         var account = await _accountService.GetAccountByIdAsync(id);
@@ -464,7 +465,7 @@ public class TikTokShopAccountController : BaseAdminController
 
     [HttpPost, ParameterBasedOnFormName("save-continue", "continueEditing")]
     [FormValueRequired("save", "save-continue", "save-test")]
-    [CheckPermission("Configuration.ManagePlugins")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> Edit(AccountModel model, bool continueEditing, IFormCollection form)
     {
         var account = await _accountService.GetAccountByIdAsync(model.Id);
@@ -495,7 +496,7 @@ public class TikTokShopAccountController : BaseAdminController
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManagePlugins")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> Connect(AccountModel model)
     {
         var account = await _accountService.GetAccountByIdAsync(model.Id);
@@ -525,7 +526,7 @@ public class TikTokShopAccountController : BaseAdminController
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManagePlugins")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> Delete(int id)
     {
         var account = await _accountService.GetAccountByIdAsync(id);
@@ -542,7 +543,7 @@ public class TikTokShopAccountController : BaseAdminController
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManagePlugins")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> ExchangeCode(int id, string code)
     {
         var account = await _accountService.GetAccountByIdAsync(id);
@@ -585,7 +586,7 @@ public class TikTokShopAccountController : BaseAdminController
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManagePlugins")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> LoadWarehouses(int id)
     {
         var account = await _accountService.GetAccountByIdAsync(id);
@@ -610,7 +611,7 @@ public class TikTokShopAccountController : BaseAdminController
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManagePlugins")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> SearchBrands(int id, string name)
     {
         var account = await _accountService.GetAccountByIdAsync(id);
@@ -637,7 +638,7 @@ public class TikTokShopAccountController : BaseAdminController
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManagePlugins")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> LoadShippingProviders(int id)
     {
         var account = await _accountService.GetAccountByIdAsync(id);
@@ -660,7 +661,7 @@ public class TikTokShopAccountController : BaseAdminController
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManagePlugins")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> Disconnect(int id)
     {
         var account = await _accountService.GetAccountByIdAsync(id);

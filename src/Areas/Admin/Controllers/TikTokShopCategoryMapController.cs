@@ -74,7 +74,7 @@ public class TikTokShopCategoryMapController : BaseAdminController
 
         foreach (var category in categories)
         {
-            var map = maps.TryGetValue(category.Id, out var mappedCategory) ? mappedCategory : null;
+            maps.TryGetValue(category.Id, out var map);
             if (searchModel.MappedOnly && map is null)
                 continue;
 
