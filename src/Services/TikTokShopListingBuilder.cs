@@ -538,11 +538,11 @@ public class TikTokShopListingBuilder
     {
         var specifications = new Dictionary<string, List<string>>(StringComparer.InvariantCultureIgnoreCase);
         var attributeNames = new Dictionary<int, string>();
-        var productAttributes = await _specificationAttributeService.GetProductSpecificationAttributesAsync(product.Id);
+        var specificationAttributes = await _specificationAttributeService.GetProductSpecificationAttributesAsync(product.Id);
 
-        foreach (var productAttribute in productAttributes)
+        foreach (var specificationAttribute in specificationAttributes)
         {
-            var option = await _specificationAttributeService.GetSpecificationAttributeOptionByIdAsync(productAttribute.SpecificationAttributeOptionId);
+            var option = await _specificationAttributeService.GetSpecificationAttributeOptionByIdAsync(specificationAttribute.SpecificationAttributeOptionId);
             if (option is null)
                 continue;
 
@@ -552,9 +552,9 @@ public class TikTokShopListingBuilder
                 attributeNames[option.SpecificationAttributeId] = name;
             }
 
-            var value = productAttribute.AttributeType == SpecificationAttributeType.Option
+            var value = specificationAttribute.AttributeType == SpecificationAttributeType.Option
                 ? option.Name?.Trim()
-                : StripHtml(productAttribute.CustomValue);
+                : StripHtml(specificationAttribute.CustomValue);
 
             if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(value))
                 continue;

@@ -134,10 +134,10 @@ public partial class TikTokShopManager
         cacheKey.CacheTime = TikTokShopDefaults.CatalogCacheTime;
         await _staticCacheManager.SetAsync(cacheKey, warehouses);
 
-        var allowedTypes = warehouses.Where(warehouse => string.Equals(warehouse.Type, TikTokShopDefaults.WarehouseTypeSalesWarehouse, StringComparison.InvariantCultureIgnoreCase)).ToList();
+        var salesWarehouses = warehouses.Where(warehouse => string.Equals(warehouse.Type, TikTokShopDefaults.WarehouseTypeSalesWarehouse, StringComparison.InvariantCultureIgnoreCase)).ToList();
         if (string.IsNullOrWhiteSpace(account.WarehouseId))
         {
-            var defaultWarehouse = allowedTypes.FirstOrDefault(item => item.IsDefault) ?? allowedTypes.FirstOrDefault();
+            var defaultWarehouse = salesWarehouses.FirstOrDefault(item => item.IsDefault) ?? salesWarehouses.FirstOrDefault();
             if (defaultWarehouse != null)
             {
                 account.WarehouseId = CommonHelper.EnsureMaximumLength(defaultWarehouse.Id, 50);

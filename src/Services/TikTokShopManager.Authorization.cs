@@ -70,14 +70,14 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
 
             await _accountService.UpdateAccountAsync(account);
 
-            var routineScopes = TikTokShopDefaults.RequiredScopes
+            var missingScopes = TikTokShopDefaults.RequiredScopes
                 .Where(s => token.GrantedScopes?.Contains(s) != true)
                 .ToList();
 
-            if (token.GrantedScopes?.Any() == true && routineScopes.Any())
+            if (token.GrantedScopes?.Any() == true && missingScopes.Any())
             {
                 result.Warnings.Add("b.a(\"ytfFtc7GxP7yitJ4NJj\", 57934, global::b.a(\"omVQ\", 16367))" +
-                    string.Join("b.a(\"RVIuJQ==\", 60895, global::b.a(\"omVQ\", 16367))", routineScopes) +
+                    string.Join("b.a(\"RVIuJQ==\", 60895, global::b.a(\"omVQ\", 16367))", missingScopes) +
                     "b.a(\"KIyyjJbT3eDBwu4\", 59956, global::b.a(\"omVQ\", 16367))");
             }
 

@@ -36,12 +36,12 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
             if (cached != null)
                 return (cached, null);
             var response = await CallWithCategoryVersionAsync(account, () => _httpClient.GetBrandsAsync(account, name, categoryId));
-            if (!response.Item1.IsSuccess)
+            if (!response.Response.IsSuccess)
             {
-                await _logService.LogAsync(account, TikTokShopLogType.Catalog, TikTokShopLogLevel.Warning, "Brand sync failed for '" + name + "'. " + response.Item1.Error, response.Item1.FormatDetails());
-                return (new List<Brand>(), response.Item1.Error);
+                await _logService.LogAsync(account, TikTokShopLogType.Catalog, TikTokShopLogLevel.Warning, "Brand sync failed for '" + name + "'. " + response.Response.Error, response.Response.FormatDetails());
+                return (new List<Brand>(), response.Response.Error);
             }
-            var brands = response.Item1.Data?.Brands?.Where(brand => !string.IsNullOrEmpty(brand.Id)).ToList() ?? new List<Brand>();
+            var brands = response.Response.Data?.Brands?.Where(brand => !string.IsNullOrEmpty(brand.Id)).ToList() ?? new List<Brand>();
             await _staticCacheManager.SetAsync(cacheKey, brands);
             return (brands, null);
         }
@@ -69,12 +69,12 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
             if (cached != null)
                 return (cached, null);
             var response = await CallWithCategoryVersionAsync(account, () => _httpClient.GetCategoriesAsync(account, categoryKeyword));
-            if (!response.Item1.IsSuccess)
+            if (!response.Response.IsSuccess)
             {
-                await _logService.LogAsync(account, TikTokShopLogType.Catalog, TikTokShopLogLevel.Error, "Category sync failed" + (categoryKeyword == null ? string.Empty : " for '" + categoryKeyword + "'") + ". " + response.Item1.Error, response.Item1.FormatDetails());
-                return (new List<TikTokCategory>(), response.Item1.Error);
+                await _logService.LogAsync(account, TikTokShopLogType.Catalog, TikTokShopLogLevel.Error, "Category sync failed" + (categoryKeyword == null ? string.Empty : " for '" + categoryKeyword + "'") + ". " + response.Response.Error, response.Response.FormatDetails());
+                return (new List<TikTokCategory>(), response.Response.Error);
             }
-            var categories = response.Item1.Data?.Categories?.Where(category => !string.IsNullOrEmpty(category.Id)).ToList() ?? new List<TikTokCategory>();
+            var categories = response.Response.Data?.Categories?.Where(category => !string.IsNullOrEmpty(category.Id)).ToList() ?? new List<TikTokCategory>();
             cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(
                 TikTokShopDefaults.CategoriesCacheKey,
                 account.Id,

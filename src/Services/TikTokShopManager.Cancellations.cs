@@ -53,67 +53,67 @@ public partial class TikTokShopManager
                 continue;
             }
 
-            var elig = await _httpClient.GetAftersaleEligibilityAsync(account, order.TikTokOrderId);
-            ThrowIfRateLimited(elig);
-            if (!elig.IsSuccess)
+            var eligibility = await _httpClient.GetAftersaleEligibilityAsync(account, order.TikTokOrderId);
+            ThrowIfRateLimited(eligibility);
+            if (!eligibility.IsSuccess)
             {
-                await FailCancellationAsync(account, order, elig.Error, elig.FormatDetails());
+                await FailCancellationAsync(account, order, eligibility.Error, eligibility.FormatDetails());
                 continue;
             }
 
-            var rows = (elig.Data?.SkuEligibility ?? [])
+            var rows = (eligibility.Data?.SkuEligibility ?? [])
                 .SelectMany(sku => sku.LineItemEligibility ?? [])
                 .Where(entry => string.Equals(entry.RequestType, TikTokShopDefaults.CancelRequestType,
                     StringComparison.InvariantCultureIgnoreCase)).ToList();
 
-            var probe = rows.Where(entry => entry.Eligible).ToList();
-            if (probe.Count == 0)
+            var eligibleRows = rows.Where(entry => entry.Eligible).ToList();
+            if (eligibleRows.Count == 0)
             {
                 var reasons = rows.Select(entry => entry.IneligibleReason)
                     .Where(text => !string.IsNullOrWhiteSpace(text)).Distinct().ToList();
                 await FailCancellationAsync(account, order,
                     $@"Eligibility probe did not return any eligible line items.{(reasons.Any() == true ? $@" Reason: {string.Join("; ", reasons)}." : string.Empty)}",
-                    elig.FormatDetails());
+                    eligibility.FormatDetails());
                 continue;
             }
 
-            var reasonNames = probe.SelectMany(entry => entry.AvailableReasonNames ?? [])
+            var reasonNames = eligibleRows.SelectMany(entry => entry.AvailableReasonNames ?? [])
                 .Where(name => !string.IsNullOrWhiteSpace(name)).Distinct().ToList();
 
             // Prefer the account's configured reason when TikTok actually offers it
             // for this order; otherwise fall back to the first reason TikTok returned.
-            var wanted = string.IsNullOrWhiteSpace(account.CancellationReason)
+            var preferredReason = string.IsNullOrWhiteSpace(account.CancellationReason)
                 ? TikTokShopDefaults.DefaultCancellationReason
                 : account.CancellationReason.Trim();
             var reason = reasonNames.FirstOrDefault(name =>
-                             string.Equals(name, wanted, StringComparison.InvariantCultureIgnoreCase))
+                             string.Equals(name, preferredReason, StringComparison.InvariantCultureIgnoreCase))
                          ?? reasonNames.FirstOrDefault()
-                         ?? wanted;
+                         ?? preferredReason;
 
-            var cancel = await _httpClient.CancelOrderAsync(account, new CancelOrderRequest
+            var cancelResponse = await _httpClient.CancelOrderAsync(account, new CancelOrderRequest
             {
                 OrderId = order.TikTokOrderId,
                 CancelReason = reason
             });
 
-            ThrowIfRateLimited(cancel);
+            ThrowIfRateLimited(cancelResponse);
 
-            if (!cancel.IsSuccess)
+            if (!cancelResponse.IsSuccess)
             {
-                await FailCancellationAsync(account, order, cancel.Error, cancel.FormatDetails());
+                await FailCancellationAsync(account, order, cancelResponse.Error, cancelResponse.FormatDetails());
                 continue;
             }
 
-            order.CancelId = CommonHelper.EnsureMaximumLength(cancel.Data?.CancelId, 50);
+            order.CancelId = CommonHelper.EnsureMaximumLength(cancelResponse.Data?.CancelId, 50);
             order.CancellationStatus = TikTokShopDefaults.CancellationSent;
             order.TrackingStatus = TikTokShopTrackingStatus.NotRequired;
             await _tikTokOrderService.UpdateAsync(order);
 
             await AddOrderNoteAsync(nopOrder.Id,
-                $@"TikTok Shop cancel accepted (status: {cancel.Data?.CancelStatus}, reason: {reason})");
+                $@"TikTok Shop cancel accepted (status: {cancelResponse.Data?.CancelStatus}, reason: {reason})");
             await _logService.LogAsync(account, TikTokShopLogType.Cancel, TikTokShopLogLevel.Information,
-                $@"TikTok Shop order {order.TikTokOrderId} cancelled (cancel_id {cancel.Data?.CancelId}, status {cancel.Data?.CancelStatus}, reason {reason})",
-                cancel.FormatDetails(), nopOrder.Id, sku: order.TikTokOrderId);
+                $@"TikTok Shop order {order.TikTokOrderId} cancelled (cancel_id {cancelResponse.Data?.CancelId}, status {cancelResponse.Data?.CancelStatus}, reason {reason})",
+                cancelResponse.FormatDetails(), nopOrder.Id, sku: order.TikTokOrderId);
         }
     }
     #endregion

@@ -38,8 +38,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
                     initialResponse.FormatDetails());
                 
                 // Retry the API call with new version
-                var retryResponse = await apiCall();
-                return (retryResponse, true);
+                return (await apiCall(), true);
             }
             
             return (initialResponse, false);

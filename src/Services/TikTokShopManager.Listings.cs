@@ -43,10 +43,10 @@ public partial class TikTokShopManager
             {
                 try
                 {
-                    var account_auth_error = await CheckAuthorizationAsync(account, TikTokShopLogType.Listing);
-                    if (!string.IsNullOrEmpty(account_auth_error))
+                    var authError = await CheckAuthorizationAsync(account, TikTokShopLogType.Listing);
+                    if (!string.IsNullOrEmpty(authError))
                     {
-                        result.Errors.Add(account_auth_error);
+                        result.Errors.Add(authError);
                         continue;
                     }
 
@@ -55,13 +55,13 @@ public partial class TikTokShopManager
 
                     var now = DateTime.UtcNow;
                     var limit = Math.Max(1, settings.ListingsPerRun);
-                    var new_listings = await _listingService.GetListingsToUploadAsync(account.Id, now, limit);
-                    await UploadListingRowsAsync(account, new_listings, true, result);
-                    var new_products = new_listings.Select(listing => listing.ProductId).Distinct().Count();
-                    if (new_products < limit)
+                    var newListings = await _listingService.GetListingsToUploadAsync(account.Id, now, limit);
+                    await UploadListingRowsAsync(account, newListings, true, result);
+                    var newProductCount = newListings.Select(listing => listing.ProductId).Distinct().Count();
+                    if (newProductCount < limit)
                     {
-                        var changed_listings = await _listingService.GetChangedListingsAsync(account.Id, limit - new_products);
-                        await UploadListingRowsAsync(account, changed_listings, false, result);
+                        var changedListings = await _listingService.GetChangedListingsAsync(account.Id, limit - newProductCount);
+                        await UploadListingRowsAsync(account, changedListings, false, result);
                     }
 
                     var refreshRows = await _listingService.GetListingsToRefreshAsync(account.Id, DateTime.UtcNow.Add(-TikTokShopDefaults.StatusRefreshInterval), TikTokShopDefaults.StatusRefreshPerRun);

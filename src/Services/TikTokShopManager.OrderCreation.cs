@@ -100,8 +100,7 @@ public partial class TikTokShopManager
                 unitInclTax = salePrice;
                 try
                 {
-                    var taxResult = await _taxService.GetProductPriceAsync(product, product.TaxCategoryId, salePrice, false, customer, true);
-                    unitExclTax = taxResult.Item1;
+                    unitExclTax = (await _taxService.GetProductPriceAsync(product, product.TaxCategoryId, salePrice, false, customer, true)).price;
                 }
                 catch
                 {

@@ -31,7 +31,7 @@ public partial class TikTokShopManager
     public virtual async Task<TikTokShopRunResult> ImportOrdersAsync(int? accountId = null, bool waitForRun = false)
     {
         var result = new TikTokShopRunResult();
-        if (!await _ordersGate.WaitAsync(waitForRun ? TikTokShopDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _orderImportSemaphore.WaitAsync(waitForRun ? TikTokShopDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -79,7 +79,7 @@ public partial class TikTokShopManager
         }
         finally
         {
-            _ordersGate.Release();
+            _orderImportSemaphore.Release();
         }
         return result;
     }
@@ -162,7 +162,7 @@ public partial class TikTokShopManager
             products.TryGetValue(row.ProductId, out var product);
             combinations.TryGetValue(row.CombinationId, out var combination);
             var status = row.TikTokStatus?.Trim().ToUpperInvariant();
-            if (sendPrices && product != null && status == "ACTIVATE")
+            if (sendPrices && product != null && status == TikTokShopDefaults.ProductStatusActive)
             {
                 var (price, priceError) = await _listingBuilder.GetPriceAsync(account, region, product, combination);
                 if (!string.IsNullOrEmpty(priceError))
@@ -174,7 +174,7 @@ public partial class TikTokShopManager
             if (!account.UploadQuantities)
                 continue;
 
-            if (!string.IsNullOrEmpty(status) && !_orderedStatuses.Contains(status))
+            if (!string.IsNullOrEmpty(status) && !_inventorySyncStatuses.Contains(status))
                 continue;
 
             var quantity = await _listingBuilder.GetQuantityAsync(account, product, combination, row.CombinationId > 0);

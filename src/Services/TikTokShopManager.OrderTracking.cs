@@ -75,13 +75,13 @@ public partial class TikTokShopManager
                 break;
             }
 
-            var (provider, missingProvider) = await ResolveProviderAsync(account, record, order);
+            var (provider, providerError) = await ResolveProviderAsync(account, record, order);
             if (provider == null)
             {
-                error = $"Shipment #{shipment.Id}: {missingProvider}";
+                error = $"Shipment #{shipment.Id}: {providerError}";
                 permanent = true;
                 await _logService.LogAsync(account, TikTokShopLogType.Shipment, TikTokShopLogLevel.Error,
-                    $"Shipment #{shipment.Id} of the order {order.CustomOrderNumber}: {missingProvider}", null, order.Id, sku: record.TikTokOrderId);
+                    $"Shipment #{shipment.Id} of the order {order.CustomOrderNumber}: {providerError}", null, order.Id, sku: record.TikTokOrderId);
                 break;
             }
 
@@ -96,36 +96,36 @@ public partial class TikTokShopManager
             if (!useShipPackage)
             {
                 //mark line items of one package as shipped in a single call
-                var createResponse = await _httpClient.MarkPackageAsShippedAsync(account, record.TikTokOrderId, new MarkPackageAsShippedRequest
+                var markShippedResponse = await _httpClient.MarkPackageAsShippedAsync(account, record.TikTokOrderId, new MarkPackageAsShippedRequest
                 {
                     OrderLineItemIds = lineItems.Select(item => item.LineItemId).ToList(),
                     TrackingNumber = trackingNumber,
                     ShippingProviderId = provider.Id
                 });
 
-                ThrowIfRateLimited(createResponse);
-                details = createResponse.FormatDetails();
+                ThrowIfRateLimited(markShippedResponse);
+                details = markShippedResponse.FormatDetails();
 
-                if (createResponse.IsSuccess)
+                if (markShippedResponse.IsSuccess)
                 {
-                    packageId = createResponse.Data?.PackageId;
+                    packageId = markShippedResponse.Data?.PackageId;
 
                     //log warnings from the successful call
-                    if (!string.IsNullOrWhiteSpace(createResponse.Data?.Warning?.Message))
+                    if (!string.IsNullOrWhiteSpace(markShippedResponse.Data?.Warning?.Message))
                     {
                         await _logService.LogAsync(account, TikTokShopLogType.Shipment, TikTokShopLogLevel.Warning,
-                            $"Shipment #{shipment.Id} of the order {order.CustomOrderNumber}: {createResponse.Data.Warning.Message}",
+                            $"Shipment #{shipment.Id} of the order {order.CustomOrderNumber}: {markShippedResponse.Data.Warning.Message}",
                             details, order.Id, sku: record.TikTokOrderId);
                     }
                 }
-                else if (createResponse.Code == TikTokShopDefaults.RegionNotSupportedErrorCode)
+                else if (markShippedResponse.Code == TikTokShopDefaults.RegionNotSupportedErrorCode)
                 {
-                    //some regions do not allow to mark packages as shipped - switch to the split package flow
+                    //some regions do not allow to mark packages as shipped - switch to shipping the whole package
                     useShipPackage = true;
                 }
                 else
                 {
-                    (shipError, alreadyShipped, permanent) = GetShipmentError(createResponse);
+                    (shipError, alreadyShipped, permanent) = GetShipmentError(markShippedResponse);
                 }
             }
 

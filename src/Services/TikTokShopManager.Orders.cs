@@ -54,10 +54,10 @@ public partial class TikTokShopManager
         if (productBySku is not null)
             return (productBySku, combinationBySku, null);
 
-        var createdSku = TikTokShopDefaults.UnknownProductSkuPrefix + (string.IsNullOrEmpty(sellerSku) ? lineItem.SkuId : sellerSku);
-        var createdProduct = await _productService.GetProductBySkuAsync(createdSku);
-        if (IsValidProduct(createdProduct))
-            return (createdProduct, null, null);
+        var unknownProductSku = TikTokShopDefaults.UnknownProductSkuPrefix + (string.IsNullOrEmpty(sellerSku) ? lineItem.SkuId : sellerSku);
+        var unknownProduct = await _productService.GetProductBySkuAsync(unknownProductSku);
+        if (IsValidProduct(unknownProduct))
+            return (unknownProduct, null, null);
 
         switch (account.UnknownProductBehaviour)
         {
@@ -80,9 +80,9 @@ public partial class TikTokShopManager
         if (!string.IsNullOrWhiteSpace(lineItem.SkuName))
             name += $" ({lineItem.SkuName.Trim()})";
 
-        createdProduct = CreateUnpublishedProduct(createdSku, name, ParseAmount(lineItem.SalePrice));
+        unknownProduct = CreateUnpublishedProduct(unknownProductSku, name, ParseAmount(lineItem.SalePrice));
 
-        await _productService.InsertProductAsync(createdProduct);
+        await _productService.InsertProductAsync(unknownProduct);
 
         await _logService.LogAsync(
             account,
@@ -91,10 +91,10 @@ public partial class TikTokShopManager
             $"Unknown TikTok Shop product was done unpublished. Seller SKU: {sellerSku}, External SKU ID: {lineItem.SkuId}, Product name: {name}",
             null,
             0,
-            createdProduct.Id,
+            unknownProduct.Id,
             sellerSku);
 
-        return (createdProduct, null, null);
+        return (unknownProduct, null, null);
     }
 
     protected static Nop.Core.Domain.Catalog.Product CreateUnpublishedProduct(string sku, string name, decimal price)

@@ -54,15 +54,15 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
                 await _listingService.UpdateListingAsync(row);
             }
 
-            var parent = rows.FirstOrDefault();
+            var firstRow = rows.FirstOrDefault();
             await _logService.LogAsync(
                 account,
                 TikTokShopLogType.PriceQuantity,
                 TikTokShopLogLevel.Warning,
-                "TikTok Shop no recriou o produto filho com SKU " + (parent?.Sku ?? tikTokProductId),
+                "TikTok Shop no recriou o produto filho com SKU " + (firstRow?.Sku ?? tikTokProductId),
                 response.FormatDetails(),
-                productId: parent?.ProductId ?? 0,
-                sku: parent?.Sku ?? tikTokProductId);
+                productId: firstRow?.ProductId ?? 0,
+                sku: firstRow?.Sku ?? tikTokProductId);
         }
 
         /// <summary>
@@ -249,8 +249,8 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
             var matchedProvider = mappingLines
                 .Select(line =>
                 {
-                    var equal = line.IndexOf('=');
-                    return equal <= 0 ? (Method: (string)null, Provider: (string)null) : (Method: line[..equal].Trim(), Provider: line[(equal + 1)..].Trim());
+                    var separatorIndex = line.IndexOf('=');
+                    return separatorIndex <= 0 ? (Method: null, Provider: null) : (Method: line[..separatorIndex].Trim(), Provider: line[(separatorIndex + 1)..].Trim());
                 })
                 .Where(line => !string.IsNullOrEmpty(line.Method) && !string.IsNullOrEmpty(line.Provider) &&
                     ((order.ShippingRateComputationMethodSystemName ?? string.Empty).Contains(line.Method, StringComparison.InvariantCultureIgnoreCase) ||

@@ -43,7 +43,7 @@ public partial class TikTokShopManager
             return (0, 0, 0, "Another link is already running for this store; try again shortly.");
 
         var linked = 0;
-        var already = 0;
+        var alreadyLinked = 0;
         var unknown = new List<string>();
         string error = null;
         try
@@ -75,7 +75,7 @@ public partial class TikTokShopManager
                         if (linkResult is true)
                             linked++;
                         else if (linkResult is false)
-                            already++;
+                            alreadyLinked++;
                         else
                             unknown.Add($"{tikTokProduct.Id} ({tikTokProduct.Title}), SKU: {string.Join(", ", tikTokProduct.Skus?.Select(sku => sku.SellerSku) ?? Array.Empty<string>())}");
                     }
@@ -100,10 +100,10 @@ public partial class TikTokShopManager
         }
 
         await _logService.LogAsync(account, TikTokShopLogType.Listing, unknown.Any() ? TikTokShopLogLevel.Warn : TikTokShopLogLevel.Info,
-            $"TikTok product linking completed: {linked} linked, {already} already existed, {unknown.Count} unknown.",
+            $"TikTok product linking completed: {linked} linked, {alreadyLinked} already existed, {unknown.Count} unknown.",
             unknown.Any() ? "TikTok products without a matching nopCommerce SKU (sku_name):" + Environment.NewLine + string.Join(Environment.NewLine, unknown) : null);
 
-        return (linked, already, unknown.Count, error);
+        return (linked, alreadyLinked, unknown.Count, error);
     }
 
     /// <summary>
@@ -261,7 +261,7 @@ public partial class TikTokShopManager
 
     /// <summary>
     /// Gets (and creates when is missing) the nopCommerce customer for the TikTok Shop buyer.
-    /// The buyer account is created without a password - it is hidden from the registration and login processes.
+    /// The buyer account gets a random hidden password, so it is kept out of the registration and login processes.
     /// </summary>
     /// <param name="email">Customer email</param>
     /// <param name="storeId">Store identifier</param>

@@ -26,8 +26,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
 
             result.Processed++;
 
-            var productIneligibilityReason = await GetIneligibilityReasonAsync(account, product);
-            string skipReason = productIneligibilityReason;
+            var skipReason = await GetIneligibilityReasonAsync(account, product);
             string categoryId = null;
 
             if (string.IsNullOrEmpty(skipReason))
@@ -148,20 +147,20 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
             else
                 skuRows.Add((parent, null));
 
-            var (categoryAttributes, attributeSkipReason) = await GetCategoryAttributesAsync(account, categoryId);
+            var (categoryAttributes, attributesError) = await GetCategoryAttributesAsync(account, categoryId);
 
-            string attributeCategoryId = null;
+            string rulesError = null;
             CategoryRulesData categoryRules = null;
 
-            if (string.IsNullOrEmpty(attributeSkipReason))
-                (categoryRules, attributeCategoryId) = await GetCategoryRulesAsync(account, categoryId);
+            if (string.IsNullOrEmpty(attributesError))
+                (categoryRules, rulesError) = await GetCategoryRulesAsync(account, categoryId);
 
-            if (!string.IsNullOrEmpty(attributeSkipReason) || !string.IsNullOrEmpty(attributeCategoryId))
+            if (!string.IsNullOrEmpty(attributesError) || !string.IsNullOrEmpty(rulesError))
             {
                 await FailListingAsync(
                     account,
                     submissionRows,
-                    $"{TikTokShopDefaults.Messages.ErrorCategoryAttributesCacheFailed}{categoryId}{TikTokShopDefaults.Messages.ErrorCategoryAttributesCacheFailedClosing}{(attributeSkipReason ?? attributeCategoryId)}");
+                    $"{TikTokShopDefaults.Messages.ErrorCategoryAttributesCacheFailed}{categoryId}{TikTokShopDefaults.Messages.ErrorCategoryAttributesCacheFailedClosing}{(attributesError ?? rulesError)}");
 
                 result.Failed++;
 
@@ -250,14 +249,14 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
                 return;
             }
 
-            var statusWarnings = new List<string>();
+            var responseDetails = new List<string>();
 
             if (isEdit && string.Equals(parent.TikTokStatus, TikTokShopDefaults.ProductStatusDraft, StringComparison.InvariantCultureIgnoreCase))
             {
                 var activateResponse = await _httpClient.ActivateProductsAsync(account, [parent.TikTokProductId]);
                 ThrowIfRateLimited(activateResponse);
 
-                statusWarnings.Add(activateResponse.FormatDetails());
+                responseDetails.Add(activateResponse.FormatDetails());
 
                 var activationError = activateResponse.IsSuccess
                     ? activateResponse.Data?.Errors?.FirstOrDefault()?.ToString()
@@ -287,7 +286,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
 
                     if (!response.IsSuccess && TikTokShopDefaults.ProductNotFoundErrorCodes.Contains(response.Code))
                     {
-                        statusWarnings.Add(response.FormatDetails());
+                        responseDetails.Add(response.FormatDetails());
 
                         foreach (var row in submissionRows)
                         {
@@ -312,7 +311,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
 
                 if (!response.IsSuccess && editAttempt == 0 && TikTokShopDefaults.CategoryVersionErrorCodes.Contains(response.Code))
                 {
-                    statusWarnings.Add(response.FormatDetails());
+                    responseDetails.Add(response.FormatDetails());
 
                     var previousCategoryVersion = account.CategoryVersion;
                     account.CategoryVersion = string.Equals(account.CategoryVersion, TikTokShopDefaults.ThreeLevelCategoryVersion, StringComparison.InvariantCultureIgnoreCase)
@@ -335,8 +334,8 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
                 break;
             }
 
-            statusWarnings.Add(response.FormatDetails());
-            var details = string.Join($"{Environment.NewLine}{Environment.NewLine}", statusWarnings);
+            responseDetails.Add(response.FormatDetails());
+            var details = string.Join($"{Environment.NewLine}{Environment.NewLine}", responseDetails);
 
             if (!response.IsSuccess || string.IsNullOrEmpty(response.Data?.ProductId ?? (isEdit ? parent.TikTokProductId : null)))
             {

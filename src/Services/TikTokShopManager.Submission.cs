@@ -11,14 +11,14 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
         private async Task SaveSubmissionAsync(IList<TikTokShopListing> rows, IList<TikTokShopListing> skuRows, TikTokShopProductData productData, CreateProductData responseData, string categoryId = null)
         {
             var submittedOn = DateTime.UtcNow;
-            var productId = string.IsNullOrEmpty(responseData?.ProductId) ? rows.First().TikTokProductId : responseData.ProductId;
+            var tikTokProductId = string.IsNullOrEmpty(responseData?.ProductId) ? rows.First().TikTokProductId : responseData.ProductId;
             var warnings = responseData?.Warnings?.Where(warning => !string.IsNullOrWhiteSpace(warning?.Message)).ToList() ?? new List<ProductWarning>();
-            var skuIds = skuRows.Select(row => row.Id).ToHashSet();
+            var skuRowIds = skuRows.Select(row => row.Id).ToHashSet();
             foreach (var row in rows)
             {
-                if (!skuIds.Contains(row.Id) && row.CombinationId != 0)
+                if (!skuRowIds.Contains(row.Id) && row.CombinationId != 0)
                     continue;
-                row.TikTokProductId = CommonHelper.EnsureMaximumLength(productId, 50);
+                row.TikTokProductId = CommonHelper.EnsureMaximumLength(tikTokProductId, 50);
                 if (!row.IsParent)
                 {
                     var sku = responseData?.Skus?.FirstOrDefault(item => string.Equals(item.SellerSku, row.Sku, StringComparison.InvariantCulture)) ?? responseData?.Skus?.FirstOrDefault(item => string.Equals(item.ExternalSkuId, (row.CombinationId > 0 ? row.CombinationId : row.ProductId).ToString(CultureInfo.InvariantCulture), StringComparison.InvariantCulture));
@@ -55,7 +55,7 @@ namespace MelveVo.Plugin.Marketplace.TikTokShop.Services
             if (!TikTokShopAccountService.HasCredentials(account))
                 return (new List<Brand>(), "missing_valid_token");
 
-            var response = (await CallWithCategoryVersionAsync(account, () => _httpClient.GetBrandsAsync(account, name, null))).Item1;
+            var response = (await CallWithCategoryVersionAsync(account, () => _httpClient.GetBrandsAsync(account, name, null))).Response;
             if (!response.IsSuccess)
             {
                 await _logService.LogAsync(account, TikTokShopLogType.Catalog, TikTokShopLogLevel.Error, "brand_search_failed" + name + "_failed," + response.Error, response.FormatDetails());

@@ -48,7 +48,7 @@ public partial class TikTokShopManager
     public virtual async Task<TikTokShopRunResult> SendTrackingAsync(int? accountId = null, bool waitForRun = false)
     {
         var result = new TikTokShopRunResult();
-        if (!await RunLock.WaitAsync(waitForRun ? TikTokShopDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _trackingSemaphore.WaitAsync(waitForRun ? TikTokShopDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -84,12 +84,12 @@ public partial class TikTokShopManager
                         result.Processed++;
                         try
                         {
-                            var (trackingId, error) = await SendOrderTrackingAsync(account, record);
+                            var (sentCount, error) = await SendOrderTrackingAsync(account, record);
                             if (!string.IsNullOrEmpty(error))
                             {
                                 result.Failed++;
                             }
-                            else if (trackingId > 0)
+                            else if (sentCount > 0)
                             {
                                 result.Succeeded++;
                             }
@@ -126,7 +126,7 @@ public partial class TikTokShopManager
         }
         finally
         {
-            RunLock.Release();
+            _trackingSemaphore.Release();
         }
 
         return result;
@@ -148,7 +148,7 @@ public partial class TikTokShopManager
             .Take(TikTokShopDefaults.MaxRowsPerAdminRequest)
             .ToList();
         result.Skipped = recordIds.Count - records.Count;
-        if (!await RunLock.WaitAsync(TikTokShopDefaults.ManualRunWait))
+        if (!await _trackingSemaphore.WaitAsync(TikTokShopDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
@@ -177,13 +177,13 @@ public partial class TikTokShopManager
                 record.TrackingAttempts = 0;
                 try
                 {
-                    var (trackingId, error) = await SendOrderTrackingAsync(account, record);
+                    var (sentCount, error) = await SendOrderTrackingAsync(account, record);
                     if (!string.IsNullOrEmpty(error))
                     {
                         result.Failed++;
                         result.Errors.Add($"{record.TikTokOrderId}: {error}");
                     }
-                    else if (trackingId > 0)
+                    else if (sentCount > 0)
                     {
                         result.Succeeded++;
                     }
@@ -209,7 +209,7 @@ public partial class TikTokShopManager
         }
         finally
         {
-            RunLock.Release();
+            _trackingSemaphore.Release();
         }
 
         return result;
@@ -224,7 +224,7 @@ public partial class TikTokShopManager
     {
         TikTokShopStatuses.Cancelled, TikTokShopStatuses.Completed, TikTokShopStatuses.Delivered, TikTokShopStatuses.InTransit, TikTokShopStatuses.Shipped
     };
-    static readonly SemaphoreSlim RunLock = new(1, 1);
+    static readonly SemaphoreSlim _trackingSemaphore = new(1, 1);
     static readonly Regex PolishLetters = new("[ąćęłńóśźżĄĆĘŁŃÓŚŹŻ]", RegexOptions.Compiled);
 
     async Task DeleteAddressAsync(int? addressId)

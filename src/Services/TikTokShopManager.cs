@@ -78,17 +78,17 @@ public partial class TikTokShopManager
     protected readonly TikTokShopOrderService _tikTokOrderService;
     protected readonly TestDataPlugin _vsn;
 
-    //one run at a time: authorization and product linking, listing upload, order import, price and quantity sync
+    //one run at a time: product linking, listing upload, order import, price and quantity sync
     protected static readonly SemaphoreSlim _linkingSemaphore = new(1, 1);
     protected static readonly SemaphoreSlim _listingUploadSemaphore = new(1, 1);
-    protected static readonly SemaphoreSlim _ordersGate = new(1, 1);
+    protected static readonly SemaphoreSlim _orderImportSemaphore = new(1, 1);
     protected static readonly SemaphoreSlim _priceQuantitySyncSemaphore = new(1, 1);
 
     //last refresh-token expiry warning per account
     protected static readonly ConcurrentDictionary<int, DateTime> _refreshTokenWarnings = new();
 
     //TikTok product statuses whose inventory is sent
-    protected static readonly string[] _orderedStatuses = [TikTokShopDefaults.ProductStatusActive, "PENDING", "SELLER_DEACTIVATED"];
+    protected static readonly string[] _inventorySyncStatuses = [TikTokShopDefaults.ProductStatusActive, "PENDING", "SELLER_DEACTIVATED"];
 
     protected static readonly Regex TrackingNumberRegex = new("^[A-Za-z0-9-]+$", RegexOptions.Compiled);
 
