@@ -109,7 +109,7 @@ public class TikTokShopOrderController : BaseAdminController
                 NextTrackingAttemptOn = await ToUserTimeAsync(record.NextTrackingAttemptOnUtc),
                 CancellationStatus = record.CancellationStatus,
                 LastError = record.LastError,
-                UpdatedOn = (await ToUserTimeAsync(record.UpdatedOnUtc)).Value
+                UpdatedOn = await _dateTimeHelper.ConvertToUserTimeAsync(record.UpdatedOnUtc, DateTimeKind.Utc)
             };
         }));
     }
